@@ -1,0 +1,18 @@
+using Welreto.Common.Nucleus.Xml;
+
+namespace ValsaVio.Client.Network
+{
+	#region IRequestService
+
+	public interface IRequestService 
+	{
+		/// <summary>
+		/// Raised with the messages object when a service request is made.
+		/// </summary>
+		event ProcessServiceMessageHandler OnServiceRequested;
+
+
+	}
+
+	#endregion
+}
