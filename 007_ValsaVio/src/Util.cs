@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Threading;
 using ValsaVio.Diagnostics;
-using ValsaVio.TileRendering;
 
 namespace ValsaVio
 {
