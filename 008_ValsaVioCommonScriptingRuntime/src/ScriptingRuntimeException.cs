@@ -45,6 +45,13 @@ namespace ValsaVio.Common.ScriptingRuntime
 			public const int InvalidEventFunction   = 0x1B;
 		}
 
+		// The names the Binder uses for codes of Code.
+		public const int GeneralError			= Code.Exception;
+		public const int TypeMismatch			= Code.TypeError;
+		public const int MissingArgument		= Code.WrongArgumentCount;
+		public const int ErrorCallingMethod		= Code.HostException;
+		public const int PropertyIsReadOnly		= Code.ReadOnly;
+
         public int code;
         public int data = 0;
         public object obj = null;

@@ -131,7 +131,7 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 							// When compiled to an assembly, these types will be called
 							// module.[module name, minus extension].ExportedClassType.
 							//
-							string typeName = Path.GetFileNameWithoutExtension(type.FullName) + "." + name;
+							string typeName = System.IO.Path.GetFileNameWithoutExtension(type.FullName) + "." + name;
 							// Returns null when no such type exists in the assembly, leaving the
 							// binding null.
 							Type exportedType = type.Assembly.GetType(typeName);
@@ -793,7 +793,7 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 						if (addMethod)
 						{
 							Delegate del;
-							if (Runtime.EventType == Runtime.EventTypes.WelretoClient)
+							if (Runtime.EventType == Runtime.EventTypes.WelretoClient || Runtime.EventType == Runtime.EventTypes.Buffered)
 								del = new ClientEventHandler(handleWelretoClientEventType);
 							else
 							{
