@@ -62,7 +62,10 @@ namespace ValsaVio.Client
 						currentArg = args[k].Substring(1);
 						int index = currentArg.IndexOf(':');	
 						if(-1 != index)
+						{
 							_params.Add(currentArg.Substring(0,index).ToUpper(), currentArg.Substring(index+1));
+							currentArg = currentArg.Substring(0,index);
+						}
 						else
 							_params.Add(currentArg.ToUpper(), string.Empty);
 					}

@@ -120,7 +120,7 @@ namespace ValsaVio.Collections.Specialized
 					{
 						_SwitchElements(i, _InnerList.Count - 1);
 						_InnerList.RemoveAt(_InnerList.Count - 1);
-						TrickleDown(i);
+						Update(i);
 					}
 					break;
 				}

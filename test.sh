@@ -1,0 +1,27 @@
+#!/bin/bash
+# Builds the native stand-in and the solution, runs all tests under mono (xunit.console 2.9.3) and
+# ends with the line "N passed, N failed". Installs nothing; exits non-zero on a build error or a
+# failed test.
+set -eu -o pipefail
+cd "$(dirname "$0")"
+
+gcc -shared -fPIC -O2 -o stubs/coredll/libcoredll.so stubs/coredll/coredll.c -lcrypto -lpthread
+
+dotnet build Welreto.sln -nologo -v minimal
+
+runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+x=
+if [ -z "${DISPLAY:-}" ]; then
+	x="xvfb-run -a"
+fi
+log=$(mktemp)
+trap 'rm -f "$log"' EXIT
+rc=0
+MONO_IOMAP=all $x mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll -noshadow 2>&1 | tee "$log" || rc=$?
+
+# Summary lines: "   Welreto.Tests  Total: 7, Errors: 0, Failed: 0, Skipped: 0, Time: 0.27s"
+read -r passed failed < <(grep -E '^ +[^ ].* Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$log" \
+	| sed -E 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/' \
+	| awk '{ p += $1 - $3 - $4; f += $2 + $3 } END { print p + 0, f + 0 }')
+echo "$passed passed, $failed failed"
+[ "$rc" -eq 0 ] && [ "$failed" -eq 0 ]
