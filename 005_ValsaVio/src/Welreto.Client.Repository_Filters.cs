@@ -1,6 +1,4 @@
 using ValsaVio.Client;
-using ICSharpCode.SharpZipLib.Checksums;
-using ICSharpCode.SharpZipLib.Zip;
 
 internal class RepositoryFilters
 {

@@ -37,20 +37,15 @@ namespace ValsaVio.Client
 		}
 
 		/// <summary>
-		/// Only queues the event when no entry for the same metadata key is already waiting, so
-		/// repeated events before processing fold into one per wrapper.
+		/// Queues the event under its metadata key; the queued Invoke runs the whole chain from this
+		/// wrapper. Events raised while an entry of that key waits are combined into it.
 		/// </summary>
 		public void AsyncInvoke(StorageProviderReference sender, StorageNodeEventArgs e)
 		{
 			string mdkey = EventDispatcher._GetMetadataKeyFromEventKey(e.EventKey);
 			QueuedEvent qe = new QueuedEvent(this, sender, e);
 
-			IStorageProvider result = _AsyncEventQueue.FindItem(mdkey);
-			if (result == null)
-				_AsyncEventQueue.EnqueueItem(mdkey, new StorageNodeEventHandler(_InvokeQueuedEvent), qe);
-
-			if (_next != null)
-				_next.AsyncInvoke(sender, e);
+			_AsyncEventQueue.EnqueueItem(mdkey, new StorageNodeEventHandler(_InvokeQueuedEvent), qe);
 		}
 
 		/// <summary>

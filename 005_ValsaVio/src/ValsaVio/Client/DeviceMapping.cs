@@ -31,69 +31,78 @@ namespace ValsaVio.Client
 			_sp = runtime.OpenKey(STORE_DEVICE_DATA);
 		}
 
-		public static void set_oeminfo(string oeminfo)
+		public static string oeminfo { get { return _get_oeminfo(); } set { _set_oeminfo(value); } }
+		public static string manufacturer { get { return _get_manufacturer(); } set { _set_manufacturer(value); } }
+		public static string platform { get { return _get_platform(); } set { _set_platform(value); } }
+		public static string zumobibuild { get { return _get_zumobibuild(); } set { _set_zumobibuild(value); } }
+		public static string osversion_platform { get { return _get_osversion_platform(); } set { _set_osversion_platform(value); } }
+		public static string osversion_version { get { return _get_osversion_version(); } set { _set_osversion_version(value); } }
+		public static string environment_version { get { return _get_environment_version(); } set { _set_environment_version(value); } }
+		public static string distributor { get { return _get_distributor(); } }
+
+		public static void _set_oeminfo(string oeminfo)
 		{
 			_set(STORE_DEVICE_DATA_OEMINFO, oeminfo);
 		}
 
-		public static void set_manufacturer(string manufacturer)
+		public static void _set_manufacturer(string manufacturer)
 		{
 			_set(STORE_DEVICE_DATA_MANUFACTURER, manufacturer);
 		}
 
-		public static void set_platform(string platform)
+		public static void _set_platform(string platform)
 		{
 			_set(STORE_DEVICE_DATA_PLATFORM, platform);
 		}
 
-		public static void set_zumobibuild(string zumobibuild)
+		public static void _set_zumobibuild(string zumobibuild)
 		{
 			_set(STORE_DEVICE_DATA_ZUMOBIBUILD, zumobibuild);
 		}
-		public static void set_osversion_platform(string osversion_platform)
+		public static void _set_osversion_platform(string osversion_platform)
 		{
 			_set(STORE_DEVICE_DATA_OSVERSIONPLATFORM, osversion_platform);
 		}
-		public static void set_osversion_version(string osversion_version)
+		public static void _set_osversion_version(string osversion_version)
 		{
 			_set(STORE_DEVICE_DATA_OSVERSIONVERSION, osversion_version);
 		}
 
-		public static void set_environment_version(string environment_version)
+		public static void _set_environment_version(string environment_version)
 		{
 			_set(STORE_DEVICE_DATA_ENVIRONMENTVERSION, environment_version);
 		}
 
-		public static string get_oeminfo()
+		public static string _get_oeminfo()
 		{
 			return _get(STORE_DEVICE_DATA_OEMINFO);
 		}
 
-		public static string get_manufacturer()
+		public static string _get_manufacturer()
 		{
 			return _get(STORE_DEVICE_DATA_MANUFACTURER);
 		}
-		public static string get_platform()
+		public static string _get_platform()
 		{
 			return _get(STORE_DEVICE_DATA_PLATFORM);
 		}
 
-		public static string get_zumobibuild()
+		public static string _get_zumobibuild()
 		{
 			return _get(STORE_DEVICE_DATA_ZUMOBIBUILD);
 		}
 
-		public static string get_osversion_platform()
+		public static string _get_osversion_platform()
 		{
 			return _get(STORE_DEVICE_DATA_OSVERSIONPLATFORM);
 		}
 
-		public static string get_osversion_version()
+		public static string _get_osversion_version()
 		{
 			return _get(STORE_DEVICE_DATA_OSVERSIONVERSION);
 		}
 
-		public static string get_environment_version()
+		public static string _get_environment_version()
 		{
 			return _get(STORE_DEVICE_DATA_ENVIRONMENTVERSION);
 		}
@@ -133,7 +142,7 @@ namespace ValsaVio.Client
 		/// <summary>
 		/// Unlike _get, a missing value returns null and a non-string value throws uncaught.
 		/// </summary>
-		public static string  get_distributor()
+		public static string  _get_distributor()
 		{
 			IStorageProvider spdist = ClientStore._Root.FindKey (STORE_DISTRIBUTOR);
 			if (spdist != null)

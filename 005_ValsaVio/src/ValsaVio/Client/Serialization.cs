@@ -22,6 +22,7 @@ namespace ValsaVio.Client
         {
             None = 0x0,
             UniqueSuffix = 0x01,
+            CompactSerialization = 0x02,
         }
 
         public interface ISerializable
@@ -433,7 +434,7 @@ namespace ValsaVio.Client
                             if(string.IsInterned(strType.ToLower()) == "int32")
                                 result.Value = Int32.Parse(strValue);
                             // 64-bit integer
-                            else if(string.IsInterned(strType.ToLower()) == "int64")
+                            else if(string.IsInterned(strType.ToLower()) == "long")
                                 result.Value = Int64.Parse(strValue);
                             else
                                 result.Value = Int32.Parse(strValue);

@@ -1,10 +1,6 @@
 using System;
 using System.Collections;
 
-using GARREREN.LORRILIO.Piccolo.Event;
-using GARREREN.LORRILIO.Piccolo.Nodes;
-using GARREREN.LORRILIO.Piccolo.Util;
-
 using ValsaVio.Diagnostics;
 
 namespace ValsaVio.Client

@@ -41,7 +41,9 @@ namespace ValsaVio.Client {
 			/// <summary>
 			/// This is undesigned type.
 			/// </summary>
-			unknown			 = 3
+			unknown			 = 3,
+			/// <summary>tile whose ads come from its own ad manifest</summary>
+			AdMapsAppTile = 4
 		};
 
 		/// <summary>
@@ -68,11 +70,13 @@ namespace ValsaVio.Client {
 			TYPES.Add (TileType.full, "full");
 			TYPES.Add (TileType.subleased, "subleased");
 			TYPES.Add (TileType.unknown, "unknown");
+			TYPES.Add (TileType.AdMapsAppTile, "AdMapsAppTile");
 			
 			TYPES.Add ("split", TileType.split);
 			TYPES.Add ("full", TileType.full);
 			TYPES.Add ("subleased", TileType.subleased);
 			TYPES.Add ("unknown", TileType.unknown);
+			TYPES.Add ("AdMapsAppTile", TileType.AdMapsAppTile);
 		}
 
 		/// <summary>
@@ -104,6 +108,13 @@ namespace ValsaVio.Client {
 			return "tile_" + tileNumber;
 		}
 
+		public string id { get { return _get_id (); } internal set { _set_id (value); } }
+		public int instance { get { return _get_instance (); } }
+		public string path { get { return _get_path (); } }
+		public TileType type { get { return _get_type (); } set { _set_type (value); } }
+		public int tilenumber { get { return _get_tilenumber (); } }
+		public int adcount { get { return _get_adcount (); } set { _set_adcount (value); } }
+
 		/// <summary>
 		/// Commit changes
 		/// </summary>
@@ -111,11 +122,11 @@ namespace ValsaVio.Client {
 			// Writes every held field to storage in turn. Each setter reads the value back and
 			// checks it through CONSTRAINT.REQUIRE, so a store that drops a write is caught at
 			// that field.
-			this.set_id (this._tile_id);
-			this.set_instance (this._tile_instance);
+			this._set_id (this._tile_id);
+			this._set_instance (this._tile_instance);
 			this.set_number (this._tile_number);
-			this.set_type (this._tile_type);
-			this.set_path (this._tile_source_path);
+			this._set_type (this._tile_type);
+			this._set_path (this._tile_source_path);
 
 		}
 
@@ -132,7 +143,7 @@ namespace ValsaVio.Client {
 		/// <summary>
 		/// Mutator method to set new value for the target tile - SOURCE.
 		/// </summary>
-		void set_path ( string tile_src) {
+		void _set_path ( string tile_src) {
 			if (this.get_root_sp () != null)
 				if (tile_src == null || tile_src == String.Empty) {
 					this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_SOURCEPATH).Value = "";
@@ -146,7 +157,7 @@ namespace ValsaVio.Client {
 		/// <summary>
 		/// Mutator method to set new value for the target tile - INSTANCE.
 		/// </summary>
-		void set_instance ( int tile_instance) {
+		void _set_instance ( int tile_instance) {
 			if (this.get_root_sp () != null)
 				this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_INSTANCE).Value = tile_instance.ToString ();
 			CONSTRAINT.REQUIRE (this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_INSTANCE).Value.Equals (tile_instance.ToString ()), "Data not persisted in instance");
@@ -155,7 +166,7 @@ namespace ValsaVio.Client {
 		/// <summary>
 		/// Mutator method to set new value for the target tile - ID.
 		/// </summary>
-		internal void set_id ( string tile_id) {
+		internal void _set_id ( string tile_id) {
 			if (this.get_root_sp () != null)
 				this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_ID).Value = tile_id;
 			CONSTRAINT.REQUIRE (this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_ID).Value.Equals (tile_id), "Data not persisted in id");
@@ -164,7 +175,7 @@ namespace ValsaVio.Client {
 		/// <summary>
 		/// Mutator method to set new value for the target tile - TYPE.
 		/// </summary>
-		public void set_type ( TileType tile_type) {
+		public void _set_type ( TileType tile_type) {
 			if (this._mapping_runtime_sp != null)
 				this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_TYPE).Value = TYPES [tile_type] as string;
 			CONSTRAINT.REQUIRE(this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_TYPE).Value == TYPES [tile_type],"Data not persisted in tiletype");
@@ -195,7 +206,7 @@ namespace ValsaVio.Client {
 		/// Never returns null. A missing root or a missing value both give string.Empty, so callers
 		/// such as isStateTile can call string methods on the result without a null check.
 		/// </summary>
-		public string get_id () {
+		public string _get_id () {
 			// ValsaVio - defensive coding...here is the reason for the madness
 			if (this.get_root_sp () == null) return string.Empty;
 			else {
@@ -207,7 +218,7 @@ namespace ValsaVio.Client {
 			}
 		}
 
-		public int get_instance() {
+		public int _get_instance() {
 			// Gives 0 when there is no root or the stored value is not a string. int.Parse still
 			// throws on text that is not a number.
 			if (this.get_root_sp () == null) return 0;
@@ -216,9 +227,9 @@ namespace ValsaVio.Client {
 
 
 		/// <summary>
-		/// Like get_id, this returns string.Empty instead of null.
+		/// Like _get_id, this returns string.Empty instead of null.
 		/// </summary>
-		public string get_path () {
+		public string _get_path () {
 			// ValsaVio - defensive coding...here is the reason for the madness
 			if (this.get_root_sp () == null) return string.Empty;
 			else {
@@ -230,7 +241,7 @@ namespace ValsaVio.Client {
 			}
 		}
 
-		public TileType get_type ()
+		public TileType _get_type ()
 		{
 			// ValsaVio - defensive coding : here is the reason for the madness
 			if (this._mapping_runtime_sp != null) {
@@ -253,11 +264,11 @@ namespace ValsaVio.Client {
 			return this.get_metadata_value_as_int (STORE_TILE_QUARTER);
 		}
 
-		public int get_tilenumber () {
+		public int _get_tilenumber () {
 			return this.get_metadata_value_as_int (STORE_TILE_NUMBER);
 		}
 
-		public int get_adcount ()
+		public int _get_adcount ()
 		{
 			// ValsaVio - if the value is undefined / haven't been set - create it before assignment as value
 			int expected_count = this.get_metadata_value_as_int (STORE_TILE_ADCOUNT);
@@ -270,7 +281,7 @@ namespace ValsaVio.Client {
 			return expected_count;
 		}
 
-		public void set_adcount (int value) {
+		public void _set_adcount (int value) {
 			this.set_metadata_value_as_int (
 				TileMapping.STORE_TILE_ADCOUNT, 
 				value
@@ -295,7 +306,7 @@ namespace ValsaVio.Client {
 				TILE_ID_REMOVED_TILE
 			};
 
-			String tile_id = get_id ();
+			String tile_id = _get_id ();
 			foreach (string system_tile_id in system_tiles) {
 				// The stored id matches by prefix, so an id such as "_LoadingTile2" also counts as
 				// a state tile. The argument is tested against the reserved id with one more "_"

@@ -13,7 +13,6 @@ namespace ValsaVio.Client
 	using System.Windows.Forms;
 	using System.Xml.Serialization;
 	using System.ComponentModel.Design;
-	using Welreto;
 
 	/// <summary>
 	/// defines how StorageNodeEventHandler delegates are added to a Storage Node
@@ -209,6 +208,11 @@ namespace ValsaVio.Client
 		/// </summary>
 		SerializeNodeTypeNames = 128,
 		SerializeReferencedFileData = 256,
+		Recursive = 512,
+		Metadata = 1024,
+		OverwriteExisting = 2048,
+		HiddenData = 4096,
+		ReadOnlyData = 8192,
 
 		// Groups
 		All = StorageNodeSerializationSettings.SerializeLinkedFiles |
@@ -240,7 +244,24 @@ namespace ValsaVio.Client
 		Debug = StorageNodeSerializationSettings.ProvideTypeHints |
 			StorageNodeSerializationSettings.SerializeDelegates |
 			StorageNodeSerializationSettings.SerializeDispatcher |
-			StorageNodeSerializationSettings.SerializeMetadata
+			StorageNodeSerializationSettings.SerializeMetadata,
+
+		/// <summary>
+		/// All and the reading flags; the two file-data flags above stay out.
+		/// </summary>
+		AllFlags = StorageNodeSerializationSettings.All |
+			StorageNodeSerializationSettings.Recursive |
+			StorageNodeSerializationSettings.Metadata |
+			StorageNodeSerializationSettings.OverwriteExisting |
+			StorageNodeSerializationSettings.HiddenData |
+			StorageNodeSerializationSettings.ReadOnlyData,
+
+		/// <summary>
+		/// Data sets that come from the network: no linked files.
+		/// </summary>
+		clientSecondLevelDataSet = StorageNodeSerializationSettings.Recursive |
+			StorageNodeSerializationSettings.Metadata |
+			StorageNodeSerializationSettings.OverwriteExisting
 	};
 	public delegate bool StorageNodeSerializationFilter(IStorageProvider node, StorageNodeSerializationSettings settings);
 	#endregion
