@@ -5,8 +5,6 @@ using System.IO;
 using System.Collections;
 using System.Threading;
 using System.Runtime.CompilerServices;
-using ValsaVio.Api.Com.Logging;
-using ValsaVio.Api.Com.Serialization;
 using ValsaVio.Diagnostics;
 
 
@@ -113,6 +111,14 @@ namespace ValsaVio.Client.Network{
 
 		// RequestId
 		private string _requestId;
+
+		/// <summary>
+		/// A connection to the host of the given base URI.
+		/// </summary>
+		public Connection (Uri baseUri) {
+			_uriBase = baseUri;
+			_timeout = _DEFAULT_FIRST_NETWORK_TIMEOUT_MS_;
+		}
 
 		
 		/// <summary>

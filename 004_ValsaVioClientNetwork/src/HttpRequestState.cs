@@ -22,7 +22,12 @@ namespace ValsaVio.Client.Network
 		POST = 3,
 
         [ValsaVio.Runtime.Interop.ScriptExport]
-		DELETE = 4   
+		DELETE = 4,
+
+		Invalid = UNKNOWN,
+		NONE = UNKNOWN,
+		Get = GET,
+		Post = POST
 	}
 
 	#endregion
@@ -45,7 +50,19 @@ namespace ValsaVio.Client.Network
 		COMPLETED = 2,
 
         [ValsaVio.Runtime.Interop.ScriptExport]
-		FAILED = 3
+		FAILED = 3,
+
+		WAITING = 4,
+
+		Unsent = UNSENT,
+		Opened = STARTED,
+		OPENED = STARTED,
+		Completed = COMPLETED,
+		DONE = COMPLETED,
+		COMPLETED_SUCCESS = COMPLETED,
+		Error = FAILED,
+		ERROR = FAILED,
+		COMPLETED_FAILED = FAILED
 	}
 
 	#endregion

@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using ValsaVio.Runtime.Core.DesignByContract;
 
 namespace ValsaVio.Client.Network
 {

@@ -1,4 +1,3 @@
-using Welreto.Common.Nucleus.Xml;
 
 namespace ValsaVio.Client.Network
 {

@@ -167,8 +167,9 @@ namespace ValsaVio.Client.Network {
                 doResume = true;
             }
 
-            // if the interval is set, add the service to the queue
-            if (svc != null && svc.ServiceInterval > TimeSpan.Zero) {
+            // if the interval or a delay is set, add the service to the queue; a one-shot
+            // without interval leaves it after its run
+            if (svc != null && (svc.ServiceInterval > TimeSpan.Zero || !svc.InitialDelay.Equals(TimeSpan.Zero))) {
                 // Enqueue the service
                 _EnqueueService(svc);
 

@@ -1,6 +1,4 @@
 #region Using directives
-using ValsaVio.Runtime.Core;
-using ValsaVio.Runtime.Client.Diagnostics;
 
 using System;
 

@@ -2,9 +2,6 @@
 using System;
 using System.Collections;        // The Hashtable Class
 
-using ValsaVio.Runtime.Core.DesignByContract;
-using ValsaVio.Runtime.Core.Utility;
-using ValsaVio.Runtime.Client.Security.Cryptography;
 #endregion
 
 namespace ValsaVio.Client.Network

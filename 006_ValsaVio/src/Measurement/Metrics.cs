@@ -104,6 +104,17 @@ namespace ValsaVio.Measurement
           XmlCustomSerialization.Flags.CompactSerialization);
     }
 
+    /// <summary>
+    /// Creates the metrics package; events are sent every system/metrics/settings/frequency
+    /// seconds (an hour when unset) once Start has run.
+    /// </summary>
+    public static void Initialize()
+    {
+      _Instance = new Metrics();
+      object frequency = GlobalStore.Root.getNode(FREQUENCY).value;
+      _MetricsFrequency = TimeSpan.FromSeconds(frequency is int ? (int)frequency : 3600);
+    }
+
     public static void Uninitialize()
     {
       Flush();

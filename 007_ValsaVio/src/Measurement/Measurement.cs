@@ -24,6 +24,37 @@ namespace ValsaVio.Measurement
 	    private DateTime _startTime;
 	    private TimeSpan _duration;
 	    
+	    public Timer()
+	    {
+	        _neverStarted = true;
+	    }
+
+	    /// <summary>
+	    /// The first start records the initial time; starting a running timer does nothing.
+	    /// </summary>
+	    public void Start()
+	    {
+	        if (_started) return;
+	        if (_neverStarted)
+	        {
+	            _initialTime = SecondsSinceEpoch;
+	            _neverStarted = false;
+	        }
+	        _startTime = DateTime.UtcNow;
+	        _started = true;
+	    }
+
+	    /// <summary>
+	    /// Reads back what Serialize wrote.
+	    /// </summary>
+	    public void Deserialize(string value)
+	    {
+	        string[] parts = value.Split(':');
+	        _initialTime = Int32.Parse(parts[0]);
+	        _duration = TimeSpan.FromMilliseconds(Int32.Parse(parts[1]));
+	        _neverStarted = false;
+	    }
+
 	    /// <summary>
 	    /// Calling this when not running does nothing. Each run adds to _duration rather than
 	    /// replacing it.

@@ -22,7 +22,7 @@ namespace ValsaVio.Client
         {
             None = 0x0,
             UniqueSuffix = 0x01,
-            CompactSerialization = 0x02,
+            CompactSerialization = UniqueSuffix | 0x02,
         }
 
         public interface ISerializable

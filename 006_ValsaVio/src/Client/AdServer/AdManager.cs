@@ -12,9 +12,9 @@ namespace ValsaVio.Client.AdServer
 		{
 		}
 
-		public static AdManager get_SingletonAdManager()
+		public static AdManager SingletonAdManager
 		{
-            return singleton_ad_manager;
+            get { return singleton_ad_manager; }
 		}
 
 		private bool isReady = false;

@@ -25,7 +25,7 @@ namespace ValsaVio.Client.AdServer {
 
 		// returns the one AdStore we need
 		// if it doesn't exist then we have to create it
-		public static AdStore get_SingletonAdStore() {
+		public static AdStore SingletonAdStore { get {
 			// Created lazily on first use and then reused until replaceOldStoreWithNewStore swaps
 			// it.
 			if (_adstore == null) {
@@ -53,7 +53,7 @@ namespace ValsaVio.Client.AdServer {
 				_adstore = new AdStore(node, file, ClientStore.RootStorePath, "ads\\images", ClientStore.Store);
 			}
 			return _adstore;
-		}
+		} }
 
 		// Change the old AdStore to the new adstore.
 		public static AdStore replaceOldStoreWithNewStore(AdStore newStore) {
@@ -306,7 +306,7 @@ namespace ValsaVio.Client.AdServer {
 			if (_default_ad_node == null) {
 				// The image path comes from the singleton store's root, not this instance's, so a
 				// replacement store shares the same default image.
-				string storeRoot = GlobalAdStore.get_SingletonAdStore()._file_system_store_root;
+				string storeRoot = GlobalAdStore.SingletonAdStore._file_system_store_root;
 				string image_path = Path.Combine(storeRoot, "ads/defaultad.png");
 
 				string default_url = "http://www.adserver.example";
@@ -497,6 +497,19 @@ namespace ValsaVio.Client.AdServer {
 		}
 
 
+		string IAdNode.Name { get { return get_Name(); } }
+		int IAdNode.MaxImpressions { get { return get_MaxImpressions(); } }
+		int IAdNode.CurrentImpressions { get { return get_CurrentImpressions(); } set { set_CurrentImpressions(value); } }
+		DateTime IAdNode.ExpirationDate { get { return get_ExpirationDate(); } }
+		ZZBitmap IAdNode.Bitmap { get { return get_Bitmap(); } }
+		string IAdNode.BitmapImagePath { get { return get_BitmapImagePath(); } }
+		string IAdNode.ImageSourceUrl { get { return get_ImageSourceUrl(); } }
+		int IAdNode.Weight { get { return get_Weight(); } set { set_Weight(value); } }
+		string IAdNode.TrackingUrl { get { return get_TrackingUrl(); } }
+		string IAdNode.ClickAction { get { return get_ClickAction(); } }
+		string IAdNode.ClickActionParam { get { return get_ClickActionParam(); } set { set_ClickActionParam(value); } }
+		string IAdNode.ClickTrackingUrl { get { return get_ClickTrackingUrl(); } }
+
 		public static IComparer get_CurrentImpressionsComparer() {
 			if (cur_imp_comparer == null)
 				cur_imp_comparer = new AdsAdNode.CurrentImpressionsCompare();
@@ -572,7 +585,7 @@ namespace ValsaVio.Client.AdServer {
 			if (bitmap_node == null) return;
 			bitmap_node.Type = AdManifestXML.IMAGE_BITMAP_TYPE;
 			
-			string storeRoot = GlobalAdStore.get_SingletonAdStore()._file_system_store_root;
+			string storeRoot = GlobalAdStore.SingletonAdStore._file_system_store_root;
 			string image_path_default = Path.Combine(storeRoot, "ads/defaultad.png");
 			// Each set builds a fallback image of the default ad at 215 by 34 pixels, used in
 			// place of the ad image if that one can't be loaded.

@@ -54,7 +54,7 @@ namespace ValsaVio.Client.AdServer
         /// </summary>
         private static string getNextFileName()
         {
-            AdStore store = GlobalAdStore.get_SingletonAdStore();
+            AdStore store = GlobalAdStore.SingletonAdStore;
             string curentAdStoneFileName = store.get_StorageFile();
             string storedir = ValsaVio.Client.ClientStore.RootStorePath;
 
@@ -315,7 +315,7 @@ namespace ValsaVio.Client.AdServer
 			ValsaVio.Diagnostics.LOG.DEBUG("[AdSyncManager] Removing extra image files.");
 
             Hashtable keep_files_set = new Hashtable();
-            AdsTileNode[] tiles = GlobalAdStore.get_SingletonAdStore().getTiles();
+            AdsTileNode[] tiles = GlobalAdStore.SingletonAdStore.getTiles();
             foreach (AdsTileNode tile in tiles)
             {
                 AdsAdNode[] tads = tile.getAds();
@@ -330,7 +330,7 @@ namespace ValsaVio.Client.AdServer
                 }
             }
 
-            AdsAdNode[] house_ads = GlobalAdStore.get_SingletonAdStore().getHouseAds();
+            AdsAdNode[] house_ads = GlobalAdStore.SingletonAdStore.getHouseAds();
             foreach (AdsAdNode house_ad in house_ads)
             {
                 string file_name_to_keep = house_ad.get_BitmapImagePath();
@@ -348,7 +348,7 @@ namespace ValsaVio.Client.AdServer
                 }
             }
 
-            string[] current_files = System.IO.Directory.GetFiles(GlobalAdStore.get_SingletonAdStore()._file_system_ad_image_directory);
+            string[] current_files = System.IO.Directory.GetFiles(GlobalAdStore.SingletonAdStore._file_system_ad_image_directory);
             foreach (string current_file in current_files)
             {
                 if (!keep_files_set.ContainsKey(current_file))

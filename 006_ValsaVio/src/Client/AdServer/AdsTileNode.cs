@@ -22,7 +22,7 @@ namespace ValsaVio.Client.AdServer
 		/// </summary>
 		public AdsAdNode[] getAds()
 		{
-			return this._parent_store.getTileAds(this.Name);
+			return this._parent_store.getTileAds(this.get_Name());
 		}
 	}
 }

@@ -198,7 +198,7 @@ public class ImageQueue
             HttpWebRequest request = connection.Bind2Get(imageurl, "image", ad, true);
             httpStream = connection.SendReceive(-1L);
 
-            string imagesDirectory = GlobalAdStore.get_SingletonAdStore().get_ImagesDirectory();
+            string imagesDirectory = GlobalAdStore.SingletonAdStore.get_ImagesDirectory();
             // The images directory is created on first use.
             if (!Directory.Exists(imagesDirectory))
                 Directory.CreateDirectory(imagesDirectory);

@@ -5,7 +5,6 @@ using System.IO;
 
 using ValsaVio.Client;				// ZZBitmap
 using ValsaVio.Client.Network;		// Connection
-using ValsaVio.Client.Repository;
 using ValsaVio.Diagnostics;			// CONSTRAINT
 
 namespace ValsaVio.Client.AdServer
@@ -145,6 +144,7 @@ namespace ValsaVio.Client.AdServer
 
 #region IAdsStoreNode
 		public string Name { get { return _name; } }
+		string IAdsStoreNode.get_Name() { return _name; }
 		/// <summary>
 		/// Deleting removes nothing; the image file at the stored path is left on disk.
 		/// </summary>

@@ -14,19 +14,19 @@ namespace ValsaVio.Client.AdServer
         {
 			IAdNode retVal = null;
 			// get the tile associated ads
-			ArrayList associated = GlobalAdStore.get_SingletonAdStore().getTileAdsAsArrayList(TileID);
+			ArrayList associated = GlobalAdStore.SingletonAdStore.getTileAdsAsArrayList(TileID);
 			retVal = SimpleAdLogic.getNextTileAdViaRoundRobin(associated, TileID);
 			if (retVal != null)
 				return retVal;
 			// get the House Ads
-			ArrayList outAds = GlobalAdStore.get_SingletonAdStore().getHouseAdsAsArrayList();
+			ArrayList outAds = GlobalAdStore.SingletonAdStore.getHouseAdsAsArrayList();
 			//Select next house ad
 			retVal = SimpleAdLogic.getNextHouseAdViaRoundRobin(outAds);
 
 			if (retVal != null)
 				return retVal;
 
-			return GlobalAdStore.get_SingletonAdStore().getDefaultAd();
+			return GlobalAdStore.SingletonAdStore.getDefaultAd();
                 
 		}
 

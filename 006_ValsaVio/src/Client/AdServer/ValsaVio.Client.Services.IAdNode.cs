@@ -17,22 +17,20 @@ namespace ValsaVio.Client.AdServer
         AdsAdNode.ProcessImageState ProcessUrlToImage(string imageUrl, Connection connection, string tileid);
 
         // Stored ad properties utilitezed wiithin the ZZ runtime
-        int get_MaxImpressions();
-        int get_CurrentImpressions();
-        void set_CurrentImpressions(int value);
+        string Name { get; }
+        int MaxImpressions { get; }
+        int CurrentImpressions { get; set; }
         void increment_CurrentImpressions();
-        DateTime get_ExpirationDate();
-        ZZBitmap get_Bitmap();
-        string get_BitmapImagePath();
+        DateTime ExpirationDate { get; }
+        ZZBitmap Bitmap { get; }
+        string BitmapImagePath { get; }
         void set_Bitmap(string image_path);
-        string get_ImageSourceUrl();
-        int get_Weight();
-        void set_Weight(int value);
-        string get_TrackingUrl();
-        string get_ClickAction();
-        string get_ClickActionParam();
-        void set_ClickActionParam(string s);
-        string get_ClickTrackingUrl();
+        string ImageSourceUrl { get; }
+        int Weight { get; set; }
+        string TrackingUrl { get; }
+        string ClickAction { get; }
+        string ClickActionParam { get; set; }
+        string ClickTrackingUrl { get; }
 
         /// <summary>
         /// Typed overload next to IComparable.CompareTo(object).

@@ -29,6 +29,36 @@ namespace ValsaVio.Client.Network
 		{
 		}
 
+		/// <summary>
+		/// While the inbox is on screen the server is asked every INITIAL_PERIOD seconds; after
+		/// INITIAL_COUNT queries the period doubles, up to the default interval. Off, the default
+		/// interval applies again.
+		/// </summary>
+		public bool HighSpeedMode
+		{
+			get { return _highSpeedMode; }
+			set
+			{
+				_highSpeedMode = value;
+				_decelCount = INITIAL_COUNT;
+				_decelPeriod = INITIAL_PERIOD;
+				ServiceInterval = new TimeSpan(0, 0, value ? _decelPeriod : INBOX_QUERY_INTERVAL_DEFAULT);
+				if (value)
+					TimeToService = TimeSpan.Zero;
+			}
+		}
+
+		public override void ProcessMessage(Connection connection)
+		{
+			if (_highSpeedMode && --_decelCount <= 0)
+			{
+				_decelCount = INITIAL_COUNT;
+				_decelPeriod = Math.Min(_decelPeriod * 2, INBOX_QUERY_INTERVAL_DEFAULT);
+				ServiceInterval = new TimeSpan(0, 0, _decelPeriod);
+			}
+			base.ProcessMessage(connection);
+		}
+
 		private const int INITIAL_PERIOD = 10;
 		private const int INITIAL_COUNT = 2;
 	}

@@ -69,7 +69,7 @@ namespace ValsaVio.Client.Network
 
                 System.IO.Stream receive = connection.SendReceive (-1L);
 
-                if (StatusCode == System.Net.HttpStatusCode.OK) result = ResultCode.SUCCESS;
+                if (connection.StatusCode == System.Net.HttpStatusCode.OK) result = ResultCode.SUCCESS;
 
             }
             catch (WebException e)

@@ -229,7 +229,7 @@ namespace ValsaVio.Client.Network
 
                 // The queue key is this instance's hash code, which ties the entry to this
                 // request.
-                IStorageProvider latestRequest = ThreadManager.UIProcessQueue.EnqueueItem(GetHashCode().ToString(), _ReportPersonalizationResults, qEntry);
+                ZZQueue.IZZQItem latestRequest = ThreadManager.UIProcessQueue.EnqueueItem(GetHashCode().ToString(), _ReportPersonalizationResults, qEntry);
             }
 
             base.ProcessMessageCompleted(connection);

@@ -3,8 +3,6 @@ using System.IO;
 
 using ValsaVio.Diagnostics;
 
-using ValsaVio.Client.Configuration;
-using ValsaVio.Client.Repository;
 
 namespace ValsaVio.Client.Network
 {
@@ -53,6 +51,20 @@ namespace ValsaVio.Client.Network
 		protected static TimeSpan RETRY_INTERVAL = TimeSpan.FromHours(12);
 		protected static TimeSpan INITIAL_WAIT = TimeSpan.FromSeconds(0);
 		#endregion Intervals
+
+		/// <summary>
+		/// Fetches the metadata message of tileID once, retrying after RETRY_INTERVAL on failure.
+		/// </summary>
+		public TileMetadataReceiverService(string tileID, string zzid, TileMetadataDownloadCompleted callback)
+			: base(null, Network.HostUri + URL_1 + tileID + URL_2 + zzid, "application/octet-stream",
+				RETRY_INTERVAL, INITIAL_WAIT)
+		{
+			IsOneShot = true;
+			RetryEnabled = true;
+			_tileID = tileID;
+			_appDataPath = ClientStore.RootStorePath;
+			_callback = callback;
+		}
 
 		/// <summary>
 		/// PreProcessRequest

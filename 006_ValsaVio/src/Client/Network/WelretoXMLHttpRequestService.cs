@@ -5,7 +5,6 @@ using System.Net;
 using System.Text;
 using ValsaVio.Client;
 using ValsaVio.Diagnostics;
-using Welreto.Common.Nucleus.Network;
 using ValsaVio.Runtime.Interop;
 
 namespace ValsaVio.Client.Network
@@ -105,7 +104,7 @@ namespace ValsaVio.Client.Network
 
         HttpRequestMethod _method;
         HttpWebRequest _request;
-        Hashtable _headers;
+        Hashtable _headers = new Hashtable();
 
         byte[] _byte_payload;
 

@@ -4,10 +4,7 @@ using System.IO;
 
 using ValsaVio;
 using ValsaVio.Client;
-using ValsaVio.Client.Tiles;
-using ValsaVio.Client.Configuration;
 using ValsaVio.Common.ScriptingRuntime;
-using ValsaVio.Common.ScriptingRuntime.ClrScript;
 using ValsaVio.Diagnostics;
 
 namespace ValsaVio.Client.Network.Manifest {

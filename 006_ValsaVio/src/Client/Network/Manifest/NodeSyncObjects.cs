@@ -2,7 +2,6 @@ using System;
 
 using ValsaVio;
 using ValsaVio.Client;
-using ValsaVio.Client.Tiles;
 using ValsaVio.Common.ScriptingRuntime;
 using ValsaVio.Diagnostics;
 

@@ -4,14 +4,10 @@ using System;
 
 using ValsaVio.Client.Network;
 
-using ValsaVio.Common.Network.XMLHttpRequest;
 
-using MessageService = ValsaVio.Client.MessageService;
 using Storage = ValsaVio.Client.Storage;
 
-using Connection = ValsaVio.Client.Connection;
 
-using Uri = ValsaVio.Client.Network.Uri;
 
 using ValsaVio.Diagnostics;
 
@@ -303,7 +299,7 @@ namespace ValsaVio.Client.Network.Manifest
 			}
 	}
 
-	public override void ProcessMessage(ValsaVio.Client.Connection connection) {
+	public override void ProcessMessage(ValsaVio.Client.Network.Connection connection) {
 				// The fetch runs on the default service manager. This message completes without
 				// waiting for it.
 				this.Sync();

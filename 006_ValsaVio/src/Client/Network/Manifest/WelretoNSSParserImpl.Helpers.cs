@@ -6,8 +6,6 @@ using ValsaVio;
 using ValsaVio.Diagnostics;
 using ValsaVio.Common.ScriptingRuntime;
 using ValsaVio.Client;
-using ValsaVio.Client.Configuration;
-using ValsaVio.Client.Tiles;
 
 namespace ValsaVio.Client.Network.Manifest {
 	public class NodeSyncHelper {
