@@ -32,7 +32,7 @@ namespace ValsaVio.SelfUpgrade
 			uint dwCreationFlags, 
 			IntPtr lpEnvironment, 
 			string lpCurrentDirectory, 
-			object mustbenull, 
+			IntPtr mustbenull, 
 			out PROCESS_INFORMATION lpProcessInformation);  
 
 
@@ -87,7 +87,7 @@ namespace ValsaVio.SelfUpgrade
 				IntPtr.Zero, IntPtr.Zero, 
 				false, 0, IntPtr.Zero,
 				null, 
-				null, 
+				IntPtr.Zero, 
 				out pinfo);
 
 			if(retVal)

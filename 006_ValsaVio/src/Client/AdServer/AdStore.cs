@@ -113,14 +113,14 @@ namespace ValsaVio.Client.AdServer {
 			if(_adroot == null) throw new AdServerException("Ad Store root is null");
 
 			_file_system_store_root = fs_store_root_dir;
-			_file_system_ad_image_directory = Path.Combine(_file_system_store_root, fs_images_dir);
+			_file_system_ad_image_directory = System.IO.Path.Combine(_file_system_store_root, fs_images_dir);
 		}
 
 
 		public void Delete() {
 			LOG.DEBUG(String.Format("[AdStore] Deleting AdStore: [{0}]", _store_file_name));
 
-			string path = Path.Combine(_file_system_store_root, _store_file_name);
+			string path = System.IO.Path.Combine(_file_system_store_root, _store_file_name);
 
 			try {
 				// Only clears the in-memory ad tree and image queue; the combined path is built
@@ -307,7 +307,7 @@ namespace ValsaVio.Client.AdServer {
 				// The image path comes from the singleton store's root, not this instance's, so a
 				// replacement store shares the same default image.
 				string storeRoot = GlobalAdStore.SingletonAdStore._file_system_store_root;
-				string image_path = Path.Combine(storeRoot, "ads/defaultad.png");
+				string image_path = System.IO.Path.Combine(storeRoot, "ads/defaultad.png");
 
 				string default_url = "http://www.adserver.example";
 
@@ -427,7 +427,7 @@ namespace ValsaVio.Client.AdServer {
 			if(filename == null) return ProcessImageState.URL_ERROR_NO_FILENAME;
 
 			string new_filename = filename;
-			string imagepath = Path.Combine(_parent_store.get_ImagesDirectory(), new_filename);
+			string imagepath = System.IO.Path.Combine(_parent_store.get_ImagesDirectory(), new_filename);
 
 			if (File.Exists(imagepath)) {
 				// get the file from disk
@@ -586,7 +586,7 @@ namespace ValsaVio.Client.AdServer {
 			bitmap_node.Type = AdManifestXML.IMAGE_BITMAP_TYPE;
 			
 			string storeRoot = GlobalAdStore.SingletonAdStore._file_system_store_root;
-			string image_path_default = Path.Combine(storeRoot, "ads/defaultad.png");
+			string image_path_default = System.IO.Path.Combine(storeRoot, "ads/defaultad.png");
 			// Each set builds a fallback image of the default ad at 215 by 34 pixels, used in
 			// place of the ad image if that one can't be loaded.
 			ZZBitmap defaultImageToUse = new ZZBitmap(image_path_default, MMA_WIDTH, MMA_HEIGHT);

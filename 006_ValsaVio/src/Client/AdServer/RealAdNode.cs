@@ -50,7 +50,7 @@ namespace ValsaVio.Client.AdServer
 				// The fallback banner lives under the ad store root;
 				// GlobalAdStore.SingletonAdStore must be initialised before any RealAdNode is
 				// built.
-				string err = Path.Combine(
+				string err = System.IO.Path.Combine(
 					GlobalAdStore.SingletonAdStore._file_system_store_root,
 					"ads/defaultad.png");			
 				{
@@ -97,7 +97,7 @@ namespace ValsaVio.Client.AdServer
 			this._maxi = max_impressions;
 			this._curi = current_impressions;
 			this._expd = expiration_date;
-			string err = Path.Combine(
+			string err = System.IO.Path.Combine(
 				GlobalAdStore.SingletonAdStore._file_system_store_root, 
 				"ads/defaultad.png");
 			// The default banner is loaded on every construction, before the real image, and

@@ -100,7 +100,7 @@ namespace ValsaVio.Client
 				{
 					if (name.Length == 0)
 						continue;
-					if (Path.GetFileName(name) != name || name.IndexOf("..") >= 0)
+					if (System.IO.Path.GetFileName(name) != name || name.IndexOf("..") >= 0)
 						throw new ArgumentException("Invalid inbox file name: " + name);
 					int size = Int32.Parse(ReadLine(stream));
 					string path = (name == MESSAGE_FILE) ? file : dir + name;

@@ -116,7 +116,7 @@ namespace ValsaVio.Client.Network
 																														 InboxMessageManager._Encoding.Unknown);
 				// Names that contain a path part or ".." are rejected so the message folder stays
 				// under the messages folder.
-				if(Path.GetFileName(_messageID) != _messageID || _messageID.IndexOf("..") >= 0)
+				if(System.IO.Path.GetFileName(_messageID) != _messageID || _messageID.IndexOf("..") >= 0)
 					throw new ArgumentException("Invalid inbox message name: " + _messageID);
 				dir = _appDataPath + @"\conversations\messages\" + _messageID + @"\";
 				file = dir + XML_FILENAME;

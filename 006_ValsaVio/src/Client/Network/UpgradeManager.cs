@@ -312,7 +312,7 @@ namespace ValsaVio.Client.Network
 
 		private static bool IsRelativeFileName(string name)
 		{
-			if (Path.IsPathRooted(name))
+			if (System.IO.Path.IsPathRooted(name))
 				return false;
 			foreach (string part in name.Split('/', '\\'))
 			{
@@ -329,7 +329,7 @@ namespace ValsaVio.Client.Network
 			// file system and not on a remote or secondary file system (such as an SD card etc.).  Exception is if the 
 			// file system is all keyed up by the user.  But in that eventuallity we override the temp location 
 			// implicitedly to be the system temp directory.
-			string directoryPath = Path.GetTempFileName();
+			string directoryPath = System.IO.Path.GetTempFileName();
 			File.Delete(directoryPath); // Delete the temp file...we were really looking for a temp directory
 			Directory.CreateDirectory(directoryPath);
 			_DownloadDirectory = directoryPath;

@@ -140,7 +140,7 @@ namespace ValsaVio.Client.Network.Manifest {
 			return(package_node.OpenKey(temp_node_data_path));
 		}
 
-		public static string GetFileStorePathForPackage(Package package) { return(Path.Combine(Path.Combine(ClientStore.RootStorePath, @"Tiles"), package.Name)); }
+		public static string GetFileStorePathForPackage(Package package) { return(System.IO.Path.Combine(System.IO.Path.Combine(ClientStore.RootStorePath, @"Tiles"), package.Name)); }
 
 		// 2 nodes merge algorithm
 		// (1) walk the source node

@@ -106,11 +106,11 @@ namespace ValsaVio.Client.Network.Manifest {
 				else {
 					// Only the file name part of "src" is kept, so a path in the metadata cannot
 					// place the file outside file_path.
-					srcLocation = Path.GetFileName(sourceMetadata);
+					srcLocation = System.IO.Path.GetFileName(sourceMetadata);
 					if(srcLocation==null || srcLocation==String.Empty)
 						srcLocation = filename_populate_to_Src;
 				}
-				string fileLocation = Path.Combine(file_path, srcLocation);
+				string fileLocation = System.IO.Path.Combine(file_path, srcLocation);
 
 				// make sure the path exists
 				if(!Directory.Exists(file_path))
