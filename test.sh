@@ -10,14 +10,16 @@ gcc -shared -fPIC -O2 -o stubs/coredll/libcoredll.so stubs/coredll/coredll.c -lc
 dotnet build Welreto.sln -nologo -v minimal
 
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+# Without a display the tests run on a virtual screen of the device's size, with a window manager
+# (matchbox) in the place of the device's shell, which activates the program's window.
 x=
 if [ -z "${DISPLAY:-}" ]; then
-	x="xvfb-run -a"
+	x="xvfb-run -a -s \"-screen 0 240x320x24\" bash -c 'matchbox-window-manager -use_titlebar no & exec \"\$@\"' -"
 fi
 log=$(mktemp)
 trap 'rm -f "$log"' EXIT
 rc=0
-MONO_IOMAP=all $x mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll -noshadow 2>&1 | tee "$log" || rc=$?
+eval MONO_IOMAP=all $x mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll -noshadow 2>&1 | tee "$log" || rc=$?
 
 # Summary lines: "   Welreto.Tests  Total: 7, Errors: 0, Failed: 0, Skipped: 0, Time: 0.27s"
 read -r passed failed < <(grep -E '^ +[^ ].* Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$log" \

@@ -3,18 +3,15 @@ using System.Drawing;
 
 using System.Windows.Forms;
 
-using Microsoft.WindowsMobile.Telephony;
 using GARREREN.LORRILIO.PocketPiccolo;
 using GARREREN.LORRILIO.PocketPiccolo.Activities;
-using Welreto.Common.Nucleus;
-using ZzStd;
 using ValsaVio.Diagnostics;
 using ValsaVio.Common;
 using ValsaVio.Client.Network;
 using ValsaVio.Client.WrappedTypes;
 using ValsaVio.Client.AdServer;
 using ValsaVio.Measurement;
-using ValsaVio.Measurement.Metrics;
+using static ValsaVio.Measurement.Metrics;
 
 namespace ValsaVio.Client
 {
@@ -182,10 +179,10 @@ namespace ValsaVio.Client
 
             if (ad == null) throw new ArgumentNullException("ad");
 
-            _fn.Tile.clickTrackingUrl = ad.ClickTrackingUrl;
+            _fn.Tile.set_clickTrackingUrl(ad.ClickTrackingUrl);
 
 
-            if (_fn.Tile.type == TileType.single)
+            if (_fn.Tile.type == TileType.split)
             {
                 // Every impression from this method is reported with the location "split".
                 string adLocation = "split";

@@ -5,7 +5,6 @@ using GARREREN.LORRILIO.PocketPiccolo;
 using ValsaVio.Runtime.Interop;
 using ValsaVio.Client.WrappedTypes;
 using ValsaVio.Diagnostics;
-using ClientUtil = ValsaVio.Client.Util;
 
 namespace ValsaVio.Client
 {

@@ -754,7 +754,7 @@ namespace ValsaVio.Client
         // With no layout and an auto bounds mode, the canvas grows to enclose its children. A
         // child at x 10 with width 50 gives a maxWidth of 60; an empty canvas gives 0, which the
         // clamp below lifts to the available size.
-        if (_layoutType == Layout.none && boundsMode != BoundsMode.manual)
+        if (_layoutType == Layout.manual && boundsMode != BoundsMode.manual)
         {
           float maxWidth = 0;
           float maxHeight = 0;
@@ -769,10 +769,10 @@ namespace ValsaVio.Client
                 maxHeight = h > maxHeight ? h : maxHeight;
               }
           
-          if (boundsMode == BoundsMode.autoAll || boundsMode == BoundsMode.autoWidth)
+          if (boundsMode == BoundsMode.auto || boundsMode == BoundsMode.autoWidth)
             newWidth = maxWidth;
           
-          if (boundsMode == BoundsMode.autoAll || boundsMode == BoundsMode.autoHeight)
+          if (boundsMode == BoundsMode.auto || boundsMode == BoundsMode.autoHeight)
             newHeight = maxHeight;
 
         }

@@ -200,7 +200,7 @@ namespace ValsaVio.Client
 			{
 				// A 1x1 bitmap only supplies a Graphics to measure with. Any failure yields a 0x0
 				// size.
-				Graphics graphics = Graphics.FromImage((Image)new Bitmap(1, 1));
+				Graphics graphics = Graphics.FromImage((System.Drawing.Image)new Bitmap(1, 1));
 				measuredSize = graphics.MeasureString(text, f);
 				graphics.Dispose();
 				graphics = null;

@@ -565,8 +565,8 @@ namespace ValsaVio.Client
         #region colors
 
         /// <summary>
-        /// Unlike the const members, these static fields can change at run time and hold their
-        /// default value until code assigns them.
+        /// Unlike the const members, these static fields can change at run time; the static
+        /// constructor below gives them their starting values.
         /// </summary>
         public static Color BGND_COLOR;
 
@@ -645,6 +645,41 @@ namespace ValsaVio.Client
 
         public const int SOFTKEY_LEFT = 112;
         public const int SOFTKEY_RIGHT = 113;
+
+        static Constants()
+        {
+            BGND_COLOR = Color.Black;
+            ZOOMSPACE_BAR_COLOR = Color.White;
+            ZOOMSPACE_TILE_BORDER_COLOR = Color.Gray;
+            ZONE_BAR_COLOR = Color.FromArgb(64, 64, 64);
+            FULL_SPONSOR_BGND_COLOR = Color.FromArgb(64, 64, 64);
+            STATE_TILE_BGND_COLOR = Color.Black;
+            NETWORK_WAIT_COLOR1 = Color.Orange;
+            NETWORK_WAIT_COLOR2 = Color.Yellow;
+            RATING_MENU_ACTIVE_BORDER_COLOR = Color.Orange;
+            RATING_MENU_INACTIVE_BORDER_COLOR = Color.Gray;
+            RATING_MENU_ACTIVE_TEXT_COLOR = Color.Black;
+            RATING_MENU_INACTIVE_TEXT_COLOR = Color.Gray;
+            RATING_MENU_BACKGROUND_COLOR = Color.White;
+            COLOR_WHITE = Color.White;
+            COLOR_GREY = Color.Gray;
+            COLOR_BLACK = Color.Black;
+            ZERO_MENU_BACKGROUND_COLOR = Color.White;
+            ZERO_MENU_BAR_GREEN3 = Color.FromArgb(45, 138, 62);
+            ZERO_MENU_BOX_GREEN3 = Color.FromArgb(200, 235, 205);
+            ZERO_MENU_BOX_GREY3 = Color.FromArgb(225, 225, 225);
+            ZERO_MENU_SHADOW_GREY3 = Color.FromArgb(160, 160, 160);
+            ZERO_MENU_GRID_HIGHLIGHT = Color.Orange;
+            CANVAS_BACKGROUND = new WrappedTypes.Brush(Color.White);
+            WIDGET_TRANSPARENT_COLOR = Color.Magenta;
+            WIDGET_ENABLED_TEXT_COLOR = Color.Black;
+            WIDGET_DISABLED_TEXT_COLOR = Color.Gray;
+            BUTTON4_TEXT_COLOR = new WrappedTypes.Color(Color.White);
+            BUTTON6_TEXT_COLOR = new WrappedTypes.Color(Color.White);
+            RATING_MENU_FOCUS_PRIORITY = 3;
+            DIALOG_BGND_COLOR = Color.White;
+            DIALOG_LINE_COLOR = Color.Gray;
+        }
 
         #endregion
 

@@ -1,8 +1,6 @@
 using System.Drawing;
-using GARREREN.LORRILIO.Piccolo;
 using GARREREN.LORRILIO.PocketPiccolo;
 using GARREREN.LORRILIO.PocketPiccolo.Activities;
-using GARREREN.LORRILIO.Piccolo.Event;
 using ValsaVio.Diagnostics;
 
 namespace ValsaVio.Client

@@ -1,6 +1,4 @@
 using System.Drawing;
-using GARREREN.LORRILIO.Piccolo;
-using GARREREN.LORRILIO.Piccolo.Event;
 using GARREREN.LORRILIO.PocketPiccolo;
 using GARREREN.LORRILIO.PocketPiccolo.Activities;
 

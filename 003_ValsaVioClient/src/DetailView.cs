@@ -54,9 +54,9 @@ namespace ValsaVio.Client {
             _detailXFocusedImage        = fullStore.BitmapItem(path + "Detail-X-Focused");
 
             // A StateTile always takes the state-tile ad display. Any other tile takes it too
-            // unless its type is Activity. _adDisplay is static, so the most recently built
+            // unless it is a split tile. _adDisplay is static, so the most recently built
             // DetailView decides it for all instances.
-            if(fullView.fullNode.Tile is StateTile || fullView.fullNode.Tile.type != StateTile.Type.Activity) {
+            if(fullView.fullNode.Tile is StateTile || fullView.fullNode.Tile.type != TileType.split) {
                 _adDisplay = AdDisplayStateTile.Singleton;
             } else {
                 _adDisplay = AdDisplay.Singleton;
@@ -548,6 +548,17 @@ namespace ValsaVio.Client {
         }
     }
 
+    /// <summary>
+    /// The platform the callers test, read through DeviceData.PlatformDetector; the two enums
+    /// list the same platforms in the same order.
+    /// </summary>
+    public class PlatformDetector
+    {
+        public static Platform Platform {
+            get { return (Platform)DeviceData.PlatformDetector.GetPlatform(); }
+        }
+    }
+
     public class DeviceData
     {
         public DeviceData()
@@ -659,8 +670,9 @@ namespace ValsaVio.Client {
             }
 
             /// <summary>
-            /// On desktop Windows the managed PlatformID is mapped directly. Only WinCE asks the
-            /// native call. Any exception, and any other PlatformID, gives Unknown.
+            /// On desktop Windows the managed PlatformID is mapped directly. WinCE, and Unix where
+            /// the device stand-in serves the native call, ask the native call. Any exception, and
+            /// any other PlatformID, gives Unknown.
             /// </summary>
             public static Platform GetPlatform()
             {
@@ -682,6 +694,8 @@ namespace ValsaVio.Client {
                             platform = Platform.Win32Windows;
                             break;
 
+                        // Off the device (Mono on Unix) the device stand-in answers as the device.
+                        case System.PlatformID.Unix:
                         case System.PlatformID.WinCE:
                             platform = _GETPLATFORMTYPE();
                             break;

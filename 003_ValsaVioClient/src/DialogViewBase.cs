@@ -1,11 +1,7 @@
 using GARREREN.LORRILIO.PocketPiccolo;
 using GARREREN.LORRILIO.PocketPiccolo.Activities;
 using ValsaVio.Diagnostics;
-using GARREREN.LORRILIO.Piccolo.Event;
 using System.Windows.Forms;
-using Microsoft.WindowsMobile.Telephony;
-using GARREREN.LORRILIO.Piccolo;
-using Microsoft.WindowsMobile.PocketOutlook;
 
 namespace ValsaVio.Client
 {

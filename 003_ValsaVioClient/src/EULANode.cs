@@ -3,7 +3,6 @@ using System.Drawing;
 
 using ValsaVio.Client;
 using ValsaVio.Client.WrappedTypes;
-using ValsaVio.Client.Control.Resources;
 
 namespace ValsaVio.Client
 {

@@ -610,6 +610,34 @@ namespace ValsaVio.Client
             }
         }
 
+        /// <summary>
+        /// Lays the buttons out on the screen: 4, Z and 6 across the top row, 7 and 9 in the
+        /// bottom corners with their labels centred on them, and the status text between them.
+        /// </summary>
+        private void UpdateUIPosition()
+        {
+            _topUIRow = new SizeF(clientControl.ScreenDim.Width, Math.Max(_button4.height, Math.Max(_zButton.height, _button6.height)));
+
+            _button4.X = 0;
+            _button4.Y = 0;
+            _zButton.X = _topUIRow.Width / 2 - _zButton.width / 2;
+            _zButton.Y = 0;
+            _button6.X = _topUIRow.Width - _button6.width;
+            _button6.Y = 0;
+
+            _button7.X = 0;
+            _button7.Y = clientControl.ScreenDim.Height - _button7.height;
+            _button9.X = _topUIRow.Width - _button9.width;
+            _button9.Y = clientControl.ScreenDim.Height - _button9.height;
+
+            _button7Text.X = _button7.X + (_button7.width - _button7Text.width) / 2;
+            _button7Text.Y = _button7.Y + (_button7.height - _button7Text.height) / 2;
+            _button9Text.X = _button9.X + (_button9.width - _button9Text.width) / 2;
+            _button9Text.Y = _button9.Y + (_button9.height - _button9Text.height) / 2;
+
+            _positionStatusText();
+        }
+
         internal void ScreenDimensionsUpdated()
         {
             UpdateImages();

@@ -13,7 +13,7 @@ namespace ValsaVio.Client
 	/// </summary>
 	class GalleryCanvas : Canvas
 	{
-		public GalleryCanvas(string canvasName, int availWidth, int availHeight, ValsaVioControl clientControl, Canvas lower_canvas):base(null, canvasName, Canvas.CanvasType._internal)
+		public GalleryCanvas(string canvasName, int availWidth, int availHeight, ValsaVioControl clientControl, Canvas lower_canvas):base(null, canvasName, CanvasType._internal)
 		{
 			_clientControl = clientControl;
 			_lower_canvas = lower_canvas;

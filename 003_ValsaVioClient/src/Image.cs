@@ -19,6 +19,28 @@ namespace ValsaVio.Client
         // Public Interface 
         /////////////////////////////////////////////////
         
+        #region Constructors
+
+        // The constructors turn the store binding on and size the image to its bitmap.
+        public Image()
+        {
+            boundsMode = BoundsMode.auto;
+            _localEventsEnabled = true;
+        }
+
+        internal Image(ZZBitmap bitmap) : this()
+        {
+            ZZBitmap = bitmap;
+        }
+
+        internal Image(IStorageNode store, string storePath) : this()
+        {
+            _store = store;
+            this.storePath = storePath;
+        }
+
+        #endregion
+
         #region Static properties
 
         static private System.Drawing.Pen focusPen1 = new System.Drawing.Pen(Color.FromArgb(0, 0, 0));
@@ -163,8 +185,8 @@ namespace ValsaVio.Client
         // boundToStore
         bool _boundToStore;
         /// <summary>
-        /// _localEventsEnabled starts false and nothing shown sets it true. Until it is set, both
-        /// directions of binding sync are skipped.
+        /// The constructors set _localEventsEnabled; it is cleared only while a change is being
+        /// passed on, so one sync does not echo back.
         /// </summary>
         IStorageNode _boundStorageNode;
         BindPropogation _propogation;
@@ -197,6 +219,16 @@ namespace ValsaVio.Client
                 // Invalid transparent color
                 _useTransparency = false;
             }
+        }
+
+        /// <summary>
+        /// The pixel at (x, y) of the bitmap gives the colour drawn transparent.
+        /// </summary>
+        public void setTransparentIndex(int x, int y)
+        {
+            _transparentColorIndex = new Point(x, y);
+            _transparencyInvalid = true;
+            InvalidatePaint();
         }
 
         #region Interface to internal data binding

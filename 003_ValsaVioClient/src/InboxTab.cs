@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using System.Drawing;
 
-using ValsaVio.Client.Services.Client;
 using GARREREN.LORRILIO.PocketPiccolo;
 
 namespace ValsaVio.Client

@@ -11,10 +11,10 @@ namespace ValsaVio.Client
 	public class KeyButton : Button
 	{
 		public KeyButton(ZZBitmap enabledImage, ZZBitmap focusedImage, ZZBitmap disabledImage) 
-         : base(Button.ButtonType.simple, enabledImage, focusedImage, disabledImage) 
+         : base(ButtonType.simple, enabledImage, focusedImage, disabledImage) 
 		{
 			// Text is centred inside textBounds, so changing the bounds needs a new layout.
-			contentAlignment=Drawable.ContentAlignment.imageUnderTextLeft;
+			contentAlignment=ContentAlignment.imageUnderTextLeft;
 		}
 
 		RectangleF _textBounds;

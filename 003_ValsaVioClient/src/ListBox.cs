@@ -28,7 +28,7 @@ namespace ValsaVio.Client
         internal ListBox()
         {
             _items = new ArrayList();
-            inputMode = Drawable.InputMode.t9;
+            inputMode = InputMode.t9;
             editable = true;
             InitializeImages();
             _initialized = true;
@@ -221,7 +221,7 @@ namespace ValsaVio.Client
                 _listView.BackColor = background != null && background.NativeBrush != null ? 
                     ((SolidBrush)background.NativeBrush).Color : Color.White;
                 _listView.ForeColor = textColor.NativeColor;
-                _listView.View = View.Details;
+                _listView.View = System.Windows.Forms.View.Details;
                 _listView.HeaderStyle = ColumnHeaderStyle.None;
 
                 _listView.Font = font.NativeFont;
@@ -340,7 +340,7 @@ namespace ValsaVio.Client
         private void textBox_KeyUp(object sender, KeyEventArgs e)
         {
             bool ignoreEvent = false;
-            if (PlatformDetector.Platform != Platform.Desktop)
+            if (PlatformDetector.Platform != Platform.Win32NT)
             {
                 // This reads _listView before the null checks below, so it needs the list to
                 // exist.

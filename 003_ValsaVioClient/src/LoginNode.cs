@@ -3,11 +3,8 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Net;
 
-using Microsoft.WindowsMobile.Telephony;
 
 using ValsaVio.Diagnostics;
-using ValsaVio.Base.Network;
-using ValsaVio.Base.Nucleus;
 using ValsaVio.Client.WrappedTypes;
 
 using ValsaVio.Client.Network;

@@ -1,9 +1,6 @@
 using System.Windows.Forms;
 
 using ValsaVio.Diagnostics;
-using ValsaVio.Base;
-using ValsaVio.Base.Devices;
-using ValsaVio.Base.Nucleus;
 
 using GARREREN.LORRILIO.PocketPiccolo;
 

@@ -1,9 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
-using Microsoft.WindowsMobile.Telephony;
 
 using ValsaVio.Diagnostics;
-using ValsaVio.Base.Nucleus;
 using ValsaVio.Client.WrappedTypes;
 
 using Color = ValsaVio.Client.WrappedTypes.Color;

@@ -2,11 +2,8 @@ using System;
 
 using GARREREN.LORRILIO.PocketPiccolo;
 using GARREREN.LORRILIO.PocketPiccolo.Util;
-using Welreto.Standard.Model;
 using ValsaVio.Client.WrappedTypes;
 
-using Microsoft.WindowsMobile.PocketOutlook;
-using Microsoft.WindowsMobile.Forms;
 
 namespace ValsaVio.Client
 {

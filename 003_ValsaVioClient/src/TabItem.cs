@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using GARREREN.LORRILIO.PocketPiccolo;
 using GARREREN.LORRILIO.PocketPiccolo.Activities;
-using GARREREN.LORRILIO.PocketPiccolo.Event;
 using GARREREN.LORRILIO.PocketPiccolo.Nodes;
 
 using ValsaVio.Client.WrappedTypes;

@@ -581,14 +581,14 @@ namespace ValsaVio.Client
             clientControl.EditingText = false;
             // The on-screen input panel is toggled only on Windows Smartphone, only when the
             // subclass allows it, and only when no hardware keyboard is present.
-            if (PlatformDetector.Platform == Platform.ST_WINDOWS_SMARTPHONE && ShowSIPOnFocus && !ClientUtil.HardwareKeyboardAvailable)
+            if (PlatformDetector.Platform == Platform.Smartphone && ShowSIPOnFocus && !ClientUtil.HardwareKeyboardAvailable)
                 ClientUtil.SetSIPVisible(clientControl, false);
         }
 
         void _textBox_GotFocus(object sender, EventArgs e)
         {
             clientControl.EditingText = true;
-            if (PlatformDetector.Platform == Platform.ST_WINDOWS_SMARTPHONE && ShowSIPOnFocus && !ClientUtil.HardwareKeyboardAvailable)
+            if (PlatformDetector.Platform == Platform.Smartphone && ShowSIPOnFocus && !ClientUtil.HardwareKeyboardAvailable)
                 ClientUtil.SetSIPVisible(clientControl, true);
         }
 
@@ -1360,7 +1360,7 @@ namespace ValsaVio.Client
                     int offsetX = 0;
                     if (this._textAlign == TextAlignment.left)
                     {
-                        if (PlatformDetector.Platform == Platform.ST_WINDOWS_SMARTPHONE) offsetX = 1;
+                        if (PlatformDetector.Platform == Platform.Smartphone) offsetX = 1;
                         else offsetX = 2;
                     }
                     else if (this._textAlign == TextAlignment.center)

@@ -9,21 +9,15 @@ using GARREREN.LORRILIO.PocketPiccolo.Events;
 using GARREREN.LORRILIO.PocketPiccolo.Nodes;
 using GARREREN.LORRILIO.PocketPiccolo.Util;
 
-using Microsoft.WindowsMobile.PocketOutlook;
 
 using ValsaVio;
 using ValsaVio.Client;
 using ValsaVio.Client.Network;
 using ValsaVio.Client.Network.Manifest;
-using ValsaVio.Client.Network.Manifest.NodeSyncServices;
-using ValsaVio.Client.Services;
 using ValsaVio.Client.WrappedTypes;
-using ValsaVio.Common.Nucleus.Persistence;
 using ValsaVio.Common.ScriptingRuntime;
 using ValsaVio.Diagnostics;
 using ValsaVio.Measurement;
-using ValsaVio.Runtime.Attributes;
-using ValsaVio.Runtime.Attributes.Core;
 using ValsaVio.Runtime.Interop;
 
 namespace ValsaVio.Client

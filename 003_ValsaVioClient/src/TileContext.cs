@@ -1,7 +1,6 @@
 using System;
 
 using ValsaVio.Client.WrappedTypes;
-using Microsoft.WindowsMobile.Telephony;
 using ValsaVio.Diagnostics;
 
 using System.IO;

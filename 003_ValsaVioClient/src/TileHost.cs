@@ -2,16 +2,12 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 
-using Microsoft.WindowsMobile.PocketOutlook;
-using Microsoft.WindowsMobile.Telephony;
 
 using ValsaVio.Runtime.Interop;
 using ValsaVio.Client.Network.Manifest;
-using ValsaVio.Client.Services;
 using ValsaVio.Client.Network;
 using ValsaVio.Common.ScriptingRuntime.ObjectModel;
 using ValsaVio.Client.WrappedTypes;
-using ManifestException = ValsaVio.Client.Network.Manifest.ManifestException;
 using ValsaVio.Measurement;
 
 namespace ValsaVio.Client

@@ -4,7 +4,6 @@ using System.Collections;
 
 using GARREREN.LORRILIO.PocketPiccolo;
 using GARREREN.LORRILIO.PocketPiccolo.Nodes;
-using GARREREN.LORRILIO.PocketPiccolo.Existing_Elements.TextBox;
 using System.Drawing;
 
 using ValsaVio.Client.Network;

@@ -1,6 +1,4 @@
 using GARREREN.LORRILIO.PocketPiccolo;
-using ValsaVio.Client.Controls;
-using ValsaVio.Client.Resources;
 using ValsaVio.Common.ScriptingRuntime;
 using ValsaVio.Runtime.Interop;
 

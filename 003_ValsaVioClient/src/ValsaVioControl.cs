@@ -19,13 +19,13 @@ namespace ValsaVio.Client
     using ValsaVio.Client.Network;
     using ValsaVio.Client.AdServer;
     using ValsaVio.Client.WrappedTypes;
-    using ValsaVio.Common.Nucleus;
     using ValsaVio.Common.ScriptingRuntime;
     using ValsaVio.Diagnostics;
     using ValsaVio.Measurement;
     using ValsaVio.SelfUpgrade;
     using Microsoft.WindowsMobile.PocketOutlook;
     using DialogResult = System.Windows.Forms.DialogResult;
+    using Runtime = ValsaVio.Common.ScriptingRuntime.Runtime;
     using Microsoft.WindowsMobile.Forms;
 
 
@@ -50,7 +50,7 @@ namespace ValsaVio.Client
             set {
                 if (captureHardwareKeys != value) {
                     captureHardwareKeys = value;
-                    if (PlatformDetector.Platform == Platform.Windows) {
+                    if (PlatformDetector.Platform == Platform.PocketPC) {
                         if (captureHardwareKeys) {
                             GXOpenInput();
                         } else {
@@ -244,6 +244,9 @@ namespace ValsaVio.Client
             // before the scene graph adds nodes to them, and the zoom space view must be on the
             // stack before anything else is pushed.
             LogBuildInfo();
+            // The work queue runs its tasks through this control, and the loading below queues
+            // them at once, so the queue must know the control first.
+            UIWorkQueue.UIControl = this;
             InitUI();
             CreateLayers();
             LoadSceneGraph();
@@ -643,7 +646,7 @@ namespace ValsaVio.Client
 
         private void CleanupStore() {
             // Remove directories in the tiles folder that correspond to non-tile directories
-            string rootTiles = Path.Combine(ClientStore.RootStorePath, "tiles");
+            string rootTiles = System.IO.Path.Combine(ClientStore.RootStorePath, "tiles");
             if (Directory.Exists(rootTiles)) {
                 string[] tilesSpaces = Directory.GetDirectories(rootTiles);
                 foreach (string tileSpace in tilesSpaces) {
@@ -658,7 +661,7 @@ namespace ValsaVio.Client
             }
 
             // Remove the My Welreto Store folders if they exist
-            string mfs = Path.Combine(ClientStore.RootInstallPath, @"My Documents\My Welreto Store");
+            string mfs = System.IO.Path.Combine(ClientStore.RootInstallPath, @"My Documents\My Welreto Store");
             if (Directory.Exists(mfs)) {
                 LOG.DEBUG("Deleting directory " + mfs);
                 Directory.Delete(mfs, true);
@@ -1027,7 +1030,7 @@ namespace ValsaVio.Client
 
                             // Put the ad display into fast-mode during first run, so it doesn't take too
                             // long to download the ads.
-                            IAdDisplay adDisplay = AdDisplay.get_Singleton();
+                            IAdDisplay adDisplay = AdDisplay.Singleton;
                             adDisplay.EnableFastMode( true );
 
                             if (_loadProgress != null)
@@ -1085,7 +1088,7 @@ namespace ValsaVio.Client
                     AdSyncCompleteCallback );
 
             // take off fast sync mode
-            IAdDisplay adDisplay = AdDisplay.get_Singleton();
+            IAdDisplay adDisplay = AdDisplay.Singleton;
             adDisplay.EnableFastMode( false );
 
             UpdateLoadingState(0, LoadingState.AdsSyncd);
@@ -1591,7 +1594,7 @@ namespace ValsaVio.Client
         }
 
         protected override void OnKeyUp(KeyEventArgs e) {
-            if (PlatformDetector.Platform == Platform.Windows) {
+            if (PlatformDetector.Platform == Platform.PocketPC) {
                 FireHardwareKeyUp(e.KeyCode);
             }
             base.OnKeyUp(e);
@@ -1603,7 +1606,7 @@ namespace ValsaVio.Client
         /// </summary>
         protected override void OnKeyDown(KeyEventArgs e) {
 		    bool handled = true;
-            if (PlatformDetector.Platform == Platform.Windows) {
+            if (PlatformDetector.Platform == Platform.PocketPC) {
                 if (FireHardwareKeyDown(e.KeyCode))
                     handled = false;
             }
@@ -1759,7 +1762,7 @@ namespace ValsaVio.Client
 			}
 
 			internal bool Success {
-				get { return _sendResult == MessageSenderService.ResultCode.Success; }
+				get { return _sendResult == MessageSenderService.ResultCode.SUCCESS; }
 			}
 
 			internal string WaitingMessage {
@@ -1907,7 +1910,7 @@ namespace ValsaVio.Client
 			}
 
 			internal bool Success {
-				get { return _downloadResult == TileReceiverService.ResultCode.Success; }
+				get { return _downloadResult == TileReceiverService.ResultCode.SUCCESS; }
 			}
 
 			protected virtual void PreprocessDownload() {
@@ -2023,7 +2026,7 @@ namespace ValsaVio.Client
             }
 
             internal bool Success {
-                get { return _downloadResult == TileMetadataReceiverService.ResultCode.Success; }
+                get { return _downloadResult == TileMetadataReceiverService.ResultCode.SUCCESS; }
             }
 
             internal void StartDownload() {
@@ -2076,7 +2079,7 @@ namespace ValsaVio.Client
         internal void CompleteInitialization() {
             if (!_initialized) {
                 _initialized = true;
-                if(PlatformDetector.Platform != Platform.Comm)
+                if(PlatformDetector.Platform != Platform.Smartphone)
                     this.Canvas.MouseDown += new MouseEventHandler(Canvas_MouseDown);
 
                 // Set up the upgrade manager to start after everything else's loaded
@@ -2346,7 +2349,7 @@ namespace ValsaVio.Client
 
                         // Now write that downloaded stream onto the file system
                         string storageDir = Storage._GetNodeStaticBaseDir(node);
-                        string destFile = Path.Combine( storageDir, Path.GetFileName(dmNode));
+                        string destFile = System.IO.Path.Combine( storageDir, System.IO.Path.GetFileName(dmNode));
 
                         // Make sure the storage directory we want to write to exists
                         if (!Directory.Exists(storageDir))
@@ -2707,7 +2710,7 @@ namespace ValsaVio.Client
             _searchCanvas = new Canvas(t);
             Hashtable vars = new Hashtable();
             vars["horizontal-align"] = "center";
-            _searchCanvas.setLayout( Layout.vertical, vars);
+            _searchCanvas.setLayout( ValsaVio.Client.Layout.vertical, vars);
 
             _searchCanvas.id = "searchcanvas";
 
@@ -2754,7 +2757,7 @@ namespace ValsaVio.Client
             _p2pCanvas = new Canvas(tile);
             Hashtable vars = new Hashtable();
             vars["horizontal-align"] = "center";
-            _p2pCanvas.setLayout( Layout.vertical, vars);
+            _p2pCanvas.setLayout( ValsaVio.Client.Layout.vertical, vars);
 
             _p2pCanvas.id = "searchcanvas";
 
@@ -2772,7 +2775,7 @@ namespace ValsaVio.Client
             _p2pCanvas.AppendChildImpl(_p2pAddressBox);
 
             Group grouping = new Group();
-            grouping.setLayout(Layout.horizontal);
+            grouping.setLayout(ValsaVio.Client.Layout.horizontal);
 
             Text or = new Text("or ");
             or.textColor = new ValsaVio.Client.WrappedTypes.Color(255, 255, 255);

@@ -3,11 +3,6 @@ using System.IO;
 using GARREREN.LORRILIO.PocketPiccolo;
 using System.Drawing;
 using System.Collections.Specialized;
-using ValsaVio.Client.Controls;
-using ValsaVio.Client.Effects;
-using ValsaVio.Client.Events;
-using ValsaVio.Client.Resources;
-using ValsaVio.Client.Services.Locations;
 using ValsaVio.Common;
 using ValsaVio.Common.ScriptingRuntime;
 using ValsaVio.Diagnostics;
@@ -27,7 +22,7 @@ namespace ValsaVio.Client
 
 		internal TileHost host = null;
 
-		private Program _scriptingProgram = null;
+		private ValsaVio.Common.ScriptingRuntime.Program _scriptingProgram = null;
 
 		// Enclosing control and surrounding execution context are used to instantiate the program
 		// instance for this tile
@@ -93,7 +88,7 @@ namespace ValsaVio.Client
 			ScriptingProgram.Execute();
 		}
 
-		internal Program ScriptingProgram
+		internal ValsaVio.Common.ScriptingRuntime.Program ScriptingProgram
 		{
 			get { return _scriptingProgram; }
 		}
@@ -205,7 +200,7 @@ namespace ValsaVio.Client
 				case "ZZMLSGCanvas": // Canvas
 					{
 						ZZMLSGCanvas canvas = zzmlNode as ZZMLSGCanvas;
-						RectangleF bounds = canvas.Bounds;
+						RectangleF bounds = new RectangleF(canvas.Bounds.X, canvas.Bounds.Y, canvas.Bounds.Width, canvas.Bounds.Height);
 
 						CanvasType canvasType = CanvasType.detail;
 						// The canvas ID sets its type the same way ConstructPiccoloSceneGraph
@@ -307,10 +302,10 @@ namespace ValsaVio.Client
 					    FontStyle fStyle = new FontStyle();
                         switch (text.FontStyle)
                         {
-                            case ZZMLSGFontStyle.bold:
+                            case ZZMLSGFontStyle.Bold:
                                 fStyle = FontStyle.Bold;
                                 break;
-                            case ZZMLSGFontStyle.italic:
+                            case ZZMLSGFontStyle.Italic:
                                 fStyle = FontStyle.Italic;
                                 break;
                             default:
@@ -326,17 +321,17 @@ namespace ValsaVio.Client
 
 						switch (text.Alignment)
 						{
-							case ZZMLSGTextAlignment.left:
+							case ZZMLSGTextAlignment.Left:
 								{
 									textWidget.textAlignment = TextAlignment.left;
 									break;
 								}
-							case ZZMLSGTextAlignment.center:
+							case ZZMLSGTextAlignment.Center:
 								{
 									textWidget.textAlignment = TextAlignment.center;
 									break;
 								}
-							case ZZMLSGTextAlignment.right:
+							case ZZMLSGTextAlignment.Right:
 								{
 									textWidget.textAlignment = TextAlignment.right;
 									break;
@@ -390,7 +385,7 @@ namespace ValsaVio.Client
 						}
 
 						textWidget.editable = text.Editable;
-						textWidget.inputMode = text.InputMode;
+						textWidget.inputMode = (InputMode)text.InputMode;
 
 						// This is only non-null on the list-box path, where listBoxWidget was also
 						// set.
@@ -427,45 +422,45 @@ namespace ValsaVio.Client
 							switch (pathElement.ElementType)
 							{
 								// Move "relative"
-								case ZZMLSGPathElementType.l:
-								case ZZMLSGPathElementType.m:
+								case ZZMLSGPathElementType.LineToRel:
+								case ZZMLSGPathElementType.MoveToRel:
 									if(cur == null)
 										cur = path;
 
 									if(first)
 									{
-										cur.addPoint(new ValsaVio.Client.WrappedTypes.Point(pathElement.D1, pathElement.D2));
+										cur.addPoint(new ValsaVio.Client.WrappedTypes.Point(pathElement.Data1, pathElement.Data2));
 										first = false;
 									}
-									lastX = pathElement.D1;
-									lastY = pathElement.D2;
+									lastX = pathElement.Data1;
+									lastY = pathElement.Data2;
 									break;
 
 								// Move "absolute"
-								case ZZMLSGPathElementType.L:
-								case ZZMLSGPathElementType.M:
-									cur.addPoint(new ValsaVio.Client.WrappedTypes.Point(pathElement.D1, pathElement.D2));
-									lastX = pathElement.D1;
-									lastY = pathElement.D2;
+								case ZZMLSGPathElementType.LineToAbs:
+								case ZZMLSGPathElementType.MoveToAbs:
+									cur.addPoint(new ValsaVio.Client.WrappedTypes.Point(pathElement.Data1, pathElement.Data2));
+									lastX = pathElement.Data1;
+									lastY = pathElement.Data2;
 									break;
 
 								// horizontal
-								case ZZMLSGPathElementType.h:
+								case ZZMLSGPathElementType.HorRel:
 								// Upper and lower case are treated the same, and D1 is always read
 								// as an absolute coordinate.
-								case ZZMLSGPathElementType.H:
-									cur.addPoint(new ValsaVio.Client.WrappedTypes.Point(pathElement.D1, lastY));
-									lastX = pathElement.D1;
+								case ZZMLSGPathElementType.HorAbs:
+									cur.addPoint(new ValsaVio.Client.WrappedTypes.Point(pathElement.Data1, lastY));
+									lastX = pathElement.Data1;
 									break;
 
 								// vertical
-								case ZZMLSGPathElementType.v:
-								case ZZMLSGPathElementType.V:
-									cur.addPoint(new ValsaVio.Client.WrappedTypes.Point(lastX, pathElement.D1));
-									lastY = pathElement.D1;
+								case ZZMLSGPathElementType.VerRel:
+								case ZZMLSGPathElementType.VerAbs:
+									cur.addPoint(new ValsaVio.Client.WrappedTypes.Point(lastX, pathElement.Data1));
+									lastY = pathElement.Data1;
 									break;
 
-								case ZZMLSGPathElementType.Z:
+								case ZZMLSGPathElementType.ClosePath:
 									cur.closed = true;
 									break;
 								default:
@@ -539,7 +534,7 @@ namespace ValsaVio.Client
 						ZZMLSGButton zzmlButton = zzmlNode as ZZMLSGButton;
 						// Width and height are not set here, so the button's size comes from the
 						// control itself.
-						Button button = new Button(Store.getNode("store"), zzmlButton.Type, zzmlButton.Text);
+						Button button = new Button(Store.getNode("store"), (ButtonType)zzmlButton.Type, zzmlButton.Text);
 						if (zzmlButton.EnabledImagePath != null) button.enabledImageStorePath = zzmlButton.EnabledImagePath;
 						if (zzmlButton.EnabledFocusedImagePath != null) button.enabledFocusedImageStorePath = zzmlButton.EnabledFocusedImagePath;
 						if (zzmlButton.DisabledImagePath != null) button.disabledImageStorePath = zzmlButton.DisabledImagePath;
@@ -553,17 +548,17 @@ namespace ValsaVio.Client
 							zzmlButton.DisabledTextColor.Green,
 							zzmlButton.DisabledTextColor.Blue);
 						
-						button.contentAlignment = zzmlButton.ContentAlignment;
+						button.contentAlignment = (ContentAlignment)zzmlButton.ContentAlignment;
 						button.enabled = zzmlButton.Enabled;
 						button.selected = zzmlButton.Selected;
 
 						FontStyle fStyle = new FontStyle();
 						switch (zzmlButton.FontStyle)
 						{
-							case ZZMLSGFontStyle.bold:
+							case ZZMLSGFontStyle.Bold:
 								fStyle = FontStyle.Bold;
 								break;
-							case ZZMLSGFontStyle.italic:
+							case ZZMLSGFontStyle.Italic:
 								fStyle = FontStyle.Italic;
 								break;
 							default:
@@ -580,7 +575,7 @@ namespace ValsaVio.Client
 				case "ZZMLSGCommandButton": // Command Barbutton
 					{
 						ZZMLSGCommandButton button = zzmlNode as ZZMLSGCommandButton;
-						ValsaVio.Client.Controls.Button piccoloButton = new ValsaVio.Client.Controls.Button(Store.getNode("store"),
+						Button piccoloButton = new Button(Store.getNode("store"),
 							ButtonType.command,
 							button.Text);
 						piccoloButton.Bounds = new RectangleF(button.Bounds.X,
@@ -591,7 +586,7 @@ namespace ValsaVio.Client
 				case "ZZMLSGRadioButton": // Radio button
 					{
 						ZZMLSGRadioButton button = zzmlNode as ZZMLSGRadioButton;
-						ValsaVio.Client.Controls.Button piccoloButton = new ValsaVio.Client.Controls.Button(Store.getNode("store"),
+						Button piccoloButton = new Button(Store.getNode("store"),
 							ButtonType.radio,
 							button.Text);
 						piccoloButton.Bounds = new RectangleF(button.Bounds.X,
@@ -602,7 +597,7 @@ namespace ValsaVio.Client
 				case "ZZMLSGCheckBox": // Check box
 					{
 						ZZMLSGCheckBox button = zzmlNode as ZZMLSGCheckBox;
-						ValsaVio.Client.Controls.Button piccoloButton = new ValsaVio.Client.Controls.Button(Store.getNode("store"),
+						Button piccoloButton = new Button(Store.getNode("store"),
 							ButtonType.check,
 							button.Text);
 						piccoloButton.Bounds = new RectangleF(button.Bounds.X,
@@ -613,7 +608,7 @@ namespace ValsaVio.Client
 				case "ZZMLSGTextBox": // Text box
 					{
 						ZZMLSGTextBox textbox = zzmlNode as ZZMLSGTextBox;
-						ValsaVio.Client.Controls.Text piccoloText = new ValsaVio.Client.Controls.Text(textbox.Text);
+						Text piccoloText = new Text(textbox.Text);
 						piccoloText.editable = true;
 						piccoloText.Bounds = new RectangleF(textbox.Bounds.X,
 							textbox.Bounds.Y, textbox.Bounds.Width, textbox.Bounds.Height);
@@ -645,7 +640,7 @@ namespace ValsaVio.Client
 			drawable.upFocusId = zzmlNode.UpFocusID;
 			drawable.downFocusId = zzmlNode.DownFocusID;
 			drawable.ownerDrawsFocus = zzmlNode.OwnerDrawsFocus;
-			drawable.boundsMode = zzmlNode.BoundsMode;
+			drawable.boundsMode = (BoundsMode)zzmlNode.BoundsMode;
 
 			// Add children
 			if (zzmlNode.Children != null)

@@ -6,7 +6,6 @@ using GARREREN.LORRILIO.PocketPiccolo.Nodes;
 using GARREREN.LORRILIO.PocketPiccolo.Events;
 using GARREREN.LORRILIO.PocketPiccolo.Util;
 using ValsaVio.Diagnostics;
-using ValsaVio.Utility;
 using ValsaVio.Client.WrappedTypes;
 
 namespace ValsaVio.Client

@@ -163,7 +163,7 @@ namespace ValsaVio.Client
                         // A swipe must pass one sixth of the view width to change zones. Example:
                         // with a 240-wide view, more than 40 units.
                         if (Math.Abs(this.MousePressedCanvasPoint.X - e.CanvasPosition.X)
-                            > (_camera.ViewBounds.Width/6))
+                            > (_camera.Bounds.Width/6))
                         {
                             // Moving the finger left means going to the zone on the right.
                             // fullZone=true moves a whole zone rather than one button, and
@@ -190,7 +190,7 @@ namespace ValsaVio.Client
                     {
                         // The same one-sixth rule, measured against the view height.
                         if (Math.Abs(this.MousePressedCanvasPoint.Y - e.CanvasPosition.Y)
-                           > (_camera.ViewBounds.Height/6))
+                           > (_camera.Bounds.Height/6))
                         {
                             // Moving the finger up goes to the zone below.
                             if (this.MousePressedCanvasPoint.Y > e.CanvasPosition.Y)

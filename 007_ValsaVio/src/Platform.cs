@@ -9,5 +9,6 @@ public enum Platform
   Win32NT,
   Win32S,
   Win32Windows,
-  Unknown
+  Unknown,
+  DesktopW32 = Win32NT
 }

@@ -580,6 +580,46 @@ BOOL PlaySound(const char *sound, void *module, DWORD flags)
 	return TRUE;
 }
 
+/* ---------------------------------------------------------------- notifications and power */
+
+typedef struct {
+	short wYear, wMonth, wDayOfWeek, wDay, wHour, wMinute, wSecond, wMilliseconds;
+} SYSTEMTIME;
+
+typedef struct {
+	DWORD dwSize, dwType, dwEvent;
+	const char *lpszApplication, *lpszArguments;
+	SYSTEMTIME stStartTime, stEndTime;
+} CE_NOTIFICATION_TRIGGER;
+
+/* A timed start of a device application (the wake-up program): nothing of it is on this machine,
+ * so the request is reported and a notification handle is answered. */
+void *CeSetUserNotificationEx(void *notification, CE_NOTIFICATION_TRIGGER *trigger, void *user)
+{
+	static int scheduled;
+	const SYSTEMTIME *t = &trigger->stStartTime;
+
+	fprintf(stderr, "coredll CeSetUserNotificationEx: %s %s at %04d-%02d-%02d %02d:%02d\n",
+		trigger->lpszApplication ? trigger->lpszApplication : "",
+		trigger->lpszArguments ? trigger->lpszArguments : "", t->wYear, t->wMonth, t->wDay, t->wHour, t->wMinute);
+	return notification ? notification : &scheduled;
+}
+
+BOOL CeClearUserNotification(void *notification)
+{
+	return notification != NULL;
+}
+
+/* Unattended mode and the idle timer: this machine does not suspend. */
+BOOL PowerPolicyNotify(DWORD message, DWORD data)
+{
+	return TRUE;
+}
+
+void SystemIdleTimerReset(void)
+{
+}
+
 /* ---------------------------------------------------------------- windows and input */
 
 /* Windows Forms under Mono keeps its own windows; these calls are accepted and change nothing

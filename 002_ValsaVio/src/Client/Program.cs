@@ -8,6 +8,7 @@ namespace ValsaVio.Client
 	using System.Threading;
 	using System.Windows.Forms;
 	using Microsoft.WindowsCE.Forms;
+	using Message = Microsoft.WindowsCE.Forms.Message;
 
 	using ValsaVio.Diagnostics;
 	using ValsaVio.SelfUpgrade;
@@ -246,13 +247,15 @@ namespace ValsaVio.Client
 		/// <summary>
 		/// The main entry point for the application.
 		/// </summary>
+		[STAThread]
 		internal static void Main( string[] args )
 		{
 			//Ensure only one instance of Valsavio is running
-            Mutex m = new Mutex(true, "siZ520PSt");
-			// Startup proceeds only when Created is true; otherwise Main returns without showing
+            bool created;
+            Mutex m = new Mutex(true, "siZ520PSt", out created);
+			// Startup proceeds only when created is true; otherwise Main returns without showing
 			// any window.
-			if (m.Created)
+			if (created)
 	        {
 				// The memory check comes before everything else. Its form only informs the user,
 				// and Main then returns.

@@ -89,12 +89,12 @@ namespace ValsaVio.Client
 		{
 			get
 			{
-				ValsaVioControl.ScreenResolutions resolution = ValsaVioControl.ScreenResolutions.V240x320;
+				ValsaVioControl.ScreenResolutions resolution = ValsaVioControl.ScreenResolutions.SR240x320;
 				Rectangle rect = Screen.PrimaryScreen.Bounds;
 				if (rect.Width == 320 && rect.Height == 240)
-					resolution = ValsaVioControl.ScreenResolutions.H320x240;
+					resolution = ValsaVioControl.ScreenResolutions.SR320x240;
 				else if (rect.Width == 240 && rect.Height == 240)
-					resolution = ValsaVioControl.ScreenResolutions.V240x240;
+					resolution = ValsaVioControl.ScreenResolutions.SR240x240;
 				return resolution;
 			}
 		}
@@ -129,6 +129,10 @@ namespace ValsaVio.Client
 					_valsavioControl.ProcessKey(e.KeyCode);
 			}
 			base.OnKeyDown (e);
+		}
+
+		internal void HotKeyPressed(int key) {
+			_valsavioControl.ProcessHotKey(key);
 		}
 
 		public static bool IsHardwareKey(Keys key)

@@ -3,10 +3,11 @@ using System.IO;
 using System.Reflection;
 
 using ValsaVio.Diagnostics;
-using Test = ValsaVio.Test.Client;
 
 namespace ValsaVio.Client
 {
+	using Test = ValsaVio.Test.Client;
+
 	/// <summary>
 	/// Static holder for the optional test server and the test API it serves.
 	/// </summary>
@@ -124,8 +125,8 @@ namespace ValsaVio.Client
 		private static bool load_device_test_server()
 		{
 			// Plugins are searched for in the directory this assembly was loaded from.
-			string path = Path.GetDirectoryName(
-				Assembly.GetExecutingAssembly().GetName().CodeBase);
+			string path = System.IO.Path.GetDirectoryName(
+				Assembly.GetExecutingAssembly().Location);
 
 			// look for any assemblies that match the search pattern
 			foreach (string filepath in Directory.GetFiles(path, 

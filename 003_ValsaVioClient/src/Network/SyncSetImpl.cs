@@ -370,7 +370,7 @@ namespace ValsaVio.Client.Network
 						qShared.Add("eventArgs", new ClientEventArgs(this));
 						// The handler runs later on the UI queue through NotifyAsync, not on this
 						// thread.
-						IStorageProvider qEntry = ThreadManager.UIProcessQueue.EnqueueItem("Complete_" + id, new StorageNodeEventHandler(NotifyAsync), qShared);
+						ZZQueue.IZZQItem qEntry = ThreadManager.UIProcessQueue.EnqueueItem("Complete_" + id, new StorageNodeEventHandler(NotifyAsync), qShared);
 					}
 					// The date is saved even when no one subscribes to onComplete.
 					SetLastSyncedDate(DateTime.Now);
@@ -392,7 +392,7 @@ namespace ValsaVio.Client.Network
                 Hashtable qShared = new Hashtable();
 				qShared.Add("eventHandler", _onError);
 				qShared.Add("eventArgs", new ClientEventArgs(this));
-				IStorageProvider qEntry = ThreadManager.UIProcessQueue.EnqueueItem("Error_" + id, new StorageNodeEventHandler(NotifyAsync), qShared);
+				ZZQueue.IZZQItem qEntry = ThreadManager.UIProcessQueue.EnqueueItem("Error_" + id, new StorageNodeEventHandler(NotifyAsync), qShared);
 			}
 		}
 

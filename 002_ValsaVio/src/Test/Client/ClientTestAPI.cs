@@ -226,7 +226,7 @@ namespace ValsaVio.Test.Client
 		/// Captures the UI and returns an image
 		/// </summary>
 		/// <returns>An image of the UI</returns>
-		Image IClientTestAPI.GetScreenshot()
+		System.Drawing.Image IClientTestAPI.GetScreenshot()
 		{
 			lock (_invokeLock)
 			{
@@ -235,7 +235,7 @@ namespace ValsaVio.Test.Client
 					_mainForm.Invoke(new EventHandler(HandleEvent_GetScreenshot));
 					// HandleEvent_GetScreenshot stored the bitmap in returnObj on the UI thread
 					// before Invoke returned.
-					return (Image)returnObj;
+					return (System.Drawing.Image)returnObj;
 				}
 				
 				return _GetScreenshotBody();
@@ -269,7 +269,7 @@ namespace ValsaVio.Test.Client
 			PCanvas canvas = _mainForm.ValsaVioControl;
 
 			// Renders what the camera sees at the canvas's current pixel size.
-			Image image = canvas.Camera.ToImage(canvas.Width, canvas.Height);
+			System.Drawing.Image image = canvas.Camera.ToImage(canvas.Width, canvas.Height);
 
 			// The result is a new Bitmap built from the rendered image, matching the declared
 			// return type.
@@ -300,49 +300,49 @@ namespace ValsaVio.Test.Client
 			Keys k = 0;
 			switch (key)
 			{
-				case ClientKey.One:
+				case ClientKey.KEYPAD_UPPER_LEFT:
 					k = Keys.D1;
 					break;
-				case ClientKey.Two:
+				case ClientKey.KEYPAD_UPPER_MIDDLE:
 					k = Keys.D2;
 					break;
-				case ClientKey.Three:
+				case ClientKey.KEYPAD_UPPER_RIGHT:
 					k = Keys.D3;
 					break;
-				case ClientKey.Four:
+				case ClientKey.KEYPAD_LEFT:
 					k = Keys.D4;
 					break;
-				case ClientKey.Five:
+				case ClientKey.KEYPAD_CENTER:
 					k = Keys.D5;
 					break;
-				case ClientKey.Six:
+				case ClientKey.KEYPAD_RIGHT:
 					k = Keys.D6;
 					break;
-				case ClientKey.Seven:
+				case ClientKey.KEYPAD_LOWER_LEFT:
 					k = Keys.D7;
 					break;
-				case ClientKey.Eight:
+				case ClientKey.KEYPAD_LOWER_MIDDLE:
 					k = Keys.D8;
 					break;
-				case ClientKey.Nine:
+				case ClientKey.KEYPAD_LOWER_RIGHT:
 					k = Keys.D9;
 					break;
-				case ClientKey.Zero:
+				case ClientKey.KEYPAD_ZERO:
 					k = Keys.D0;
 					break;
-				case ClientKey.UpNav:
+				case ClientKey.DPAD_UP:
 					k = Keys.Up;
 					break;
-				case ClientKey.DownNav:
+				case ClientKey.DPAD_DOWN:
 					k = Keys.Down;
 					break;
-				case ClientKey.LeftNav:
+				case ClientKey.DPAD_LEFT:
 					k = Keys.Left;
 					break;
-				case ClientKey.RightNav:
+				case ClientKey.DPAD_RIGHT:
 					k = Keys.Right;
 					break;
-				case ClientKey.ActionNav:
+				case ClientKey.DPAD_ACTION:
 					k = Keys.Enter;
 					break;
 			}
@@ -398,7 +398,7 @@ namespace ValsaVio.Test.Client
 
 			// The events thread is created on the first fired event. Lowest priority keeps
 			// delivery behind the UI thread.
-			if (Object.ReferenceEquals(null, _processEventsThread))
+			if (Object.ReferenceEquals(null, _processEventsThread) || !_processEventsThread.IsAlive)
 			{
 				lock (_processThreadLock)
 				{
