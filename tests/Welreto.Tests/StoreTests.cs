@@ -6,6 +6,7 @@ using System.IO;
 using System.Text;
 using ValsaVio.Client;
 using Xunit;
+using Path = System.IO.Path;
 
 namespace Welreto.Tests
 {
