@@ -75,9 +75,9 @@ namespace Welreto.Tests
 		{
 			Storage storage = LoadShipped();
 			TileMapping slot = new TileMapping(storage._Root.FindKey("/user/tilelist/tile_3"));
-			Assert.Equal("_NoTile", slot.id);
+			Assert.Equal("weather", slot.id);
 			Assert.Equal(3, slot.tilenumber);
-			Assert.Equal(TileMapping.TileType.full, slot.type);
+			Assert.Equal(TileMapping.TileType.split, slot.type);
 
 			IStorageProvider node = storage._Root.OpenKey("/data");
 			XmlStorageNodeReader reader = new XmlStorageNodeReader(new MemoryStream(Encoding.UTF8.GetBytes(
