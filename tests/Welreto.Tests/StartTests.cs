@@ -1,0 +1,126 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+using Path = System.IO.Path;
+
+namespace Welreto.Tests
+{
+	/// <summary>
+	/// The program's start as start.sh runs it: Welreto.exe under mono with a device folder of its
+	/// own (the registry's InstallDir points at it), driven through the test-server plug-in that
+	/// ValsaVioTestFacility loads from beside the exe.
+	/// </summary>
+	public class StartTests
+	{
+		static string RepoRoot()
+		{
+			string dir = Path.GetDirectoryName(typeof(StartTests).Assembly.Location);
+			while (!File.Exists(Path.Combine(dir, "Welreto.sln")))
+				dir = Path.GetDirectoryName(dir);
+			return dir;
+		}
+
+		static void CopyTree(string from, string to)
+		{
+			Directory.CreateDirectory(to);
+			foreach (string file in Directory.GetFiles(from))
+				File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+			foreach (string dir in Directory.GetDirectories(from))
+				CopyTree(dir, Path.Combine(to, Path.GetFileName(dir)));
+		}
+
+		static Process Run(string file, string args, string device)
+		{
+			ProcessStartInfo info = new ProcessStartInfo(file, args);
+			info.UseShellExecute = false;
+			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(device, "registry");
+			info.EnvironmentVariables["WELRETO_DEVICE_ROOT"] = device;
+			return Process.Start(info);
+		}
+
+		class TestApi : IDisposable
+		{
+			TcpClient _client;
+			StreamReader _reader;
+			StreamWriter _writer;
+
+			public TestApi()
+			{
+				for (int i = 0; _client == null; i++) {
+					try {
+						_client = new TcpClient("127.0.0.1", 9090);
+					}
+					catch (SocketException) {
+						if (i == 120)
+							throw;
+						Thread.Sleep(500);
+					}
+				}
+				_reader = new StreamReader(_client.GetStream());
+				_writer = new StreamWriter(_client.GetStream());
+				_writer.AutoFlush = true;
+			}
+
+			public string Ask(string command)
+			{
+				_writer.WriteLine(command);
+				return _reader.ReadLine();
+			}
+
+			public void WaitForView(string name)
+			{
+				string view = null;
+				for (int i = 0; i < 120 && view != name; i++) {
+					Thread.Sleep(500);
+					view = Ask("view");
+				}
+				Assert.Equal(name, view);
+			}
+
+			public void Dispose()
+			{
+				_client.Close();
+			}
+		}
+
+		[Fact]
+		public void FirstStartShowsTheTermsAndDeclineExitsSavingTheStore()
+		{
+			string root = RepoRoot();
+			string device = Path.Combine(Path.GetTempPath(), "welreto-start-" + Guid.NewGuid().ToString("N"));
+			string store = Path.Combine(device, "Program Files/Welreto/My Welreto Store");
+			CopyTree(Path.Combine(root, "Welreto/InitialStore"), store);
+			DateTime copied = File.GetLastWriteTimeUtc(Path.Combine(store, "welreto.xml"));
+			Run("csharp", "-e \"Microsoft.Win32.Registry.SetValue(@\\\"HKEY_LOCAL_MACHINE\\Software\\Apps\\Welreto\\\", \\\"InstallDir\\\", \\\"" + device + "\\\");\"", device).WaitForExit();
+
+			Process client = Run("mono", "\"" + Path.Combine(root, "Welreto/bin/Debug/net48/Welreto.exe") + "\"", device);
+			try {
+				using (TestApi api = new TestApi()) {
+					api.WaitForView("EULAView");
+					Assert.Contains("Form.Load", api.Ask("events"));
+					Assert.Equal("welcome|clock|weather|quotes|_NoTile|", api.Ask("tiles").Substring(0, 37));
+					string shot = Path.Combine(device, "screen.png");
+					Assert.Equal("ok " + shot, api.Ask("screenshot " + shot));
+					Assert.True(new FileInfo(shot).Length > 0);
+
+					// Key 2 declines; the confirmation's first button (key 1) is Yes.
+					Assert.Equal("ok", api.Ask("key KEYPAD_UPPER_MIDDLE"));
+					api.WaitForView("MessageView");
+					Assert.Equal("ok", api.Ask("key KEYPAD_UPPER_LEFT"));
+				}
+				Assert.True(client.WaitForExit(60000), "the client did not exit");
+				Assert.True(File.GetLastWriteTimeUtc(Path.Combine(store, "welreto.xml")) > copied, "the store was not saved");
+				Assert.False(File.Exists(Path.Combine(device, "Program Files/Welreto/Welreto Crash Log.txt")));
+			}
+			finally {
+				if (!client.HasExited)
+					client.Kill();
+				Directory.Delete(device, true);
+			}
+		}
+	}
+}
