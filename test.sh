@@ -17,7 +17,12 @@ if [ -z "${DISPLAY:-}" ]; then
 	x="xvfb-run -a -s \"-screen 0 240x320x24\" bash -c 'matchbox-window-manager -use_titlebar no & exec \"\$@\"' -"
 fi
 log=$(mktemp)
-trap 'rm -f "$log"' EXIT
+# The tests' device: as start.sh does, the registry's InstallDir points at a device folder of
+# their own, where the client's store and logs go.
+device=$(mktemp -d)
+trap 'rm -rf "$log" "$device"' EXIT
+export MONO_REGISTRY_PATH="$device/registry" WELRETO_DEVICE_ROOT="$device"
+csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\Software\Apps\Welreto\", \"InstallDir\", \"$device\");" >/dev/null
 rc=0
 eval MONO_IOMAP=all $x mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll -noshadow 2>&1 | tee "$log" || rc=$?
 

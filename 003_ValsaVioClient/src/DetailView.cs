@@ -63,6 +63,63 @@ namespace ValsaVio.Client {
             }
         }
 
+        /// <summary>
+        /// Shows the detail canvas in place of the full canvas. Buttons 4 and 6 become previous
+        /// and next; their full-view state is kept here and put back by Leave.
+        /// </summary>
+        internal override void Go(View prevView) {
+            base.Go(prevView);
+
+            ClientUtil.ShowWaitCursor();
+            FullNode fullNode = fullView.fullNode;
+
+            clientControl.FocusPriority += 1;
+            int priority = clientControl.FocusPriority;
+            clientControl.RecurseSetPriority(detailCanvas, priority);
+            fullNode.Button4.FocusPriority  = priority;
+            fullNode.ZButton.FocusPriority  = priority;
+            fullNode.Button6.FocusPriority  = priority;
+            fullNode.Button7.FocusPriority  = priority;
+            fullNode.Button9.FocusPriority  = priority;
+            if(fullNode.MMANode != null) fullNode.MMANode.FocusPriority = priority;
+
+            _orig4ButtonImage = fullNode.Button4.EnabledBitmap;
+            _orig4ButtonFocusedImage = fullNode.Button4.EnabledFocusedBitmap;
+            _orig4ButtonDisabledImage = fullNode.Button4.DisabledBitmap;
+            _orig4ButtonHandler = fullNode.Button4Handler;
+            _orig4ButtonEnabledState = fullNode.Button4.enabled;
+            fullNode.Button4.EnabledBitmap = _detailLeftImage;
+            fullNode.Button4.EnabledFocusedBitmap = _detailLeftFocusedImage;
+            fullNode.Button4.DisabledBitmap = _detailLeftDisabledImage;
+            fullNode.Button4Handler = new ClientEventHandler(OnPreviousImpl);
+            fullNode.Button4.enabled = prevExists;
+            fullNode.Button4.text = "";
+
+            _orig6ButtonImage = fullNode.Button6.EnabledBitmap;
+            _orig6ButtonFocusedImage = fullNode.Button6.EnabledFocusedBitmap;
+            _orig6ButtonDisabledImage = fullNode.Button6.DisabledBitmap;
+            _orig6ButtonHandler = fullNode.Button6Handler;
+            _orig6ButtonEnabledState = fullNode.Button6.enabled;
+            fullNode.Button6.EnabledBitmap = _detailRightImage;
+            fullNode.Button6.EnabledFocusedBitmap = _detailRightFocusedImage;
+            fullNode.Button6.DisabledBitmap = _detailRightDisabledImage;
+            fullNode.Button6Handler = new ClientEventHandler(OnNextImpl);
+            fullNode.Button6.enabled = nextExists;
+            fullNode.Button6.text = "";
+
+            // The rectangle of the source drawable is where FullView.Return shrinks the detail
+            // canvas back to.
+            if(sourceDrawable != null)
+                currentDetailRect = ClientUtil.LocalToAncestor(fullNode.FullCanvas.Parent, sourceDrawable, new RectangleF(sourceDrawable.x, sourceDrawable.y, sourceDrawable.width, sourceDrawable.height));
+
+            fullNode.FullCanvas.Visible = false;
+            SetDetailCanvas(detailCanvas);
+            _adDisplay.LoadAd(ref fullView.fullNode);
+
+            if(detailCanvas.defaultUpperFocus != null) detailCanvas.defaultUpperFocus.requestFocus();
+            GoActivityFinished(null);
+        }
+
         internal override void GoActivityFinished(PActivity activity) {
             if(activity != null) clientControl.Activities.Remove(activity);
             base.GoActivityFinished(activity);

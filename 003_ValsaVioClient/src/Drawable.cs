@@ -178,6 +178,8 @@ namespace ValsaVio.Client {
     {
       get 
       {
+        // Sizes are read right after building, so a pending layout runs first.
+        ValidateLayout();
         return base.Width;
       }
       set 
@@ -199,6 +201,7 @@ namespace ValsaVio.Client {
     {
       get 
       {
+        ValidateLayout();
         return base.Height;
       }
       set 

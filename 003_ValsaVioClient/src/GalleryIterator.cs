@@ -38,9 +38,14 @@ namespace ValsaVio.Client
 			return true;
 		}
 
+		/// <summary>
+		/// Back to the first node on show; with none on show (a search that found nothing) the
+		/// current node stays.
+		/// </summary>
 		public void Reset()
 		{
-			_current = (_root.Shown.Count > 0) ? (GalleryNode)_root.Shown[0] : null;
+			if (_root.Shown.Count > 0)
+				_current = (GalleryNode)_root.Shown[0];
 		}
 
 		public GalleryIterator clone()

@@ -106,7 +106,8 @@ namespace ValsaVio.Client
 
 		private void rebuild()
 		{
-			_drawable.removeAllChildren();
+			// The node lines carry no ids, so the canvas tables need no update.
+			_drawable.RemoveAllChildren();
 			_shown.Clear();
 			foreach (CategoryNode category in _categories)
 			{

@@ -239,7 +239,8 @@ namespace ValsaVio.Client
                     //   hard-coded amount time (ex. 800ms).  The UIWorkQueue should be
                     //   refactored to allow tasks to specify constraints on when they
                     //   can be preempted.
-                    if ( Util.AnimationMutex != null )
+                    // With no animator registered there is no mutex to wait for.
+                    if ( Util.IsAnimating )
                     {
                         // Waiting and at once releasing only blocks until any running animation
                         // lets go of the mutex; the mutex is not held while the task runs.

@@ -120,7 +120,8 @@ namespace ValsaVio.Collections.Specialized
 					{
 						_SwitchElements(i, _InnerList.Count - 1);
 						_InnerList.RemoveAt(_InnerList.Count - 1);
-						Update(i);
+						if (i < _InnerList.Count)
+							Update(i);
 					}
 					break;
 				}
