@@ -17,14 +17,29 @@ if [ -z "${DISPLAY:-}" ]; then
 	x="xvfb-run -a -s \"-screen 0 240x320x24\" bash -c 'matchbox-window-manager -use_titlebar no & exec \"\$@\"' -"
 fi
 log=$(mktemp)
-# The tests' device: as start.sh does, the registry's InstallDir points at a device folder of
-# their own, where the client's store and logs go.
-device=$(mktemp -d)
-trap 'rm -rf "$log" "$device"' EXIT
-export MONO_REGISTRY_PATH="$device/registry" WELRETO_DEVICE_ROOT="$device"
-csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\Software\Apps\Welreto\", \"InstallDir\", \"$device\");" >/dev/null
+devices=$(mktemp -d)
+trap 'kill $server 2>/dev/null; rm -rf "$log" "$devices"' EXIT
+# One process a group, as the program runs one platform a process: the screens' tests start the
+# whole client, the others its parts. Each process gets its device: as start.sh does, the
+# registry's InstallDir points at a device folder of its own, where the store and logs go.
 rc=0
-eval MONO_IOMAP=all $x mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll -noshadow 2>&1 | tee "$log" || rc=$?
+server=
+run() {
+	local device="$devices/$1"
+	shift
+	mkdir -p "$device"
+	export MONO_REGISTRY_PATH="$device/registry" WELRETO_DEVICE_ROOT="$device"
+	csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\Software\Apps\Welreto\", \"InstallDir\", \"$device\");" >/dev/null
+	eval MONO_IOMAP=all $x mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll -noshadow "$@" 2>&1 | tee -a "$log" || rc=$?
+}
+screens="Welreto.Tests.UiCoreTests Welreto.Tests.UiMenuTests"
+run parts $(for c in $screens; do echo -noclass $c; done)
+# The screens reach the network: the server stand-in on the port the shipped store names.
+mono stubs/server/bin/Debug/net48/WelretoServer.exe 18080 > "$devices/server.log" 2>&1 &
+server=$!
+sleep 2
+run screens $(for c in $screens; do echo -class $c; done)
+kill $server || true
 
 # Summary lines: "   Welreto.Tests  Total: 7, Errors: 0, Failed: 0, Skipped: 0, Time: 0.27s"
 read -r passed failed < <(grep -E '^ +[^ ].* Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$log" \

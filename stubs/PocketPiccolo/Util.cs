@@ -171,8 +171,8 @@ namespace GARREREN.LORRILIO.PocketPiccolo.Util {
 		public void FillPolygon(Brush b, PointF[] points) { g.FillPolygon(b, ToDrawing(points)); }
 
 		public void DrawImage(Image image, RectangleF dest, RectangleF src, ImageAttributes attributes) {
-			System.Drawing.PointF[] corners = { dest.Location, new System.Drawing.PointF(dest.Right, dest.Top), new System.Drawing.PointF(dest.Left, dest.Bottom) };
-			g.DrawImage(image, corners, src, GraphicsUnit.Pixel, attributes);
+			// The destination-rectangle form: Mono's corner-points form ignores the current transform.
+			g.DrawImage(image, Rectangle.Round(dest), src.X, src.Y, src.Width, src.Height, GraphicsUnit.Pixel, attributes);
 		}
 
 		public void DrawImage(Image image, float x, float y) { g.DrawImage(image, x, y, image.Width, image.Height); }

@@ -284,15 +284,22 @@ namespace Welreto.Tests
 			GlobalStore.Root.createNode("system/metrics/settings/tf/enabled").value = true;
 			Metrics.Initialize();
 			Metrics.Start();
-			new Metrics.TileFeedback("tile7", 0, 4);
-			Metrics.Flush();
+			try {
+				new Metrics.TileFeedback("tile7", 0, 4);
+				Metrics.Flush();
 
-			Hit hit = Hits("/ReportMetrics")[0];
-			Assert.Equal("POST", hit.Method);
-			Assert.Contains("<metrics v=\"1\">", hit.Body);
-			Assert.Contains("<tf ", hit.Body);
-			Assert.Contains("tile7:0", hit.Body);
-			Assert.Empty(GlobalStore.Root.getNode("system/metrics/events").childrenKeys);
+				Hit hit = Hits("/ReportMetrics")[0];
+				Assert.Equal("POST", hit.Method);
+				Assert.Contains("<metrics v=\"1\">", hit.Body);
+				Assert.Contains("<tf ", hit.Body);
+				Assert.Contains("tile7:0", hit.Body);
+				Assert.Empty(GlobalStore.Root.getNode("system/metrics/events").childrenKeys);
+			}
+			finally {
+				// The program starts the sender once a process; the UI tests start it again.
+				Network.GetDefaultServiceManager().RemoveService(Metrics._SenderService);
+				Metrics._SenderService = null;
+			}
 		}
 	}
 }

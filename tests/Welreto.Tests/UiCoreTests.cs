@@ -1,0 +1,358 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using ValsaVio.Client;
+using Path = System.IO.Path;
+using Xunit;
+
+namespace Welreto.Tests
+{
+	/// <summary>
+	/// The client's core screens through ValsaVioControl as ValsaVioForm creates it. The form runs
+	/// on a UI thread of its own (under xvfb-run); keys go in through ProcessKey and drags through
+	/// the control's mouse handlers. The store starts from Welreto/InitialStore with a user id set.
+	/// In the "Store" collection: the store and network tests share the client's static state.
+	/// </summary>
+	[Collection("Store")]
+	public class UiCoreTests
+	{
+		static ValsaVioForm _form;
+		static readonly object _lock = new object();
+
+		static ValsaVioControl Control { get { return _form.ValsaVioControl; } }
+
+		// BeginInvoke always queues to the form's thread (Mono's Invoke may run on the caller's).
+		static T Ui<T>(Func<T> f) { return (T)_form.EndInvoke(_form.BeginInvoke(f)); }
+		static void Ui(Action a) { _form.EndInvoke(_form.BeginInvoke(a)); }
+
+		static void WaitFor(Func<bool> condition, string what)
+		{
+			for (int i = 0; i < 400; i++) {
+				if (Ui(condition))
+					return;
+				Thread.Sleep(50);
+			}
+			Assert.True(false, "timed out waiting for " + what);
+		}
+
+		/// <summary>Waits until no view change, animation or queued input is pending.</summary>
+		static void Settle()
+		{
+			WaitFor(() => !Control.InTransition && Control.Activities.Count == 0, "the transition to end");
+			Thread.Sleep(100);
+			WaitFor(() => !Control.InTransition && Control.Activities.Count == 0, "the transition to end");
+		}
+
+		static void Key(Keys key)
+		{
+			Ui(() => Control.ProcessKey(key));
+			Settle();
+		}
+
+		static string ViewName { get { return Ui(() => Control.ActiveViewName); } }
+
+		/// <summary>Back to the zoom space, focus on zone 1.</summary>
+		static void Home()
+		{
+			Settle();
+			Ui(() => { Control.PopToZoomSpaceView(); ((ZoomSpaceView)Control.ActiveView).SetZoneNum(1); });
+			Settle();
+		}
+
+		static int ZoomSpaceZone { get { return Ui(() => ((ZoomSpaceView)Control.ActiveView).CurrentZoneNum); } }
+		static int ZoneNum { get { return Ui(() => Control.ActiveZoneView.zoneNode.ZoneNum); } }
+
+		static void Escape()
+		{
+			KeyPressEventArgs e = new KeyPressEventArgs((char)27);
+			Ui(() => typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Control, new object[] { e }));
+			Settle();
+		}
+
+		static object Field(object o, string name)
+		{
+			for (Type t = o.GetType(); ; t = t.BaseType) {
+				FieldInfo f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+				if (f != null)
+					return f.GetValue(o);
+			}
+		}
+
+		static void Mouse(string handler, int x, int y)
+		{
+			MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
+			Ui(() => typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Control, new object[] { e }));
+		}
+
+		static void Drag(int x0, int y0, int x1, int y1)
+		{
+			Mouse("OnMouseDown", x0, y0);
+			for (int i = 1; i <= 4; i++)
+				Mouse("OnMouseMove", x0 + (x1 - x0) * i / 4, y0 + (y1 - y0) * i / 4);
+			Mouse("OnMouseUp", x1, y1);
+			Settle();
+		}
+
+		/// <summary>
+		/// Starts the platform over a copy of the initial store (no first-run metric pending, a
+		/// user id set) and the form on its own thread, then waits for the zoom space.
+		/// </summary>
+		static void Start()
+		{
+			lock (_lock) {
+				if (_form != null)
+					return;
+				if (!ValsaVioPlatform.IsInitialized) {
+					// The device's install step, as start.sh plays it: InstallDir points at a device folder.
+					string root = Path.Combine(Path.GetTempPath(), "welreto-uicore-" + Guid.NewGuid().ToString("N"));
+					Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(root, "registry"));
+					Environment.SetEnvironmentVariable("WELRETO_DEVICE_ROOT", root);
+					Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Apps\Welreto", "InstallDir", root);
+					string store = ClientStore.RootStorePath.Replace('\\', '/');
+					if (!File.Exists(Path.Combine(store, "welreto.xml")))
+						CopyTree(FindInitialStore(), store);
+					// The network tests start the threads and the network by themselves: stop them
+					// so that the platform starts everything as the program does.
+					if (ThreadManager.UIProcessQueue != null) {
+						ValsaVio.Client.Network.Network.Stop();
+						ThreadManager.Stop();
+					}
+					ValsaVioPlatform.Initialize(true);
+				}
+				ClientStore._Root.OpenKey("/user/zzid").Value = "uicore";
+				ClientStore._Root.OpenKey("system/metrics/settings/install/sent").Value = true;
+
+				ManualResetEvent created = new ManualResetEvent(false);
+				Thread ui = new Thread(() => {
+					_form = new ValsaVioForm();
+					_form.ValsaVioControl.Size = new System.Drawing.Size(240, 294);
+					_form.Load += delegate { created.Set(); };
+					Application.Run(_form);
+				});
+				ui.SetApartmentState(ApartmentState.STA);
+				ui.IsBackground = true;
+				ui.Start();
+				created.WaitOne();
+				// Without a window manager the X server never activates the window: raise Activated.
+				Ui(() => { if (Control.ActiveView == null) typeof(Form).GetMethod("OnActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_form, new object[] { EventArgs.Empty }); });
+				WaitFor(() => Control.ActiveView is ZoomSpaceView && Control.Activities.Count == 0, "the zoom space after loading");
+				Settle();
+			}
+		}
+
+		static string FindInitialStore()
+		{
+			string dir = Path.GetDirectoryName(typeof(UiCoreTests).Assembly.Location);
+			while (!Directory.Exists(Path.Combine(dir, "Welreto/InitialStore")))
+				dir = Path.GetDirectoryName(dir);
+			return Path.Combine(dir, "Welreto/InitialStore");
+		}
+
+		static void CopyTree(string from, string to)
+		{
+			Directory.CreateDirectory(to);
+			foreach (string f in Directory.GetFiles(from))
+				File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
+			foreach (string d in Directory.GetDirectories(from))
+				CopyTree(d, Path.Combine(to, Path.GetFileName(d)));
+		}
+
+		[Fact]
+		public void LoadingFillsEverySlotAndEndsInTheZoomSpace()
+		{
+			Start();
+			Assert.Equal("ZoomSpaceView", ViewName);
+			Assert.Equal("Complete", Ui(() => Field(Control, "_currentLoadingState").ToString()));
+			Assert.True(Ui(() => Array.TrueForAll(Control._tiles, t => t == null) == false && Control._tiles.Length == Control.NumTiles + 1));
+			for (int i = 1; i <= 16; i++)
+				Assert.NotNull(Ui(() => Control._tiles[i]));
+			Assert.IsType<StateTile>(Ui(() => Control._tiles[16]));
+		}
+
+		[Fact]
+		public void ZoomSpaceArrowsMoveTheFocusAndBounceAtTheEdges()
+		{
+			Start();
+			Home();
+			System.Drawing.RectangleF view = Ui(() => Control.Camera.ViewBounds);
+			Key(Keys.Right);
+			Assert.Equal(2, ZoomSpaceZone);
+			Key(Keys.Right);
+			Assert.Equal(2, ZoomSpaceZone);
+			Assert.Equal(view, Ui(() => Control.Camera.ViewBounds));
+			Key(Keys.Down);
+			Assert.Equal(4, ZoomSpaceZone);
+			Key(Keys.Down);
+			Assert.Equal(0, ZoomSpaceZone);
+			Key(Keys.Down);
+			Assert.Equal(0, ZoomSpaceZone);
+			Key(Keys.Up);
+			Assert.Equal(4, ZoomSpaceZone);
+			Key(Keys.Left);
+			Key(Keys.Up);
+			Assert.Equal(1, ZoomSpaceZone);
+			Key(Keys.Up);
+			Assert.Equal(1, ZoomSpaceZone);
+			Assert.Equal("ZoomSpaceView", ViewName);
+			// The zero-menu button sits centred on the bottom edge.
+			System.Drawing.Size screen = Ui(() => Control.ScreenDim);
+			Assert.Equal(screen.Height, Ui(() => Control.ZeroMenu.Y + Control.ZeroMenu.height));
+			Assert.Equal(screen.Width / 2, Ui(() => (int)(Control.ZeroMenu.X + Control.ZeroMenu.width / 2)));
+		}
+
+		[Fact]
+		public void ZoneOpensFromTheZoomSpaceMovesAndZoomsBackOut()
+		{
+			Start();
+			Home();
+			Key(Keys.D7);
+			Assert.Equal("ZoneView", ViewName);
+			Assert.Equal(3, ZoneNum);
+			Key(Keys.D6);
+			Assert.Equal(4, ZoneNum);
+			Key(Keys.D6);
+			Assert.Equal(4, ZoneNum);
+			Key(Keys.D5);
+			Assert.Equal("ZoomSpaceView", ViewName);
+			Assert.Equal(4, ZoomSpaceZone);
+		}
+
+		[Fact]
+		public void ZoneDragChangesTheZoneOnlyPastASixthOfTheScreen()
+		{
+			Start();
+			Home();
+			Key(Keys.D1);
+			Drag(150, 140, 120, 140);
+			Assert.Equal("ZoneView", ViewName);
+			Assert.Equal(1, ZoneNum);
+			Drag(180, 140, 100, 140);
+			Assert.Equal(2, ZoneNum);
+			Drag(120, 100, 120, 180);
+			Assert.Equal(2, ZoneNum);
+			Drag(120, 180, 120, 100);
+			Assert.Equal(4, ZoneNum);
+			Key(Keys.D5);
+		}
+
+		[Fact]
+		public void FullViewOpensFromTheZoneWithItsButtonsOnScreenAndCloses()
+		{
+			Start();
+			Home();
+			Key(Keys.D1);
+			Key(Keys.D9);
+			Assert.Equal("FullView", ViewName);
+			System.Drawing.Size screen = Ui(() => Control.ScreenDim);
+			FullNode full = Ui(() => Control.ActiveFullView.fullNode);
+			Assert.Equal(1, Ui(() => full.ZoneNum));
+			Assert.Equal(4, Ui(() => full.Quartile));
+			Assert.Equal(0f, Ui(() => full.Button4.Y));
+			Assert.Equal(screen.Width, Ui(() => full.Button6.X + full.Button6.width));
+			Assert.Equal(screen.Height, Ui(() => full.Button9.Y + full.Button9.height));
+			Assert.Equal(screen.Height, Ui(() => full.Button7.Y + full.Button7.height));
+			Key(Keys.Z);
+			Assert.Equal("ZoneView", ViewName);
+			Key(Keys.D5);
+			Assert.Equal("ZoomSpaceView", ViewName);
+		}
+
+		[Fact]
+		public void DetailAndDialogOpenFromTheTileAndAnswerItsHandlers()
+		{
+			Start();
+			Home();
+			Key(Keys.D1);
+			Key(Keys.D9);
+			Tile tile = Ui(() => Control.ActiveFullView.fullNode.Tile);
+			Canvas next = Ui(() => new Canvas(tile));
+			bool submitted = false;
+			Ui(() => {
+				Canvas detail = new Canvas(tile);
+				detail.onNext += delegate(ClientEventArgs e) { ((DetailEventArgs)e).canvas = next; ((DetailEventArgs)e).previous = true; };
+				tile.showDetail(detail, null, false, true);
+			});
+			Settle();
+			Assert.Equal("DetailView", ViewName);
+			Key(Keys.D6);
+			Assert.Same(next, Ui(() => Control.ActiveDetailView.detailCanvas));
+			Assert.True(Ui(() => Control.ActiveDetailView.fullView.fullNode.Button4.enabled));
+			Ui(() => tile.showDialog(new Canvas(tile), "Ok", delegate { submitted = true; }));
+			Settle();
+			Assert.Equal("DialogView", ViewName);
+			Ui(() => ((DialogView)Control.ActiveView).SubmitButton.doClick());
+			Assert.True(submitted);
+			Ui(() => tile.hideDialog());
+			Settle();
+			Key(Keys.Z);
+			Assert.Equal("FullView", ViewName);
+			Key(Keys.Z);
+			Key(Keys.D5);
+			Assert.Equal("ZoomSpaceView", ViewName);
+		}
+
+		[Fact]
+		public void ProgressShowsTheStoredMessagesInTurn()
+		{
+			Start();
+			Home();
+			ProgressView progress = Ui(() => new ProgressView(Control));
+			Ui(() => {
+				int interval;
+				progress.Messages = Control.GetProgressMessages(out interval);
+				progress.RotateInterval = 100;
+				progress.RotateMessages = true;
+				Control.PushView(progress);
+			});
+			Settle();
+			Assert.Equal("ProgressView", ViewName);
+			string first = Ui(() => ((Text)Field(Field(progress, "_node"), "_messageText")).text);
+			Assert.Equal("Loading your tiles.", first);
+			WaitFor(() => ((Text)Field(Field(progress, "_node"), "_messageText")).text != first, "the next message");
+			Escape();
+			Assert.Equal("ProgressView", ViewName);
+			Ui(() => Control.PopView());
+			Settle();
+		}
+
+		[Fact]
+		public void TermsAskBeforeDecliningAndAcceptingLeadsToSignIn()
+		{
+			Start();
+			Home();
+			Ui(() => { ClientStore._Root.OpenKey("/user/anonymous").Value = false; Control.PushView(new EULAView(Control)); });
+			Settle();
+			Escape();
+			Assert.Equal("EULAView", ViewName);
+			Key(Keys.D2);
+			Assert.Equal("MessageView", ViewName);
+			Key(Keys.D2);
+			Assert.Equal("EULAView", ViewName);
+			Key(Keys.D1);
+			Assert.Equal("CreateAccountView", ViewName);
+			Key(Keys.Down);
+			Key(Keys.Enter);
+			Assert.Equal("LoginView", ViewName);
+			// The login text edits at once; up moves the focus to the forgot-password link.
+			LoginNode login = Ui(() => (LoginNode)Field(Control.ActiveView, "_node"));
+			Ui(() => { login.MoveUp(); Control.Focus(); });
+			WaitFor(() => !Control.EditingText, "the editing to end");
+			Escape();
+			Assert.Equal("LoginView", ViewName);
+			// Wrong credentials, or no server: either way a message, and Ok goes back to the form.
+			Ui(() => { ((Text)Field(login, "_loginText")).text = "nobody@example.com"; typeof(LoginNode).GetField("_password", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(login, "wrong"); });
+			Key(Keys.D1);
+			WaitFor(() => Control.ActiveView is MessageView && ((Text)Field(Field(Control.ActiveView, "_node"), "_messageText")).text != LoginNode._waiting, "the login answer");
+			Settle();
+			Key(Keys.D1);
+			Assert.Equal("LoginView", ViewName);
+			Ui(() => { login.MoveUp(); Control.Focus(); });
+			WaitFor(() => !Control.EditingText, "the editing to end");
+			Ui(() => Control.PopView());
+			Settle();
+			Assert.Equal("ZoomSpaceView", ViewName);
+		}
+	}
+}
