@@ -22,7 +22,6 @@ trap 'kill $server 2>/dev/null; rm -rf "$log" "$devices"' EXIT
 # One process a group, as the program runs one platform a process: the screens' tests start the
 # whole client, the others its parts. Each process gets its device: as start.sh does, the
 # registry's InstallDir points at a device folder of its own, where the store and logs go.
-rc=0
 server=
 run() {
 	local device="$devices/$1"
@@ -30,7 +29,7 @@ run() {
 	mkdir -p "$device"
 	export MONO_REGISTRY_PATH="$device/registry" WELRETO_DEVICE_ROOT="$device"
 	csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\Software\Apps\Welreto\", \"InstallDir\", \"$device\");" >/dev/null
-	eval MONO_IOMAP=all $x mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll -noshadow "$@" 2>&1 | tee -a "$log" || rc=$?
+	eval MONO_IOMAP=all $x mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll -noshadow "$@" 2>&1 | tee -a "$log" || true
 }
 screens="Welreto.Tests.UiCoreTests Welreto.Tests.UiMenuTests"
 run parts $(for c in $screens; do echo -noclass $c; done)
@@ -41,9 +40,13 @@ sleep 2
 run screens $(for c in $screens; do echo -class $c; done)
 kill $server || true
 
-# Summary lines: "   Welreto.Tests  Total: 7, Errors: 0, Failed: 0, Skipped: 0, Time: 0.27s"
-read -r passed failed < <(grep -E '^ +[^ ].* Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$log" \
+# Summary lines: "   Welreto.Tests  Total: 7, Errors: 0, Failed: 0, Skipped: 0, Time: 0.27s". Each run must
+# reach its summary (a run that dies before it counts as failed); mono's exit status after the
+# summary is not used, as the window system's teardown under Xvfb can make it non-zero.
+summary='^ +[^ ].* Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+'
+read -r passed failed < <(grep -E "$summary" "$log" \
 	| sed -E 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/' \
 	| awk '{ p += $1 - $3 - $4; f += $2 + $3 } END { print p + 0, f + 0 }')
+failed=$((failed + 2 - $(grep -cE "$summary" "$log" || true)))
 echo "$passed passed, $failed failed"
-[ "$rc" -eq 0 ] && [ "$failed" -eq 0 ]
+[ "$failed" -eq 0 ]
