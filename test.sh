@@ -18,7 +18,7 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 log=$(mktemp)
 devices=$(mktemp -d)
-trap 'kill $server 2>/dev/null; rm -rf "$log" "$devices"' EXIT
+trap 'kill $server 2>/dev/null || true; rm -rf "$log" "$devices" || true' EXIT
 # One process a group, as the program runs one platform a process: the screens' tests start the
 # whole client, the others its parts. Each process gets its device: as start.sh does, the
 # registry's InstallDir points at a device folder of its own, where the store and logs go.
