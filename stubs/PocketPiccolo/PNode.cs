@@ -53,13 +53,14 @@ namespace GARREREN.LORRILIO.PocketPiccolo {
 			set { SetBounds(bounds.X, value, bounds.Width, bounds.Height); }
 		}
 
+		// The callers read sizes right after building a node: a pending layout runs first.
 		public float Width {
-			get { return bounds.Width; }
+			get { if (!layingOut) ValidateLayout(); return bounds.Width; }
 			set { SetBounds(bounds.X, bounds.Y, value, bounds.Height); }
 		}
 
 		public float Height {
-			get { return bounds.Height; }
+			get { if (!layingOut) ValidateLayout(); return bounds.Height; }
 			set { SetBounds(bounds.X, bounds.Y, bounds.Width, value); }
 		}
 
