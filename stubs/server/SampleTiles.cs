@@ -146,6 +146,8 @@ namespace Welreto.Server
 			using (Bitmap bmp = new Bitmap(width, height))
 			using (Graphics g = Graphics.FromImage(bmp)) {
 				g.Clear(ColorTranslator.FromHtml(color));
+				// The client keys out the colour of an image's top-left pixel: a 1px border takes it.
+				g.DrawRectangle(Pens.Black, 0, 0, width - 1, height - 1);
 				if (!string.IsNullOrEmpty(text)) {
 					using (Font font = new Font(FontFamily.GenericSansSerif, Math.Max(6, Math.Min(height / 2, 14)), GraphicsUnit.Pixel))
 					using (Brush brush = new SolidBrush(ColorTranslator.FromHtml(textColor == "" ? "#FFFFFF" : textColor))) {
