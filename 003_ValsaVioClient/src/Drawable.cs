@@ -178,8 +178,6 @@ namespace ValsaVio.Client {
     {
       get 
       {
-        // Sizes are read right after building, so a pending layout runs first.
-        ValidateLayout();
         return base.Width;
       }
       set 
@@ -201,7 +199,6 @@ namespace ValsaVio.Client {
     {
       get 
       {
-        ValidateLayout();
         return base.Height;
       }
       set 

@@ -616,7 +616,6 @@ namespace ValsaVio.Client
         /// </summary>
         private void UpdateUIPosition()
         {
-            ValidateLayout();
             _topUIRow = new SizeF(clientControl.ScreenDim.Width, Math.Max(_button4.height, Math.Max(_zButton.height, _button6.height)));
 
             _button4.X = 0;

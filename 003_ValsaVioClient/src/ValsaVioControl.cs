@@ -436,8 +436,6 @@ namespace ValsaVio.Client
         private void UpdateZeroMenuPosition() {
             this._zeroMenu.EnabledBitmap = this.ZeroMenuImage;
             this._zeroMenu.EnabledFocusedBitmap = this.ZeroMenuFocusedImage;
-            // The button's size follows its bitmap only once its layout has run.
-            this._zeroMenu.ValidateLayout();
 
             // Centres the button along the bottom edge. Example: a 240-wide screen and a 40-wide
             // button give X = 100.

@@ -595,8 +595,6 @@ namespace ValsaVio.Client
     /// </summary>
     private void UpdateUIPosition()
     {
-      // The buttons' sizes follow their bitmaps only once the layout has run.
-      ValidateLayout();
       float buttonsW = _button1.width + _button2.width + _button3.width;
       float buttonsH = _button1.height + _button4.height + _button7.height;
 

@@ -132,8 +132,7 @@ namespace ValsaVio.Client
             SetOffset(xOffset, yOffset);
 
             // Centres the numbered button in the node; this uses the button's current size, so its
-            // bitmap must already be set and laid out.
-            _flower.ValidateLayout();
+            // bitmap must already be set.
             _flower.X = w/2 - _flower.width/2;
             _flower.Y = h/2 - _flower.height/2;
         }

@@ -15,23 +15,6 @@ namespace Welreto.Tests
 	/// </summary>
 	public class StartTests
 	{
-		static string RepoRoot()
-		{
-			string dir = Path.GetDirectoryName(typeof(StartTests).Assembly.Location);
-			while (!File.Exists(Path.Combine(dir, "Welreto.sln")))
-				dir = Path.GetDirectoryName(dir);
-			return dir;
-		}
-
-		static void CopyTree(string from, string to)
-		{
-			Directory.CreateDirectory(to);
-			foreach (string file in Directory.GetFiles(from))
-				File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-			foreach (string dir in Directory.GetDirectories(from))
-				CopyTree(dir, Path.Combine(to, Path.GetFileName(dir)));
-		}
-
 		static Process Run(string file, string args, string device)
 		{
 			ProcessStartInfo info = new ProcessStartInfo(file, args);
@@ -90,10 +73,11 @@ namespace Welreto.Tests
 		[Fact]
 		public void FirstStartShowsTheTermsAndDeclineExitsSavingTheStore()
 		{
-			string root = RepoRoot();
+			string initialStore = UiCoreTests.FindInitialStore();
+			string root = Path.GetDirectoryName(Path.GetDirectoryName(initialStore));
 			string device = Path.Combine(Path.GetTempPath(), "welreto-start-" + Guid.NewGuid().ToString("N"));
 			string store = Path.Combine(device, "Program Files/Welreto/My Welreto Store");
-			CopyTree(Path.Combine(root, "Welreto/InitialStore"), store);
+			UiCoreTests.CopyTree(initialStore, store);
 			DateTime copied = File.GetLastWriteTimeUtc(Path.Combine(store, "welreto.xml"));
 			Run("csharp", "-e \"Microsoft.Win32.Registry.SetValue(@\\\"HKEY_LOCAL_MACHINE\\Software\\Apps\\Welreto\\\", \\\"InstallDir\\\", \\\"" + device + "\\\");\"", device).WaitForExit();
 

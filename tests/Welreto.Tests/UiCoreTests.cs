@@ -142,7 +142,7 @@ namespace Welreto.Tests
 			}
 		}
 
-		static string FindInitialStore()
+		internal static string FindInitialStore()
 		{
 			string dir = Path.GetDirectoryName(typeof(UiCoreTests).Assembly.Location);
 			while (!Directory.Exists(Path.Combine(dir, "Welreto/InitialStore")))
@@ -150,7 +150,7 @@ namespace Welreto.Tests
 			return Path.Combine(dir, "Welreto/InitialStore");
 		}
 
-		static void CopyTree(string from, string to)
+		internal static void CopyTree(string from, string to)
 		{
 			Directory.CreateDirectory(to);
 			foreach (string f in Directory.GetFiles(from))

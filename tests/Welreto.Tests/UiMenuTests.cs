@@ -405,7 +405,7 @@ namespace Welreto.Tests
 			Start();
 			string dir = Path.Combine(ClientStore.RootStorePath.Replace('\\', '/'), "conversations/messages/" + id);
 			Directory.CreateDirectory(dir);
-			string png = Path.Combine(FindArt(), "Cancel-Rest.png");
+			string png = Path.Combine(UiCoreTests.FindInitialStore(), "UI/Common/Cancel-Rest.png");
 			File.Copy(png, Path.Combine(dir, "thumb.png"), true);
 			File.Copy(png, Path.Combine(dir, "quarter.png"), true);
 			string file = Path.Combine(dir, "message.xml");
@@ -415,14 +415,6 @@ namespace Welreto.Tests
 				"<version value=\"1\"/><thumb type=\"bitmap\" src=\"thumb.png\"/><quarter type=\"bitmap\" src=\"quarter.png\"/></message>");
 			Assert.True(InboxMessageManager.AddMessageToStore(file, id, true));
 			return id;
-		}
-
-		static string FindArt()
-		{
-			string dir = Path.GetDirectoryName(typeof(UiMenuTests).Assembly.Location);
-			while (!Directory.Exists(Path.Combine(dir, "Welreto/InitialStore")))
-				dir = Path.GetDirectoryName(dir);
-			return Path.Combine(dir, "Welreto/InitialStore/UI/Common");
 		}
 	}
 }
