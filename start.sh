@@ -6,6 +6,8 @@ set -e
 cd "$(dirname "$0")"
 BIN="$PWD/Welreto/bin/Debug/net48"
 export MONO_IOMAP=all
+# The device's fonts that Debian lacks are aliased to a packaged condensed font.
+export FONTCONFIG_FILE="$PWD/fonts.conf"
 export MONO_REGISTRY_PATH="$BIN/device/registry"
 export WELRETO_DEVICE_ROOT="$BIN/device"
 csharp -e "Microsoft.Win32.Registry.SetValue(@\"HKEY_LOCAL_MACHINE\Software\Apps\Welreto\", \"InstallDir\", \"$BIN/device\");" >/dev/null

@@ -16,6 +16,8 @@ x=
 if [ -z "${DISPLAY:-}" ]; then
 	x="xvfb-run -a -s \"-screen 0 240x320x24\" bash -c 'matchbox-window-manager -use_titlebar no & exec \"\$@\"' -"
 fi
+# The device's fonts that Debian lacks are aliased to a packaged condensed font.
+export FONTCONFIG_FILE="$PWD/fonts.conf"
 log=$(mktemp)
 devices=$(mktemp -d)
 trap 'kill $server 2>/dev/null || true; rm -rf "$log" "$devices" || true' EXIT

@@ -676,8 +676,11 @@ namespace ValsaVio.Client
             WIDGET_DISABLED_TEXT_COLOR = Color.Gray;
             BUTTON4_TEXT_COLOR = new WrappedTypes.Color(Color.White);
             BUTTON6_TEXT_COLOR = new WrappedTypes.Color(Color.White);
+            // Right of the key's digit on the 80x24 Full-4 and Full-6 images.
+            BUTTON4_TEXT_BOUNDS = new RectangleF(14, 0, 66, 24);
+            BUTTON6_TEXT_BOUNDS = new RectangleF(14, 0, 66, 24);
             RATING_MENU_FOCUS_PRIORITY = 3;
-            DIALOG_BGND_COLOR = Color.White;
+            DIALOG_BGND_COLOR = Color.FromArgb(64, 64, 64);
             DIALOG_LINE_COLOR = Color.Gray;
         }
 

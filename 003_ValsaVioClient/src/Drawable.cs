@@ -182,11 +182,11 @@ namespace ValsaVio.Client {
       }
       set 
       {
-        // Setting width fixes one axis: manual becomes autoHeight, and autoWidth becomes manual.
-        // Setting width then height from manual ends in manual. The change goes through the
+        // Setting width fixes width: auto becomes autoHeight, and autoWidth becomes manual.
+        // Setting width then height from auto ends in manual. The change goes through the
         // boundsMode setter, so onChange can fire twice for one assignment.
         base.Width = value;
-        if (boundsMode==BoundsMode.manual) 
+        if (boundsMode==BoundsMode.auto) 
           boundsMode = BoundsMode.autoHeight;
         else if (boundsMode==BoundsMode.autoWidth) 
           boundsMode = BoundsMode.manual;
@@ -204,8 +204,8 @@ namespace ValsaVio.Client {
       set 
       {
         base.Height = value;
-        // This mirrors width: manual becomes autoWidth, and autoHeight becomes manual.
-        if (boundsMode==BoundsMode.manual) 
+        // This mirrors width: auto becomes autoWidth, and autoHeight becomes manual.
+        if (boundsMode==BoundsMode.auto) 
           boundsMode = BoundsMode.autoWidth;
         else if (boundsMode==BoundsMode.autoHeight) 
           boundsMode = BoundsMode.manual;

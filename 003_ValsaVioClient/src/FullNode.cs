@@ -624,6 +624,8 @@ namespace ValsaVio.Client
             _zButton.Y = 0;
             _button6.X = _topUIRow.Width - _button6.width;
             _button6.Y = 0;
+            _button4.textBounds = Constants.BUTTON4_TEXT_BOUNDS;
+            _button6.textBounds = Constants.BUTTON6_TEXT_BOUNDS;
 
             _button7.X = 0;
             _button7.Y = clientControl.ScreenDim.Height - _button7.height;

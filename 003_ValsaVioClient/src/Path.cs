@@ -171,6 +171,7 @@ namespace ValsaVio.Client
 		internal Path()
 		{
 			this._points = new ArrayList();
+			boundsMode = BoundsMode.auto;
 		}
 		internal ArrayList RenderPoints
 		{

@@ -840,6 +840,10 @@ namespace ValsaVio.Client
                         // Remove textbox from control
                         clientControl.Controls.Remove(tb);
                         RemoveFocusControls();
+                        // The device hands the focus back to the control when the box goes; Mono
+                        // does not, and raises no LostFocus for it.
+                        clientControl.EditingText = false;
+                        clientControl.Focus();
                         OnChange();
                     }
                 }

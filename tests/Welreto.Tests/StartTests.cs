@@ -70,16 +70,33 @@ namespace Welreto.Tests
 			}
 		}
 
+		/// <summary>A device folder with a copy of the initial store, the registry pointing at it.</summary>
+		static string Device(out string root, out string store)
+		{
+			string initialStore = UiCoreTests.FindInitialStore();
+			root = Path.GetDirectoryName(Path.GetDirectoryName(initialStore));
+			string device = Path.Combine(Path.GetTempPath(), "welreto-start-" + Guid.NewGuid().ToString("N"));
+			store = Path.Combine(device, "Program Files/Welreto/My Welreto Store");
+			UiCoreTests.CopyTree(initialStore, store);
+			Run("csharp", "-e \"Microsoft.Win32.Registry.SetValue(@\\\"HKEY_LOCAL_MACHINE\\Software\\Apps\\Welreto\\\", \\\"InstallDir\\\", \\\"" + device + "\\\");\"", device).WaitForExit();
+			return device;
+		}
+
+		/// <summary>Real keys on the display, to the window that has the focus, as a user types.</summary>
+		static void Keys(params string[] args)
+		{
+			foreach (string a in args) {
+				Process.Start("xdotool", a).WaitForExit();
+				Thread.Sleep(500);
+			}
+		}
+
 		[Fact]
 		public void FirstStartShowsTheTermsAndDeclineExitsSavingTheStore()
 		{
-			string initialStore = UiCoreTests.FindInitialStore();
-			string root = Path.GetDirectoryName(Path.GetDirectoryName(initialStore));
-			string device = Path.Combine(Path.GetTempPath(), "welreto-start-" + Guid.NewGuid().ToString("N"));
-			string store = Path.Combine(device, "Program Files/Welreto/My Welreto Store");
-			UiCoreTests.CopyTree(initialStore, store);
+			string root, store;
+			string device = Device(out root, out store);
 			DateTime copied = File.GetLastWriteTimeUtc(Path.Combine(store, "welreto.xml"));
-			Run("csharp", "-e \"Microsoft.Win32.Registry.SetValue(@\\\"HKEY_LOCAL_MACHINE\\Software\\Apps\\Welreto\\\", \\\"InstallDir\\\", \\\"" + device + "\\\");\"", device).WaitForExit();
 
 			Process client = Run("mono", "\"" + Path.Combine(root, "Welreto/bin/Debug/net48/Welreto.exe") + "\"", device);
 			try {
@@ -103,6 +120,41 @@ namespace Welreto.Tests
 			finally {
 				if (!client.HasExited)
 					client.Kill();
+				Directory.Delete(device, true);
+			}
+		}
+
+		[Fact]
+		public void SignInByKeysEndsInTheProgressViewAfterAWrongPassword()
+		{
+			string root, store;
+			string device = Device(out root, out store);
+			// The server stand-in on the port the shipped store names, as start.sh starts it.
+			Process server = Run("mono", "\"" + Path.Combine(root, "stubs/server/bin/Debug/net48/WelretoServer.exe") + "\" 18080", device);
+			Process client = Run("mono", "\"" + Path.Combine(root, "Welreto/bin/Debug/net48/Welreto.exe") + "\"", device);
+			try {
+				using (TestApi api = new TestApi()) {
+					api.WaitForView("EULAView");
+					Keys("key 1");
+					api.WaitForView("CreateAccountView");
+					Keys("key Down", "key Return");
+					api.WaitForView("LoginView");
+					// The address edits at once. Escape ends it; Ok with the prompt in place keeps the
+					// form and puts the focus back on the address, which edits again.
+					Keys("key Escape", "key 1");
+					Assert.Equal("LoginView", api.Ask("view"));
+					Keys("type demo@example.com", "key Tab", "type wrong", "key Return", "key 1");
+					api.WaitForView("MessageView");
+					Thread.Sleep(1000);
+					Keys("key 1");
+					api.WaitForView("LoginView");
+					Keys("key Tab", "type demo", "key Return", "key 1");
+					api.WaitForView("ProgressView");
+				}
+			}
+			finally {
+				client.Kill();
+				server.Kill();
 				Directory.Delete(device, true);
 			}
 		}

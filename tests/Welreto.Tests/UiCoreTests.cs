@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -318,6 +319,43 @@ namespace Welreto.Tests
 		}
 
 		[Fact]
+		public void ShapesFromThePathFactoriesTakeTheBoundsOfTheirPoints()
+		{
+			Start();
+			Home();
+			// The welcome tile's ZZML rect, its blue header, is 240x48.
+			ValsaVio.Client.Path header = Ui(() => (ValsaVio.Client.Path)Control._tiles[1].fullCanvas.ChildrenReference.Find(c => c is ValsaVio.Client.Path));
+			Assert.True(Ui(() => header.width >= 240 && header.height >= 48));
+			// A message (after a wrong password) lies in the dialog's band.
+			MessageView message = Ui(() => new MessageView(Control, LoginNode._incorrectCredentials, null));
+			Ui(() => { message.AddButton(MessageView.ButtonTypes.Ok, true); Control.PushView(message); });
+			Settle();
+			object node = Field(message, "_node");
+			ValsaVio.Client.Path band = (ValsaVio.Client.Path)Field(node, "_box");
+			Text text = (Text)Field(node, "_messageText");
+			Assert.True(Ui(() => band.height > 0 && band.width == Control.Width));
+			Assert.True(Ui(() => text.Y > band.Y && text.Y + text.Height < band.Y + band.Height));
+			Ui(() => Control.PopView());
+			Settle();
+		}
+
+		[Fact]
+		public void TileTextWrapsInItsBoxKeepingEveryWordAndSpace()
+		{
+			Start();
+			// The welcome tile's about text, 224 wide: a ZZML text that is set in a box narrower than it.
+			Text about = Ui(() => (Text)Control._tiles[1].getCanvasById("detailcanvas").ChildrenReference.FindLast(c => c is Text));
+			string all = Ui(() => about.text);
+			Assert.True(Ui(() => about.numLines) > 1);
+			string joined = "";
+			foreach (Text.Line line in (ArrayList)Field(about, "_lines")) {
+				joined += line.Text;
+				Assert.True(ClientUtil.MeasureString(line.Text.TrimEnd(), Ui(() => about.font.NativeFont)).Width <= 224, line.Text);
+			}
+			Assert.Equal(all, joined.TrimEnd());
+		}
+
+		[Fact]
 		public void TermsAskBeforeDecliningAndAcceptingLeadsToSignIn()
 		{
 			Start();
@@ -335,21 +373,11 @@ namespace Welreto.Tests
 			Key(Keys.Down);
 			Key(Keys.Enter);
 			Assert.Equal("LoginView", ViewName);
-			// The login text edits at once; up moves the focus to the forgot-password link.
+			// The login text edits at once; up moves the focus to the forgot-password link, and the
+			// keys reach the views again. Signing in by keys: StartTests, as start.sh runs the program.
 			LoginNode login = Ui(() => (LoginNode)Field(Control.ActiveView, "_node"));
-			Ui(() => { login.MoveUp(); Control.Focus(); });
-			WaitFor(() => !Control.EditingText, "the editing to end");
-			Escape();
-			Assert.Equal("LoginView", ViewName);
-			// Wrong credentials, or no server: either way a message, and Ok goes back to the form.
-			Ui(() => { ((Text)Field(login, "_loginText")).text = "nobody@example.com"; typeof(LoginNode).GetField("_password", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(login, "wrong"); });
-			Key(Keys.D1);
-			WaitFor(() => Control.ActiveView is MessageView && ((Text)Field(Field(Control.ActiveView, "_node"), "_messageText")).text != LoginNode._waiting, "the login answer");
-			Settle();
-			Key(Keys.D1);
-			Assert.Equal("LoginView", ViewName);
-			Ui(() => { login.MoveUp(); Control.Focus(); });
-			WaitFor(() => !Control.EditingText, "the editing to end");
+			Ui(() => login.MoveUp());
+			Assert.False(Ui(() => Control.EditingText));
 			Ui(() => Control.PopView());
 			Settle();
 			Assert.Equal("ZoomSpaceView", ViewName);
