@@ -14,8 +14,9 @@ namespace ValsaVio.Client
 		/// Builds only the base layout; the canvases are created later in FinishLoadingUI, so
 		/// nothing here may touch _scrollingCanvas.
 		/// </summary>
-		internal FeaturedTileTab(int y, int availHeight, ValsaVioControl valsaVio, ZeroMenuNode node, Drawable closeButton) 
-			: base(y, valsaVio.Width, valsaVio.Height, availHeight, valsaVio, node, closeButton)
+		internal FeaturedTileTab(int y, int availHeight, ValsaVioControl valsaVio, ZeroMenuNode node, Drawable closeButton,
+			TabControl tabControl) 
+			: base(y, valsaVio.Width, valsaVio.Height, availHeight, valsaVio, node, closeButton, tabControl)
 		{
 		}
 
@@ -46,7 +47,7 @@ namespace ValsaVio.Client
 
 		private void InitLowerCanvas()
 		{
-			_lowerCanvas = new Canvas(null, "inbox-tab-lower-canvas", 5);
+			_lowerCanvas = new Canvas(null, "inbox-tab-lower-canvas", (CanvasType)5);
 			_lowerCanvas.background = new Brush(Constants.ZERO_MENU_BACKGROUND_COLOR);
 			_lowerCanvas.SetBounds(0, 0, _width, 60);
 			// Pins a 60-pixel strip to the bottom: on a 320-high control it spans y 260 to 320.

@@ -16,8 +16,9 @@ namespace ValsaVio.Client
 		private string _code = ""; 
 		private bool _showEasterEgg = false;
 
-		internal PopularTab(int y, int availHeight, ValsaVioControl valsaVio, ZeroMenuNode node, Drawable closeButton) 
-			: base(y, valsaVio.Width, valsaVio.Height, availHeight, valsaVio, node, closeButton)
+		internal PopularTab(int y, int availHeight, ValsaVioControl valsaVio, ZeroMenuNode node, Drawable closeButton,
+			TabControl tabControl) 
+			: base(y, valsaVio.Width, valsaVio.Height, availHeight, valsaVio, node, closeButton, tabControl)
 		{
 		}
 
@@ -50,7 +51,7 @@ namespace ValsaVio.Client
 		
 		private void InitLowerCanvas()
 		{
-			_lowerCanvas = new Canvas(null, "inbox-tab-lower-canvas", 5);
+			_lowerCanvas = new Canvas(null, "inbox-tab-lower-canvas", (CanvasType)5);
 			_lowerCanvas.background = new Brush(Constants.ZERO_MENU_BACKGROUND_COLOR);
 			_lowerCanvas.SetBounds(0, 0, _width, 60);
 			_lowerCanvas.SetOffset(0, _height - 60);
@@ -164,7 +165,7 @@ namespace ValsaVio.Client
 				// Both Text objects are built once and reused each time the toggle is switched on;
 				// only their width and offset are set again.
 				_welretoListText = new Text();
-				_welretoListText.textAlignment = 1;
+				_welretoListText.textAlignment = (TextAlignment)1;
 				_welretoListText.font = new Font("Segoe Condensed", 10, System.Drawing.FontStyle.Regular);
 				_welretoListText.text = GetWelretoList();
 			}
@@ -177,8 +178,8 @@ namespace ValsaVio.Client
 				_welretoTitleText.text = "Meet the Welreto Team!";
 			}
 
-			_welretoListText.width = _valsaVio.Width - 20;
-			_welretoTitleText.width = _valsaVio.Width - 12;
+			_welretoListText.width = clientControl.Width - 20;
+			_welretoTitleText.width = clientControl.Width - 12;
 
 			// The list is centred in the scrolling canvas: it is 20 pixels narrower than the
 			// control, so it sits 10 pixels in on each side when the canvas is as wide as the

@@ -18,9 +18,11 @@ namespace ValsaVio.Client
     {
         //constants
         internal const string DELETED_CANVAS_NAME = "deleted-tab";
+        internal const string FEATURED_CANVAS_NAME = "featured-tab";
         internal const string HELP_CANVAS_NAME = "help-tab";
         internal const string INBOX_CANVAS_NAME = "inbox-tab";
         internal const string OPTIONS_CANVAS_NAME = "options-tab";
+        internal const string POPULAR_CANVAS_NAME = "popular-tab";
         internal const string UPPER_CANVAS_NAME = "-upper-canvas";
         internal const string LOWER_CANVAS_NAME = "-lower-canvas";
         internal const string SCROLLING_CANVAS_NAME = "-scrolling-canvas";
@@ -216,6 +218,19 @@ namespace ValsaVio.Client
                 _bottomPos = (int)(_scrollingCanvas.Height - _upperCanvas.Height + _node.CornerSize);
                 _dy = (int)(_upperCanvas.Height * 0.9);
             }
+        }
+
+        /// <summary>
+        /// Undoes InitScrolling: the scrolling canvas goes back to the top at the view's height,
+        /// which leaves nothing to scroll to, and the scrollbars are taken away.
+        /// </summary>
+        protected void StopScrolling()
+        {
+            _scrollingCanvas.setBounds(0, 0, _width, _availHeight);
+            _scrollingCanvas.SetOffset(0, 0);
+            _bottomPos = 0;
+            ResetScrollPosition();
+            RemoveScrollbars();
         }
 
         internal virtual bool MoveLeft()

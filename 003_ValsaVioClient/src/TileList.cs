@@ -80,8 +80,8 @@ namespace ValsaVio.Client
         private Image _emptyListBorderImage;
 
         /// <summary>
-        /// Used only by DrawRails, so the rails follow this constant rather than the real thumbnail
-        /// width.
+        /// Used only by DrawRails and HideRails, so the rails follow this constant rather than the real
+        /// thumbnail width.
         /// </summary>
         private const int DEFAULT_THUMBNAIL_WIDTH = 47;
         private const int BAR_HEIGHT = 22;
@@ -184,6 +184,23 @@ namespace ValsaVio.Client
             rightRail.pen = pen;
             canvas.AddChild(rightRail);
 
+        }
+
+        /// <summary>
+        /// Takes away the rails DrawRails added, found as the canvas's paths at the two rail
+        /// positions, which are worked out the same way.
+        /// </summary>
+        internal static void HideRails(Canvas canvas)
+        {
+            int leftBounds = ((int)canvas.Width - DEFAULT_THUMBNAIL_WIDTH) / 2 - 1;
+            int rightBounds = ((int)canvas.Width + DEFAULT_THUMBNAIL_WIDTH) / 2 + 1;
+
+            for (int i = canvas.ChildrenCount - 1; i >= 0; i--)
+            {
+                Path rail = canvas.GetChild(i) as Path;
+                if (null != rail && (rail.x == leftBounds || rail.x == rightBounds))
+                    canvas.RemoveChild(rail);
+            }
         }
 
         internal void AddTile(TileSummary tile, string message)
