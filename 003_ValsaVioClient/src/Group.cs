@@ -9,6 +9,11 @@ namespace ValsaVio.Client
 	[ScriptExport]
 	public class Group : Drawable {
 
+		// A group's bounds follow its children, as a text's and an image's follow their content.
+		public Group() {
+			boundsMode = BoundsMode.auto;
+		}
+
 		#region Changing position relative to parent
 
 		public override float x {
