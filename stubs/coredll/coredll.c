@@ -7,7 +7,9 @@
  * Build: gcc -shared -fPIC -O2 -o libcoredll.so coredll.c -lcrypto -lpthread
  */
 #define _GNU_SOURCE
+#include <dlfcn.h>
 #include <errno.h>
+#include <fcntl.h>
 #include <limits.h>
 #include <pthread.h>
 #include <signal.h>
@@ -15,7 +17,10 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/file.h>
+#include <sys/mman.h>
 #include <sys/stat.h>
+#include <sys/wait.h>
 #include <sys/utsname.h>
 #include <time.h>
 #include <unistd.h>
@@ -77,15 +82,20 @@ DWORD FormatMessage(DWORD flags, const char *source, DWORD id, DWORD lang, char 
 
 enum { H_EVENT = 0x45564e54, H_PROCESS, H_PROV, H_HASH };
 
-struct handle {
-	int type;
-	int refs;
-	/* events */
-	char *name;
+/* An event's state: in the handle itself, or for a named event in a file shared by every process
+ * that opens the name (process-shared lock and condition). */
+struct event {
+	pthread_mutex_t lock;
+	pthread_cond_t cond;
 	int manual, signalled, waiters, pulses;
 	unsigned gen;
-	pthread_cond_t cond;
-	struct handle *next;
+};
+
+struct handle {
+	int type;
+	/* events */
+	struct event *ev, own;
+	int fd;
 	/* processes */
 	pid_t pid;
 	/* hashes */
@@ -93,11 +103,6 @@ struct handle {
 	unsigned char digest[16];
 	int done;
 };
-
-/* One lock guards all events and the list of named ones, so a name is shared by every caller in
- * this process. */
-static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static struct handle *named;
 
 static struct handle *new_handle(int type)
 {
@@ -107,7 +112,7 @@ static struct handle *new_handle(int type)
 		return NULL;
 	}
 	h->type = type;
-	h->refs = 1;
+	h->fd = -1;
 	return h;
 }
 
@@ -119,38 +124,79 @@ static int valid(struct handle *h, int type)
 	return 0;
 }
 
-void *CreateEvent(void *attributes, BOOL manualReset, BOOL initialState, const char *name)
+static void init_event(struct event *e, BOOL manualReset, BOOL initialState)
 {
-	struct handle *h;
+	pthread_mutexattr_t ma;
 	pthread_condattr_t ca;
 
-	pthread_mutex_lock(&lock);
-	if (name != NULL && *name) {
-		for (h = named; h != NULL; h = h->next) {
-			if (strcmp(h->name, name) == 0) {
-				h->refs++;
-				pthread_mutex_unlock(&lock);
-				set_error(ERROR_ALREADY_EXISTS);
-				return h;
-			}
-		}
+	pthread_mutexattr_init(&ma);
+	pthread_mutexattr_setpshared(&ma, PTHREAD_PROCESS_SHARED);
+	pthread_mutex_init(&e->lock, &ma);
+	pthread_mutexattr_destroy(&ma);
+	pthread_condattr_init(&ca);
+	pthread_condattr_setpshared(&ca, PTHREAD_PROCESS_SHARED);
+	pthread_condattr_setclock(&ca, CLOCK_MONOTONIC);
+	pthread_cond_init(&e->cond, &ca);
+	pthread_condattr_destroy(&ca);
+	e->manual = manualReset != 0;
+	e->signalled = initialState != 0;
+}
+
+static void device_path(char *buf, size_t size, const char *name);
+static int mkdirs(char *path);
+
+/* A named event is the file events/<name> in the device folder, mapped by each process that opens
+ * it. Each handle holds a shared lock on its file; as on the device, the event lives while a handle
+ * is open: whoever finds no other holder (under the folder's lock) starts it afresh. */
+static struct event *open_named(struct handle *h, const char *name, BOOL manualReset, BOOL initialState)
+{
+	char dir[PATH_MAX], path[PATH_MAX + 256], *p;
+	struct event *e;
+	int guard, fresh;
+
+	device_path(dir, sizeof dir, "events");
+	mkdirs(dir);
+	snprintf(path, sizeof path, "%s/.lock", dir);
+	guard = open(path, O_RDWR | O_CREAT | O_CLOEXEC, 0600);
+	snprintf(path, sizeof path, "%s/%s", dir, name);
+	for (p = path + strlen(dir) + 1; *p; p++)
+		if (*p == '/')
+			*p = '_';
+	h->fd = open(path, O_RDWR | O_CREAT | O_CLOEXEC, 0600);
+	if (guard < 0 || h->fd < 0 || flock(guard, LOCK_EX) != 0) {
+		if (guard >= 0)
+			close(guard);
+		return NULL;
 	}
-	h = new_handle(H_EVENT);
-	if (h != NULL) {
-		h->manual = manualReset != 0;
-		h->signalled = initialState != 0;
-		pthread_condattr_init(&ca);
-		pthread_condattr_setclock(&ca, CLOCK_MONOTONIC);
-		pthread_cond_init(&h->cond, &ca);
-		pthread_condattr_destroy(&ca);
-		if (name != NULL && *name) {
-			h->name = strdup(name);
-			h->next = named;
-			named = h;
-		}
+	fresh = flock(h->fd, LOCK_EX | LOCK_NB) == 0;
+	if (fresh)
+		fresh = ftruncate(h->fd, 0) == 0 && ftruncate(h->fd, sizeof *e) == 0 ? 1 : -1;
+	e = fresh < 0 ? MAP_FAILED : mmap(NULL, sizeof *e, PROT_READ | PROT_WRITE, MAP_SHARED, h->fd, 0);
+	if (e != MAP_FAILED && fresh)
+		init_event(e, manualReset, initialState);
+	flock(h->fd, LOCK_SH);
+	close(guard);
+	set_error(fresh ? 0 : ERROR_ALREADY_EXISTS);
+	return e == MAP_FAILED ? NULL : e;
+}
+
+void *CreateEvent(void *attributes, BOOL manualReset, BOOL initialState, const char *name)
+{
+	struct handle *h = new_handle(H_EVENT);
+
+	if (h == NULL)
+		return NULL;
+	if (name == NULL || !*name) {
+		h->ev = &h->own;
+		init_event(h->ev, manualReset, initialState);
 		set_error(0);
+	} else if ((h->ev = open_named(h, name, manualReset, initialState)) == NULL) {
+		if (h->fd >= 0)
+			close(h->fd);
+		free(h);
+		set_error(ERROR_INVALID_PARAMETER);
+		return NULL;
 	}
-	pthread_mutex_unlock(&lock);
 	return h;
 }
 
@@ -158,14 +204,13 @@ void *CreateEvent(void *attributes, BOOL manualReset, BOOL initialState, const c
  * reset; EVENT_RESET 2; EVENT_SET 3 (an auto-reset event then releases one waiter). */
 BOOL EventModify(void *handle, DWORD function)
 {
-	struct handle *h = handle;
+	struct event *h;
 	BOOL ok = TRUE;
 
-	pthread_mutex_lock(&lock);
-	if (!valid(h, H_EVENT)) {
-		pthread_mutex_unlock(&lock);
+	if (!valid(handle, H_EVENT))
 		return FALSE;
-	}
+	h = ((struct handle *)handle)->ev;
+	pthread_mutex_lock(&h->lock);
 	switch (function) {
 	case 1:
 		h->signalled = 0;
@@ -191,11 +236,11 @@ BOOL EventModify(void *handle, DWORD function)
 		set_error(ERROR_INVALID_PARAMETER);
 		ok = FALSE;
 	}
-	pthread_mutex_unlock(&lock);
+	pthread_mutex_unlock(&h->lock);
 	return ok;
 }
 
-static DWORD wait_event(struct handle *h, DWORD ms)
+static DWORD wait_event(struct event *h, DWORD ms)
 {
 	struct timespec until;
 	unsigned gen = h->gen;
@@ -211,9 +256,9 @@ static DWORD wait_event(struct handle *h, DWORD ms)
 	h->waiters++;
 	while (!h->signalled && gen == h->gen && h->pulses == 0 && rc != ETIMEDOUT) {
 		if (ms == INFINITE)
-			pthread_cond_wait(&h->cond, &lock);
+			pthread_cond_wait(&h->cond, &h->lock);
 		else
-			rc = pthread_cond_timedwait(&h->cond, &lock, &until);
+			rc = pthread_cond_timedwait(&h->cond, &h->lock, &until);
 	}
 	h->waiters--;
 	if (h->signalled) {
@@ -230,13 +275,13 @@ static DWORD wait_event(struct handle *h, DWORD ms)
 	return WAIT_TIMEOUT;
 }
 
-/* A process handle is signalled once the process has ended. */
+/* A process handle is signalled once the process has ended (a child started here is reaped). */
 static DWORD wait_process(struct handle *h, DWORD ms)
 {
 	struct timespec step = { 0, 10000000L };
 	DWORD waited = 0;
 
-	while (kill(h->pid, 0) == 0 || errno == EPERM) {
+	while (waitpid(h->pid, NULL, WNOHANG) != h->pid && (kill(h->pid, 0) == 0 || errno == EPERM)) {
 		if (ms != INFINITE && waited >= ms)
 			return WAIT_TIMEOUT;
 		nanosleep(&step, NULL);
@@ -252,39 +297,28 @@ DWORD WaitForSingleObject(void *handle, DWORD ms)
 
 	if (h != NULL && h->type == H_PROCESS)
 		return wait_process(h, ms);
-	pthread_mutex_lock(&lock);
 	if (!valid(h, H_EVENT))
-		ret = WAIT_FAILED;
-	else
-		ret = wait_event(h, ms);
-	pthread_mutex_unlock(&lock);
+		return WAIT_FAILED;
+	pthread_mutex_lock(&h->ev->lock);
+	ret = wait_event(h->ev, ms);
+	pthread_mutex_unlock(&h->ev->lock);
 	return ret;
 }
 
 BOOL CloseHandle(void *handle)
 {
-	struct handle *h = handle, **p;
+	struct handle *h = handle;
 
-	pthread_mutex_lock(&lock);
 	if (h == NULL || (h->type != H_EVENT && h->type != H_PROCESS)) {
-		pthread_mutex_unlock(&lock);
 		set_error(ERROR_INVALID_HANDLE);
 		return FALSE;
 	}
-	if (--h->refs == 0) {
-		for (p = &named; *p != NULL; p = &(*p)->next) {
-			if (*p == h) {
-				*p = h->next;
-				break;
-			}
-		}
-		if (h->type == H_EVENT)
-			pthread_cond_destroy(&h->cond);
-		h->type = 0;
-		free(h->name);
-		free(h);
+	if (h->fd >= 0) {
+		munmap(h->ev, sizeof *h->ev);
+		close(h->fd);
 	}
-	pthread_mutex_unlock(&lock);
+	h->type = 0;
+	free(h);
 	return TRUE;
 }
 
@@ -297,25 +331,81 @@ typedef struct {
 	DWORD dwThreadId;
 } PROCESS_INFORMATION;
 
-/* What the client starts (the browser, the upgrader, the CAB installer) does not exist on this
- * machine: the command line is reported and the call succeeds, giving the handle of a process
- * that has already ended. */
+/* A program that is on this machine (the upgrader, the client) is started under mono with this
+ * process's environment, the device path taken as a path here or in the device folder; this
+ * library's folder leads LD_LIBRARY_PATH, as the device's own libraries are found by every
+ * program. The arguments are split at spaces outside double quotes. What is not here (the browser,
+ * the CAB installer) is reported and the call succeeds, giving the handle of a process that has
+ * already ended. */
 BOOL CreateProcess(const char *image, const char *cmdLine, void *pa, void *ta, BOOL inherit, DWORD flags,
 	void *env, void *curDir, void *startInfo, PROCESS_INFORMATION *pi)
 {
+	char path[PATH_MAX], mapped[PATH_MAX], args[8192], libs[PATH_MAX * 2], *argv[64], *p, *q;
+	const char *old = getenv("LD_LIBRARY_PATH");
+	struct stat st;
 	struct handle *h;
+	Dl_info self;
+	int argc = 2, quoted;
+	size_t len;
+	pid_t pid = 0;
 
-	fprintf(stderr, "coredll CreateProcess: %s %s\n", image ? image : "", cmdLine ? cmdLine : "");
-	h = new_handle(H_EVENT);
-	if (h == NULL)
-		return FALSE;
-	h->manual = 1;
-	h->signalled = 1;
-	pthread_cond_init(&h->cond, NULL);
+	snprintf(path, sizeof path, "%s", image ? image : "");
+	for (p = path; *p; p++)
+		if (*p == '\\')
+			*p = '/';
+	if (stat(path, &st) != 0 && path[0] == '/') {
+		device_path(mapped, sizeof mapped, path + 1);
+		snprintf(path, sizeof path, "%s", mapped);
+	}
+	len = strlen(path);
+	if (stat(path, &st) != 0 || len < 4 || strcasecmp(path + len - 4, ".exe") != 0) {
+		fprintf(stderr, "coredll CreateProcess: %s %s\n", image ? image : "", cmdLine ? cmdLine : "");
+		h = new_handle(H_EVENT);
+		if (h == NULL)
+			return FALSE;
+		h->ev = &h->own;
+		init_event(h->ev, TRUE, TRUE);
+	} else {
+		argv[0] = "mono";
+		argv[1] = path;
+		snprintf(args, sizeof args, "%s", cmdLine ? cmdLine : "");
+		for (p = args; argc < 63; argc++) {
+			while (*p == ' ')
+				p++;
+			if (!*p)
+				break;
+			for (argv[argc] = q = p, quoted = 0; *p && (quoted || *p != ' '); p++)
+				if (*p == '"')
+					quoted = !quoted;
+				else
+					*q++ = *p;
+			if (*p)
+				p++;
+			*q = 0;
+		}
+		argv[argc] = NULL;
+		dladdr((void *)CreateProcess, &self);
+		snprintf(libs, sizeof libs, "%s", self.dli_fname);
+		if ((p = strrchr(libs, '/')) != NULL)
+			snprintf(p, sizeof libs - (p - libs), "%s%s", old && *old ? ":" : "", old && *old ? old : "");
+		h = new_handle(H_PROCESS);
+		if (h == NULL || (pid = fork()) < 0) {
+			free(h);
+			set_error(ERROR_NOT_ENOUGH_MEMORY);
+			return FALSE;
+		}
+		if (pid == 0) {
+			close_range(3, ~0u, 0);
+			setenv("LD_LIBRARY_PATH", libs, 1);
+			execvp("mono", argv);
+			_exit(127);
+		}
+		h->pid = pid;
+	}
 	if (pi != NULL) {
 		pi->hProcess = h;
 		pi->hThread = NULL;
-		pi->dwProcessId = 0;
+		pi->dwProcessId = (DWORD)pid;
 		pi->dwThreadId = 0;
 	}
 	set_error(0);
@@ -504,10 +594,21 @@ static int mkdirs(char *path)
 	return mkdir(path, 0755) != 0 && errno != EEXIST ? -1 : 0;
 }
 
-/* The device's special folders live under $WELRETO_DEVICE_ROOT (else ~/.welreto-device). */
+/* The device's folders (the special folders, the named events) live under $WELRETO_DEVICE_ROOT
+ * (else ~/.welreto-device). */
+static void device_path(char *buf, size_t size, const char *name)
+{
+	const char *root = getenv("WELRETO_DEVICE_ROOT"), *home = getenv("HOME");
+
+	if (root != NULL && *root)
+		snprintf(buf, size, "%s/%s", root, name);
+	else
+		snprintf(buf, size, "%s/.welreto-device/%s", home ? home : "/tmp", name);
+}
+
 BOOL SHGetSpecialFolderPath(int owner, char *path, int folder, BOOL create)
 {
-	const char *name, *root = getenv("WELRETO_DEVICE_ROOT"), *home = getenv("HOME");
+	const char *name;
 	char buf[PATH_MAX];
 	struct stat st;
 
@@ -520,10 +621,7 @@ BOOL SHGetSpecialFolderPath(int owner, char *path, int folder, BOOL create)
 		set_error(ERROR_INVALID_PARAMETER);
 		return FALSE;
 	}
-	if (root != NULL && *root)
-		snprintf(buf, sizeof buf, "%s/%s", root, name);
-	else
-		snprintf(buf, sizeof buf, "%s/.welreto-device/%s", home ? home : "/tmp", name);
+	device_path(buf, sizeof buf, name);
 	if (create ? mkdirs(buf) != 0 : stat(buf, &st) != 0) {
 		set_error(ERROR_FILE_NOT_FOUND);
 		return FALSE;
