@@ -2439,7 +2439,8 @@ namespace ValsaVio.Client
 
         internal void upgrade_started(Boolean ready) {
             UpgradeStub.SignalExit();
-            this.Exit();
+            // Called on the upgrade thread: the exit builds a view and a timer on the UI thread.
+            this.Invoke(new ClientUtil.MethodInvoker(this.Exit));
         }
 	#endregion
 
