@@ -13,10 +13,12 @@ mono stubs/server/bin/Debug/net48/WelretoServer.exe "${PORT:-18080}" &
 SERVER=$!
 trap 'kill $SERVER 2>/dev/null' EXIT
 sleep 1
+# The self-upgrade's upgrader and the client it starts again share the client's output: reading it
+# to its end ("| cat") waits for them all.
 if [ -z "$DISPLAY" ]; then
 	# The device's shell activates the program's window: matchbox, a window manager for small
 	# screens, plays it on the virtual screen.
-	xvfb-run -a -s "-screen 0 240x320x24" bash -c 'matchbox-window-manager -use_titlebar no & exec mono "$@"' - "$BIN/Welreto.exe" "$@"
+	xvfb-run -a -s "-screen 0 240x320x24" bash -c 'matchbox-window-manager -use_titlebar no & mono "$@" | cat' - "$BIN/Welreto.exe" "$@"
 else
-	mono "$BIN/Welreto.exe" "$@"
+	mono "$BIN/Welreto.exe" "$@" | cat
 fi

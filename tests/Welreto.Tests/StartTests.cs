@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
+using ValsaVio.SelfUpgrade;
 using Xunit;
 using Path = System.IO.Path;
 
@@ -104,6 +105,36 @@ namespace Welreto.Tests
 				if (!client.HasExited)
 					client.Kill();
 				Directory.Delete(device, true);
+			}
+		}
+
+		/// <summary>
+		/// The hand-over of the self-upgrade, as UpgradeStub.StartUpgradeThread starts the upgrader
+		/// (copied into the upgrade folder, through the device stand-in's CreateProcess): it signals
+		/// ready, and installs the manifest's package only after the client's exit signal. It then
+		/// starts the calling program again: here the test runner, which refuses its arguments.
+		/// </summary>
+		[Fact]
+		public void UpgraderSignalsReadyAndInstallsAfterTheClientsExit()
+		{
+			string root = Path.GetDirectoryName(Path.GetDirectoryName(UiCoreTests.FindInitialStore()));
+			string dir = Path.Combine(Path.GetTempPath(), "welreto-upgrade-" + Guid.NewGuid().ToString("N"));
+			string log = Path.Combine(dir, "Welreto Upgrade Log.txt");
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "UpgradeManifest.xml"), "<UpgradeManifest><Package name=\"Welreto_2.cab\"/></UpgradeManifest>");
+			File.WriteAllText(Path.Combine(dir, "Welreto_2.cab"), "cab");
+			File.Copy(Path.Combine(root, "Welreto/bin/Debug/net48/Welreto.Client.Upgrader.exe"), Path.Combine(dir, "Upgrader.exe"));
+			try {
+				IntPtr upgrader;
+				Assert.True(UpgradeStub.StartApp(dir + "\\Upgrader.exe", "--UpgradeSource \"" + dir + "\"", true, 30000, out upgrader), "no ready signal");
+				Thread.Sleep(1000);
+				Assert.DoesNotContain("InstallApp", File.ReadAllText(log));
+				UpgradeStub.SignalExit();
+				Assert.True(ProcessUtil.WaitForProcess(upgrader, 30000), "the upgrader did not end");
+				Assert.Contains("InstallApp(" + dir + "\\Welreto_2.cab)", File.ReadAllText(log));
+			}
+			finally {
+				Directory.Delete(dir, true);
 			}
 		}
 	}
