@@ -84,7 +84,7 @@ namespace Welreto.Tests
 		}
 
 		/// <summary>Real keys on the display, to the window that has the focus, as a user types.</summary>
-		static void Keys(params string[] args)
+		internal static void Keys(params string[] args)
 		{
 			foreach (string a in args) {
 				Process.Start("xdotool", a).WaitForExit();
@@ -126,13 +126,12 @@ namespace Welreto.Tests
 		}
 
 		[Fact]
-		public void SignInByKeysEndsInTheProgressViewAfterAWrongPassword()
+		public void SignInByKeysRetriesWhenTheServerIsDownAndEndsInTheProgressView()
 		{
 			string root, store;
 			string device = Device(out root, out store);
-			// The server stand-in on the port the shipped store names, as start.sh starts it.
-			Process server = Run("mono", "\"" + Path.Combine(root, "stubs/server/bin/Debug/net48/WelretoServer.exe") + "\" 18080", device);
 			Process client = Run("mono", "\"" + Path.Combine(root, "Welreto/bin/Debug/net48/Welreto.exe") + "\"", device);
+			Process server = null;
 			try {
 				using (TestApi api = new TestApi()) {
 					api.WaitForView("EULAView");
@@ -145,6 +144,15 @@ namespace Welreto.Tests
 					Keys("key Escape", "key 1");
 					Assert.Equal("LoginView", api.Ask("view"));
 					Keys("type demo@example.com", "key Tab", "type wrong", "key Return", "key 1");
+					// No server: "server unavailable"; its Ok leaves the focus on the form's Ok.
+					api.WaitForView("MessageView");
+					Thread.Sleep(1000);
+					Keys("key 1");
+					api.WaitForView("LoginView");
+					// The server stand-in on the port the shipped store names, as start.sh starts it.
+					server = Run("mono", "\"" + Path.Combine(root, "stubs/server/bin/Debug/net48/WelretoServer.exe") + "\" 18080", device);
+					Thread.Sleep(2000);
+					Keys("key 1");
 					api.WaitForView("MessageView");
 					Thread.Sleep(1000);
 					Keys("key 1");
@@ -155,7 +163,33 @@ namespace Welreto.Tests
 			}
 			finally {
 				client.Kill();
-				server.Kill();
+				if (server != null)
+					server.Kill();
+				Directory.Delete(device, true);
+			}
+		}
+
+		[Fact]
+		public void BrokenStoreWritesTheCrashLogAndShowsTheErrorBox()
+		{
+			string root, store;
+			string device = Device(out root, out store);
+			File.WriteAllText(Path.Combine(store, "welreto.xml"), "broken<");
+			Process client = Run("mono", "\"" + Path.Combine(root, "Welreto/bin/Debug/net48/Welreto.exe") + "\"", device);
+			try {
+				string log = Path.Combine(device, "Program Files/Welreto/Welreto Crash Log.txt");
+				for (int i = 0; i < 120 && !File.Exists(log); i++)
+					Thread.Sleep(500);
+				Assert.Contains("XmlException", File.ReadAllText(log));
+				// The error box waits for its Ok; then the program ends.
+				Thread.Sleep(2000);
+				Assert.False(client.HasExited);
+				Keys("key Return");
+				Assert.True(client.WaitForExit(30000), "the client did not exit after the error box");
+			}
+			finally {
+				if (!client.HasExited)
+					client.Kill();
 				Directory.Delete(device, true);
 			}
 		}

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using ValsaVio.Client;
@@ -79,6 +81,30 @@ namespace Welreto.Tests
 				if (f != null)
 					return f.GetValue(o);
 			}
+		}
+
+		static string MessageText { get { return Ui(() => ((Text)Field(Field(Control.ActiveView, "_node"), "_messageText")).text); } }
+
+		/// <summary>A request to the server stand-in, at the host the client's settings name.</summary>
+		static string Server(string path)
+		{
+			return new WebClient().DownloadString(ValsaVio.Client.Network.Network.HostUri + path);
+		}
+
+		[DllImport("libc")] static extern int dup(int fd);
+		[DllImport("libc")] static extern int dup2(int fd, int fd2);
+
+		/// <summary>What the native device stand-in reports on stderr while a runs.</summary>
+		static string Stderr(Action a)
+		{
+			string file = Path.GetTempFileName();
+			int saved = dup(2);
+			using (FileStream f = File.OpenWrite(file)) {
+				dup2((int)f.SafeFileHandle.DangerousGetHandle(), 2);
+				try { a(); }
+				finally { dup2(saved, 2); }
+			}
+			return File.ReadAllText(file);
 		}
 
 		static void Mouse(string handler, int x, int y)
@@ -381,6 +407,107 @@ namespace Welreto.Tests
 			Ui(() => Control.PopView());
 			Settle();
 			Assert.Equal("ZoomSpaceView", ViewName);
+		}
+
+		[Fact]
+		public void RatingAStarRecordsItForTheTile()
+		{
+			Start();
+			Home();
+			Key(Keys.D1);
+			Key(Keys.D1);
+			Key(Keys.D9);
+			Assert.True(Ui(() => Control.ActiveFullView.fullNode.RatingMenuDisplayed));
+			// The third star is preselected; up moves to the fourth, Enter rates with it.
+			Key(Keys.Up);
+			Key(Keys.Enter);
+			WaitFor(() => !Control.ActiveFullView.fullNode.RatingMenuDisplayed, "the rating menu to close");
+			Assert.Equal("3", Ui(() => ClientStore._Root.OpenKey("system/metrics/feedback/welcome/tile-rating").Value));
+			Key(Keys.Z);
+			Key(Keys.D5);
+		}
+
+		[Fact]
+		public void SendingATileByKeysReachesTheServerAndConfirms()
+		{
+			Start();
+			Home();
+			int before = int.Parse(Server("GetMessage/zz1001/Count").Trim());
+			Key(Keys.D1);
+			Key(Keys.D1);
+			Key(Keys.D6);
+			Assert.Equal("DialogView", ViewName);
+			// The address edits at once; Enter moves to the message, Enter to Send, Enter sends.
+			StartTests.Keys("type friend@example.com", "key Return", "key Return", "key Return");
+			WaitFor(() => Control.ActiveView is MessageView && ((Text)Field(Field(Control.ActiveView, "_node"), "_messageText")).text == "The Tile has been sent", "the confirmation");
+			Assert.Equal(before + 1, int.Parse(Server("GetMessage/zz1001/Count").Trim()));
+			Key(Keys.D1);
+			Key(Keys.Z);
+			Key(Keys.D5);
+		}
+
+		[Fact]
+		public void SplitTileShowsItsAdAndSponsorLaunchesTheAdsUrl()
+		{
+			Start();
+			Home();
+			Key(Keys.D1);
+			// The full view takes the ad that is there when it opens: the image comes from the
+			// server (AdManifest, AdImage) after the start.
+			FullNode full = null;
+			for (int i = 0; i < 30 && (full == null || Ui(() => ((ValsaVio.Client.Image)full.MMANode).ZZBitmap.Width) == 0); i++) {
+				if (full != null)
+					Key(Keys.Z);
+				Thread.Sleep(1000);
+				Key(Keys.D1);
+				full = Ui(() => Control.ActiveFullView.fullNode);
+			}
+			Assert.True(Ui(() => ((ValsaVio.Client.Image)full.MMANode).ZZBitmap.Width) > 0, "no ad image");
+			string url = Ui(() => full.MMAURL);
+			string reported = Stderr(() => Key(Keys.D7));
+			Assert.Contains("CreateProcess: iexplore.exe", reported);
+			Assert.Contains(url, reported);
+			Key(Keys.Z);
+			Key(Keys.D5);
+		}
+
+		[Fact]
+		public void WeatherSyncTreeLandsInItsStoreAndShowsInItsCanvas()
+		{
+			Start();
+			Tile weather = Ui(() => Control._tiles[3]);
+			Text sky = Ui(() => (Text)weather.fullCanvas.ChildrenReference.Find(c => c is Text && ((Text)c).storePath == "forecast/sky"));
+			// The tree's own step, without waiting out its shelf life.
+			Ui(() => weather.GetSyncTreeById("forecast")).TimeToService = TimeSpan.Zero;
+			WaitFor(() => (string)weather.Store.getNode("store/forecast/sky").value != "waiting for the server", "the sync tree");
+			WaitFor(() => sky.text == (string)weather.Store.getNode("store/forecast/sky").value, "the canvas to show it");
+		}
+
+		[Fact]
+		public void UpgradePackageOnTheServerIsFetchedAndOffersInstallOrClose()
+		{
+			Start();
+			Home();
+			string upgrade = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(FindInitialStore())), "stubs/server/bin/Debug/net48/upgrade");
+			Directory.CreateDirectory(upgrade);
+			File.WriteAllText(Path.Combine(upgrade, "Welreto_2.cab"), "cab");
+			try {
+				// The manager's own steps (manifest, then package) without its 300 s period.
+				ValsaVio.Client.Network.PeriodicServiceBase manager = (ValsaVio.Client.Network.PeriodicServiceBase)typeof(ValsaVio.Client.Network.UpgradeManager).GetField("_StaticInstance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				for (int i = 0; i < 20 && !Ui(() => Control.ActiveView is MessageView); i++) {
+					manager.TimeToService = TimeSpan.Zero;
+					Thread.Sleep(1000);
+				}
+				Settle();
+				Assert.Equal("MessageView", ViewName);
+				Assert.Contains("Welreto_2.cab", MessageText);
+				Assert.True(File.Exists(Path.Combine((string)Ui(() => ClientStore._Root.OpenKey("/upgrade/location").Value), "Welreto_2.cab")));
+			}
+			finally {
+				File.Delete(Path.Combine(upgrade, "Welreto_2.cab"));
+				Ui(() => Control.PopView());
+				Settle();
+			}
 		}
 	}
 }
