@@ -89,8 +89,8 @@ namespace ValsaVio.Client
 		/// </summary>
 		internal void _RotateAd(IStorageProvider qEntry)
 		{
-			// Saved first so enqueue_ad_rotation or LoadAd can dequeue this same entry before
-			// scheduling a new one.
+			// Saved first so enqueue_ad_rotation or UnloadAd can dequeue this same entry before
+			// a new one is scheduled.
 			_qEntry = qEntry;
 			
 			if (_fn.MMANode.hasFocus)
@@ -114,6 +114,7 @@ namespace ValsaVio.Client
             	// stay queued.
             	if (_qEntry != null)
 	            			ThreadManager.UIProcessQueue.DequeueItem (_qEntry);
+            	_qEntry = null;
             			
                 if (!isInitialized)
                 {
@@ -216,6 +217,7 @@ namespace ValsaVio.Client
             {
             	if (_qEntry != null)
 	            			ThreadManager.UIProcessQueue.DequeueItem (_qEntry);
+            	_qEntry = null;
 	            			
                 if (!isInitialized)
                 {

@@ -594,7 +594,7 @@ namespace ValsaVio.Client.AdServer {
 			bitmap_node.Value = new ZZBitmap(image_path, defaultImageToUse);
 
 			// reset the hint so that it looks to the right place
-			string[] tokens = image_path.Split('\\');
+			string[] tokens = image_path.Split('\\', '/');
 			string filename = tokens[tokens.Length - 1];
 
 			string new_hint = "ads/images/" + filename;
