@@ -452,16 +452,18 @@ namespace Welreto.Tests
 			Start();
 			Home();
 			Key(Keys.D1);
-			// The full view takes the ad that is there when it opens: the image comes from the
-			// server (AdManifest, AdImage) after the start.
-			FullNode full = null;
-			for (int i = 0; i < 30 && (full == null || Ui(() => ((ValsaVio.Client.Image)full.MMANode).ZZBitmap.Width) == 0); i++) {
-				if (full != null)
-					Key(Keys.Z);
+			Key(Keys.D1);
+			// The full view takes the ad that is there when it opens: the server's (AdManifest,
+			// AdImage) comes in a sync round after the start; until then the default ad.
+			FullNode full = Ui(() => Control.ActiveFullView.fullNode);
+			Func<bool> served = () => full.MMAURL != null && full.MMAURL.StartsWith(ValsaVio.Client.Network.Network.HostUri);
+			for (int i = 0; i < 40 && !Ui(served); i++) {
+				Key(Keys.Z);
 				Thread.Sleep(1000);
 				Key(Keys.D1);
 				full = Ui(() => Control.ActiveFullView.fullNode);
 			}
+			Assert.True(Ui(served), "no ad from the server");
 			Assert.True(Ui(() => ((ValsaVio.Client.Image)full.MMANode).ZZBitmap.Width) > 0, "no ad image");
 			string url = Ui(() => full.MMAURL);
 			string reported = Stderr(() => Key(Keys.D7));
