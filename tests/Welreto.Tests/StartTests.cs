@@ -83,6 +83,12 @@ namespace Welreto.Tests
 			return device;
 		}
 
+		/// <summary>A program of the build under mono, as start.sh starts it.</summary>
+		static Process Mono(string root, string program, string device)
+		{
+			return Run("mono", "\"" + Path.Combine(root, program) + "\"", device);
+		}
+
 		/// <summary>Real keys on the display, to the window that has the focus, as a user types.</summary>
 		internal static void Keys(params string[] args)
 		{
@@ -99,7 +105,7 @@ namespace Welreto.Tests
 			string device = Device(out root, out store);
 			DateTime copied = File.GetLastWriteTimeUtc(Path.Combine(store, "welreto.xml"));
 
-			Process client = Run("mono", "\"" + Path.Combine(root, "Welreto/bin/Debug/net48/Welreto.exe") + "\"", device);
+			Process client = Mono(root, "Welreto/bin/Debug/net48/Welreto.exe", device);
 			try {
 				using (TestApi api = new TestApi()) {
 					api.WaitForView("EULAView");
@@ -130,7 +136,7 @@ namespace Welreto.Tests
 		{
 			string root, store;
 			string device = Device(out root, out store);
-			Process client = Run("mono", "\"" + Path.Combine(root, "Welreto/bin/Debug/net48/Welreto.exe") + "\"", device);
+			Process client = Mono(root, "Welreto/bin/Debug/net48/Welreto.exe", device);
 			Process server = null;
 			try {
 				using (TestApi api = new TestApi()) {
@@ -149,8 +155,8 @@ namespace Welreto.Tests
 					Thread.Sleep(1000);
 					Keys("key 1");
 					api.WaitForView("LoginView");
-					// The server stand-in on the port the shipped store names, as start.sh starts it.
-					server = Run("mono", "\"" + Path.Combine(root, "stubs/server/bin/Debug/net48/WelretoServer.exe") + "\" 18080", device);
+					// The server stand-in, on its default port, which the shipped store names, as start.sh starts it.
+					server = Mono(root, "stubs/server/bin/Debug/net48/WelretoServer.exe", device);
 					Thread.Sleep(2000);
 					Keys("key 1");
 					api.WaitForView("MessageView");
@@ -175,7 +181,7 @@ namespace Welreto.Tests
 			string root, store;
 			string device = Device(out root, out store);
 			File.WriteAllText(Path.Combine(store, "welreto.xml"), "broken<");
-			Process client = Run("mono", "\"" + Path.Combine(root, "Welreto/bin/Debug/net48/Welreto.exe") + "\"", device);
+			Process client = Mono(root, "Welreto/bin/Debug/net48/Welreto.exe", device);
 			try {
 				string log = Path.Combine(device, "Program Files/Welreto/Welreto Crash Log.txt");
 				for (int i = 0; i < 120 && !File.Exists(log); i++)
