@@ -335,8 +335,12 @@ namespace GARREREN.LORRILIO.PocketPiccolo {
 			RepaintFrom(bounds, this);
 		}
 
-		/// <summary>Passes the damage up to the root, which invalidates its canvases.</summary>
+		/// <summary>
+		/// Passes the damage up to the root, which invalidates its canvases; a change below a node
+		/// drops its cached picture, which no longer shows its subtree.
+		/// </summary>
 		public virtual void RepaintFrom(RectangleF bounds, PNode childOrThis) {
+			if (childOrThis != this) ClearCachedRepresentation();
 			if (parent != null) parent.RepaintFrom(LocalToParent(bounds), this);
 		}
 		#endregion

@@ -229,6 +229,39 @@ namespace Welreto.Tests
 			Assert.Equal(screen.Width / 2, Ui(() => (int)(Control.ZeroMenu.X + Control.ZeroMenu.width / 2)));
 		}
 
+		/// <summary>The picture on the screen, as the test API's screenshot takes it.</summary>
+		static System.Drawing.Bitmap Screen()
+		{
+			return Ui(() => new System.Drawing.Bitmap(Control.Camera.ToImage(Control.Width, Control.Height)));
+		}
+
+		static bool SamePicture(System.Drawing.Bitmap a, System.Drawing.Bitmap b)
+		{
+			for (int x = 0; x < a.Width; x++)
+				for (int y = 0; y < a.Height; y++)
+					if (a.GetPixel(x, y) != b.GetPixel(x, y))
+						return false;
+			return true;
+		}
+
+		[Fact]
+		public void ZoomSpaceFocusShowsAfterAZoneIsOpenedAndLeft()
+		{
+			Start();
+			Home();
+			// The zone view caches the zoom space's picture; what changes after must still show.
+			StartTests.Keys("key 1");
+			WaitFor(() => Control.ActiveView is ZoneView && !UIWorkQueue.Instance.Contains("cache_zsl"), "zone 1 and its caching");
+			StartTests.Keys("key Escape");
+			WaitFor(() => Control.ActiveView is ZoomSpaceView, "the zoom space");
+			Settle();
+			System.Drawing.Bitmap before = Screen();
+			StartTests.Keys("key Right");
+			WaitFor(() => ((ZoomSpaceView)Control.ActiveView).CurrentZoneNum == 2, "the focus on zone 2");
+			Settle();
+			Assert.False(SamePicture(before, Screen()), "the focus moved, the picture did not");
+		}
+
 		[Fact]
 		public void ZoneOpensFromTheZoomSpaceMovesAndZoomsBackOut()
 		{
@@ -329,14 +362,14 @@ namespace Welreto.Tests
 			Ui(() => {
 				int interval;
 				progress.Messages = Control.GetProgressMessages(out interval);
-				progress.RotateInterval = 100;
-				progress.RotateMessages = true;
 				Control.PushView(progress);
 			});
 			Settle();
 			Assert.Equal("ProgressView", ViewName);
 			string first = Ui(() => ((Text)Field(Field(progress, "_node"), "_messageText")).text);
 			Assert.Equal("Loading your tiles.", first);
+			// The rotation starts only once the first message is read, so a slow step can't skip it.
+			Ui(() => { progress.RotateInterval = 100; progress.RotateMessages = true; });
 			WaitFor(() => ((Text)Field(Field(progress, "_node"), "_messageText")).text != first, "the next message");
 			Escape();
 			Assert.Equal("ProgressView", ViewName);
