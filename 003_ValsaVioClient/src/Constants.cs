@@ -664,7 +664,7 @@ namespace ValsaVio.Client
             COLOR_WHITE = Color.White;
             COLOR_GREY = Color.Gray;
             COLOR_BLACK = Color.Black;
-            ZERO_MENU_BACKGROUND_COLOR = Color.White;
+            ZERO_MENU_BACKGROUND_COLOR = Color.Black;
             ZERO_MENU_BAR_GREEN3 = Color.FromArgb(45, 138, 62);
             ZERO_MENU_BOX_GREEN3 = Color.FromArgb(200, 235, 205);
             ZERO_MENU_BOX_GREY3 = Color.FromArgb(225, 225, 225);

@@ -158,7 +158,7 @@ namespace ValsaVio.Client
             {
                 // Pan is measured before and after the toggle because opening or closing a
                 // category moves the node positions; the camera scrolls only when the pan actually
-                // changes.
+                // changes; the scroll lock and the highlight follow the current node either way.
                 float cur_pan = canvasPanned();
 
                 _gallery.OnClick(node);
@@ -168,12 +168,11 @@ namespace ValsaVio.Client
                 if (cur_pan != new_pan)
                 {
                     OnGalleryScroll(new_pan);
-
-                    if (_scrolling_locked)
-                        if (!lockScrolling())
-                            _scrolling_locked = false;
-                    selectNode();
                 }
+                if (_scrolling_locked)
+                    if (!lockScrolling())
+                        _scrolling_locked = false;
+                selectNode();
                 if (onGalleryResize != null)
                     onGalleryResize(new ClientEventArgs(null));
             }

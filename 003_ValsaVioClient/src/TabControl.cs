@@ -200,6 +200,7 @@ namespace ValsaVio.Client
 				{
 					list.RemoveCenterRect();
 					list.AddEmptyListMsg();
+					list.HideMessageText();
 				}
 			}
 		}

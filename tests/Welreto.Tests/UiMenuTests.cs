@@ -189,6 +189,28 @@ namespace Welreto.Tests
 		}
 
 		[Fact]
+		public void AddTile_EnterOnACategoryPutsTheHighlightOnItsRow()
+		{
+			OpenMenu(TabControl.ADD_TILE_TAB);
+			GalleryCanvas canvas = (GalleryCanvas)Field(CurrentTab, "_scrollingCanvas");
+			GalleryIterator it = Ui(() => GalleryBuilder.getInstance().getGallery().Root.getIterator());
+			while (Ui(() => it.clone().MovePrev()))
+				Key(Keys.Up);
+			if (Ui(() => it.Current.Collapsed))
+				Key(Keys.Right);
+			// Down to the last category, then Enter: it opens, and the first one closes above it.
+			while (Ui(() => it.clone().MoveNext()))
+				Key(Keys.Down);
+			Key(Keys.Enter);
+			Assert.True(Ui(() => it.Current.Category && it.Current.Expanded));
+			ValsaVio.Client.Path highlight = (ValsaVio.Client.Path)Field(canvas, "_highlight");
+			Drawable row = Ui(() => it.Current.getDrawable());
+			Drawable gallery = (Drawable)Field(canvas, "_galleryDrawable");
+			Assert.Equal(Ui(() => row.y + gallery.OffsetY), Ui(() => highlight.y));
+			CloseMenu();
+		}
+
+		[Fact]
 		public void AddTile_SearchShowsTheMatchesOrNoTilesFound()
 		{
 			OpenMenu(TabControl.ADD_TILE_TAB);
@@ -235,6 +257,28 @@ namespace Welreto.Tests
 			Assert.DoesNotContain(id, Ui(() => ListValues("conversations/inbox-list")));
 			Assert.Contains(id, Ui(() => ListValues("conversations/deleted-list")));
 			Assert.Contains(id, Ui(() => MessageIds((TileListCanvas)Tab(TabControl.DELETED_TAB).ScrollingCanvas)));
+			CloseMenu();
+		}
+
+		static int BackgroundOf(Canvas canvas)
+		{
+			return Ui(() => ((System.Drawing.SolidBrush)canvas.Brush).Color.ToArgb());
+		}
+
+		[Fact]
+		public void ZeroMenu_SearchLabelAndInboxMessageStandOutFromTheirCanvas()
+		{
+			string id = AddInboxMessage("colourtest", "clock");
+			OpenMenu(TabControl.INBOX_TAB);
+			Canvas search = (Canvas)Field(Tab(TabControl.ADD_TILE_TAB), "_searchCanvas");
+			Text label = Ui(() => (Text)((Group)search.ChildrenReference.Find(c => c is Group)).ChildrenReference.Find(c => c is Text));
+			Assert.Equal("Search", Ui(() => label.text));
+			Assert.NotEqual(BackgroundOf(search), Ui(() => label.textColor.NativeColor.ToArgb()));
+			TileListCanvas list = (TileListCanvas)CurrentTab.ScrollingCanvas;
+			SelectListItem(list, id);
+			Text message = (Text)Field(list, "_messageText");
+			Assert.Equal("Try this", Ui(() => message.text));
+			Assert.NotEqual(BackgroundOf((Canvas)Field(list, "_messageCanvas")), Ui(() => message.textColor.NativeColor.ToArgb()));
 			CloseMenu();
 		}
 
