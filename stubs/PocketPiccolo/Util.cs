@@ -146,9 +146,12 @@ namespace GARREREN.LORRILIO.PocketPiccolo.Util {
 			return a.IntersectsWith(b);
 		}
 
-		/// <summary>Size of the text as Graphics2D.DrawString draws it.</summary>
+		/// <summary>
+		/// Size of the text as Graphics2D.DrawString draws it, trailing spaces included: they
+		/// part the text from what is laid out after it ("or " before a link).
+		/// </summary>
 		public static SizeF MeasureString(Graphics g, string text, Font font) {
-			return g.MeasureString(text, font);
+			return g.MeasureString(text, font, System.Drawing.PointF.Empty, new StringFormat(StringFormatFlags.MeasureTrailingSpaces));
 		}
 	}
 

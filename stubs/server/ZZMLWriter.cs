@@ -116,7 +116,7 @@ namespace Welreto.Server
 						Str(Attr(e, p));
 					Color(Attr(e, "textColor"));
 					Color(Attr(e, "disabledTextColor"));
-					Short(1);	// centred content
+					Short(3);	// the label centred over the image (the client reads its ContentAlignment.imageUnderTextCenter)
 					Byte(1);	// enabled
 					Byte(0);	// not selected
 					Str(Attr(e, "font") ?? "Tahoma");

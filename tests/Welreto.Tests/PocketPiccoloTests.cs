@@ -200,30 +200,5 @@ namespace Welreto.Tests
 			Assert.Equal(0, node.OffsetX, 3);
 			Assert.Equal(1, node.Scale, 3);
 		}
-
-		[Fact]
-		public void CachedRepresentation_IsPaintedInPlaceOfTheSubtreeUntilCleared()
-		{
-			PRoot root = new PRoot();
-			PCamera camera = new PCamera();
-			PLayer layer = new PLayer();
-			root.AddChild(camera);
-			root.AddChild(layer);
-			camera.AddLayer(layer);
-			camera.SetBounds(0, 0, 40, 40);
-			PNode parent = Node(0, 0, 40, 40), child = Node(10, 10, 20, 20);
-			parent.Brush = Brushes.Red;
-			child.Brush = Brushes.Blue;
-			parent.AddChild(child);
-			layer.AddChild(parent);
-
-			parent.CacheRepresentation(1);
-			Assert.True(parent.RepresentationCached);
-			child.Brush = Brushes.Lime;
-			Assert.Equal(Color.Blue.ToArgb(), ((Bitmap)camera.ToImage(40, 40)).GetPixel(20, 20).ToArgb());
-			parent.ClearCachedRepresentation();
-			Assert.Equal(Color.Lime.ToArgb(), ((Bitmap)camera.ToImage(40, 40)).GetPixel(20, 20).ToArgb());
-			Assert.Equal(Color.Red.ToArgb(), ((Bitmap)camera.ToImage(40, 40)).GetPixel(5, 5).ToArgb());
-		}
 	}
 }

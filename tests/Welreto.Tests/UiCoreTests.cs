@@ -480,6 +480,27 @@ namespace Welreto.Tests
 		}
 
 		[Fact]
+		public void SendDialogKeepsTheSpaceBetweenOrAndTheContactsLink()
+		{
+			Start();
+			Home();
+			Key(Keys.D1);
+			Key(Keys.D1);
+			Key(Keys.D6);
+			Assert.Equal("DialogView", ViewName);
+			// "or " and the link, side by side in a horizontal group: the link starts past the space.
+			Canvas canvas = (Canvas)Field(Control, "_p2pCanvas");
+			Text or = Ui(() => (Text)canvas.ChildrenReference.Find(c => c is Group && c.ChildrenCount == 2 && c.ChildrenReference[0] is Text).ChildrenReference[0]);
+			Text link = Ui(() => (Text)or.Parent.ChildrenReference[1]);
+			Assert.Equal("or ", Ui(() => or.text));
+			Assert.True(Ui(() => link.X - or.X > ClientUtil.MeasureString("or", or.font.NativeFont).Width), "the link starts at the end of \"or\"");
+			// The address edits at once: Escape ends it, Escape again closes the dialog.
+			StartTests.Keys("key Escape", "key Escape");
+			WaitFor(() => !(Control.ActiveView is DialogView), "the dialog to close");
+			Settle();
+		}
+
+		[Fact]
 		public void SplitTileShowsItsAdAndSponsorLaunchesTheAdsUrl()
 		{
 			Start();
