@@ -151,7 +151,7 @@ namespace Welreto.Server
 				case "synctree": return SyncTree(path, request);
 				case "admanifest": return AdManifest(request);
 				case "adimage": return AdImage(q("IMAGEURL"));
-				case "banner": return new Reply("image/png", SampleTiles.Png(100, 20, "#336699", path.Length > 1 ? Uri.UnescapeDataString(path[1]) : "", "#FFFFFF"));
+				case "banner": return new Reply("image/png", SampleTiles.Png(60, 20, "#336699", path.Length > 1 ? Uri.UnescapeDataString(path[1]) : "", "#FFFFFF"));
 				case "reportmetrics": return Metrics(request);
 				case "clientupgrade": return Upgrade();
 			}
