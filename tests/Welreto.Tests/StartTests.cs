@@ -26,6 +26,21 @@ namespace Welreto.Tests
 			return Process.Start(info);
 		}
 
+		/// <summary>A connection to a program's port on this machine, once it listens.</summary>
+		static TcpClient Connect(int port)
+		{
+			for (int i = 0; ; i++) {
+				try {
+					return new TcpClient("127.0.0.1", port);
+				}
+				catch (SocketException) {
+					if (i == 120)
+						throw;
+					Thread.Sleep(500);
+				}
+			}
+		}
+
 		class TestApi : IDisposable
 		{
 			TcpClient _client;
@@ -34,16 +49,7 @@ namespace Welreto.Tests
 
 			public TestApi()
 			{
-				for (int i = 0; _client == null; i++) {
-					try {
-						_client = new TcpClient("127.0.0.1", 9090);
-					}
-					catch (SocketException) {
-						if (i == 120)
-							throw;
-						Thread.Sleep(500);
-					}
-				}
+				_client = Connect(9090);
 				_reader = new StreamReader(_client.GetStream());
 				_writer = new StreamWriter(_client.GetStream());
 				_writer.AutoFlush = true;
@@ -157,7 +163,7 @@ namespace Welreto.Tests
 					api.WaitForView("LoginView");
 					// The server stand-in, on its default port, which the shipped store names, as start.sh starts it.
 					server = Mono(root, "stubs/server/bin/Debug/net48/WelretoServer.exe", device);
-					Thread.Sleep(2000);
+					Connect(18080).Close();
 					Keys("key 1");
 					api.WaitForView("MessageView");
 					Thread.Sleep(1000);
@@ -188,7 +194,8 @@ namespace Welreto.Tests
 					Thread.Sleep(500);
 				Assert.Contains("XmlException", File.ReadAllText(log));
 				// The error box waits for its Ok; then the program ends.
-				Thread.Sleep(2000);
+				Process box = Process.Start("xdotool", "search --sync --onlyvisible --name \"Welreto Internal Error\"");
+				Assert.True(box.WaitForExit(60000), "no error box");
 				Assert.False(client.HasExited);
 				Keys("key Return");
 				Assert.True(client.WaitForExit(30000), "the client did not exit after the error box");
