@@ -135,7 +135,7 @@ namespace ValsaVio.Test.Client {
                 // The screenshot is rendered on the UI thread because the canvas belongs to that
                 // thread.
                 if (_InvokeRequired) {
-                    returnObj = _mainForm.Invoke(new EventHandler(HandleEvent_GetScreenshot));
+                    _mainForm.Invoke(new EventHandler(HandleEvent_GetScreenshot));
                     return (Image)returnObj;
                 }
                 else {
@@ -338,7 +338,9 @@ namespace ValsaVio.Test.Client {
         #endregion
 
         private void _ProcessEvents() {
-            for (int tries = 100; 0 < tries; --tries) {
+            while (!_terminate) {
+                if (0 == _eventsQueue.Count)
+                    _wakeupEvent.Wait(_THREAD_TIMEOUT);
                 while (0 < _eventsQueue.Count) {
                     FiredEvent fired;
                     lock (_eventsQueue) {
