@@ -432,9 +432,9 @@ namespace ValsaVio.Test.Client
 		/// </summary>
 		private void _ProcessEvents()
 		{
-			// At most 100 passes. Each pass drains whatever is queued, and a pass over an empty
-			// queue ends at once.
-			for (int n = 100; 0 < n; --n)
+			// Runs until Stop. Each pass drains whatever is queued, then waits for the next
+			// wakeup or the timeout.
+			while (!_terminate)
 			{
 				while (0 < _eventsQueue.Count)
 				{
@@ -475,6 +475,9 @@ namespace ValsaVio.Test.Client
 						break;
 					}
 				}
+
+				if (!_terminate)
+					_wakeupEvent.Wait(_THREAD_TIMEOUT);
 			}
 		}
 		#endregion // Handling Events
