@@ -65,7 +65,7 @@ namespace ValsaVio.Test.Client
 
 			_testAPI = new ClientTestAPI(_mainForm);
 
-			string baseDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+			string baseDirectory = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 			// The first type with a parameterless constructor in the first matching file wins.
 			foreach (string filename in Directory.GetFiles(baseDirectory, "Welreto.Test.Client*.dll"))
 			{
