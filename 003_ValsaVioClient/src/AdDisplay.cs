@@ -122,6 +122,11 @@ namespace ValsaVio.Client
                     if (singleton_ad_display == null) return;
                     if (!singleton_ad_display.ad_service.IsRunning)
                         singleton_ad_display.ad_service.StartService();
+                    if (singleton_ad_display.isInitialized && singleton_ad_display != this)
+                    {
+                        singleton_ad_display.LoadAd(ref fn);
+                        return;
+                    }
                 }
 
                 try
