@@ -273,7 +273,8 @@ namespace ValsaVio.Client
                     _node.Focus = (_clear_results.parent == null) ? _scrollingCanvas : _clear_button;
                     break;
                 case "clear-button":
-                    _node.Focus = _scrollingCanvas;
+                    if (_no_tiles_text.parent == null)
+                        _node.Focus = _scrollingCanvas;
                     break;
                 case "scrolling-canvas":
                     ((GalleryCanvas)_scrollingCanvas).MoveDown();
