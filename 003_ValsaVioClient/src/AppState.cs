@@ -89,6 +89,7 @@ namespace ValsaVio.Client
 			{
 				set 
 				{
+					lock (this)
 					if( value.Equals(true) )
 						_State |= WelretoStateMachine.WelretoState.ForceActive;
 					else
@@ -104,6 +105,7 @@ namespace ValsaVio.Client
 			{
 				set 
 				{
+					lock (this)
 					if( value.Equals(true) )
 						_State |= WelretoStateMachine.WelretoState.ControlHasFocus;
 					else
@@ -119,6 +121,7 @@ namespace ValsaVio.Client
 			{
 				set
 				{
+					lock (this)
 					if( value.Equals(true) )
 						_State |= WelretoStateMachine.WelretoState.FormActive;
 					else
@@ -134,6 +137,7 @@ namespace ValsaVio.Client
             {
                 set
                 {
+                    lock (this)
                     if (value.Equals(true))
                         _State |= WelretoStateMachine.WelretoState.SessionActive;
                     else
@@ -149,6 +153,7 @@ namespace ValsaVio.Client
 			{
 				set
 				{
+					lock (this)
 					if( value.Equals(true) )
 						_State |= WelretoStateMachine.WelretoState.TileActive;
 					else
