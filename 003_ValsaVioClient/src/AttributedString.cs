@@ -51,7 +51,7 @@ namespace ValsaVio.Client
 								 object value)
 		{
 			// Covers the whole string, inclusive of the last character; a one-character string
-			// fails the end > start check in the overload below.
+			// gives a single-character range, which the overload below accepts.
 			AddAttribute(attribute, value, 0, str.Length - 1);
 		}
 
@@ -64,8 +64,8 @@ namespace ValsaVio.Client
 		{
 			// make sure we're dealing with something logical
 			CONSTRAINT.REQUIRE(attribute != null, "Can't have a null attribute");
-			// Stricter than AddAttributes, which allows end equal to start for a single character.
-			CONSTRAINT.REQUIRE(end > start, "Start must be less than end.");
+			// Like AddAttributes, allows end equal to start for a single character.
+			CONSTRAINT.REQUIRE(end >= start, "Start must not be greater than end.");
 
 			HybridDictionary dict = new HybridDictionary();
 
