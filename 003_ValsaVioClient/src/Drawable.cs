@@ -582,11 +582,11 @@ namespace ValsaVio.Client {
         if (theid!=null)
           c.IDTable.Remove(theid.ToLower());
         
-        c.SetFocusAfterUse(this, null);
-        c.SetLeftFocusId(this, null);
-        c.SetRightFocusId(this, null);
-        c.SetUpFocusId(this, null);
-        c.SetDownFocusId(this, null);
+        c.SetFocusAfterUse(drawable, null);
+        c.SetLeftFocusId(drawable, null);
+        c.SetRightFocusId(drawable, null);
+        c.SetUpFocusId(drawable, null);
+        c.SetDownFocusId(drawable, null);
 
         //Remove from tables for children as well
         foreach (PNode node in drawable) 
@@ -1060,7 +1060,7 @@ namespace ValsaVio.Client {
               offsetX += d.width;
             }
         }
-        SetBounds(X, Y, offsetX-X+marginRight, marginTop+maxHeight+marginBottom);
+        SetBounds(X, Y, offsetX+marginRight, marginTop+maxHeight+marginBottom);
         break;
       case Layout.flow:
         float offsetXf = marginLeft;
