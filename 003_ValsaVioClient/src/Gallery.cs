@@ -74,12 +74,20 @@ namespace ValsaVio.Client
 
         /// <summary>
         /// The query is used as a regular expression, not as literal text, so characters such as
-        /// '.' or '*' change what matches and a malformed pattern throws when the Regex is built.
+        /// '.' or '*' change what matches; a malformed pattern is matched as literal text.
         /// </summary>
         protected bool prune(string query)
         {
             bool draw_needed = false;
-            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(query, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            System.Text.RegularExpressions.Regex regex;
+            try
+            {
+                regex = new System.Text.RegularExpressions.Regex(query, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            }
+            catch (System.ArgumentException)
+            {
+                regex = new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(query), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            }
             GalleryNode curr_category = null;
             foreach (GalleryNode node in _gallery_list)
             {

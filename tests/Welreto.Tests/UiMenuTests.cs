@@ -49,7 +49,7 @@ namespace Welreto.Tests
 
 			Assert.False(gallery.Search("pizza"));
 			Assert.True(food.Pruned && news.Pruned && yelp.Pruned && menu.Pruned && wire.Pruned);
-			Assert.ThrowsAny<ArgumentException>(() => gallery.Search("(night"));
+			Assert.False(gallery.Search("(night"));
 		}
 
 		[Fact]
