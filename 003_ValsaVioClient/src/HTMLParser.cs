@@ -249,7 +249,7 @@ namespace ValsaVio.Client
           {
              AttributeRange attrRange = (AttributeRange) attributeRanges[i];
              if (attrRange.attributes.Contains(attr))
-                if (value == null || attrRange.attributes[attr] == value) {
+                if (value == null || object.Equals(attrRange.attributes[attr], value)) {
                     attrRange.endIndex = endRange;
                     return false;
                 }
