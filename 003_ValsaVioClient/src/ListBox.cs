@@ -342,9 +342,8 @@ namespace ValsaVio.Client
             bool ignoreEvent = false;
             if (PlatformDetector.Platform != Platform.Win32NT)
             {
-                // This reads _listView before the null checks below, so it needs the list to
-                // exist.
-                ListView.ListViewItemCollection lview_items = _listView.Items;
+                // The items are null until the list exists; the cases below rebuild it first.
+                ListView.ListViewItemCollection lview_items = _listView != null ? _listView.Items : null;
 
                 switch (e.KeyCode)
                 {
@@ -359,7 +358,8 @@ namespace ValsaVio.Client
                                 inKeyHandler = true;
                                 if (_listView == null)
                                     UpdateSuggestion();
-                                if (lview_items.Count > 0)
+                                if (_listView != null) lview_items = _listView.Items;
+                                if (lview_items != null && lview_items.Count > 0)
                                 {
                                     ListViewItem lvi = lview_items[lview_items.Count - 1];
                                     lvi.Focused = true;
@@ -377,7 +377,8 @@ namespace ValsaVio.Client
                                 inKeyHandler = true;
                                 if (_listView == null)
                                     UpdateSuggestion();
-                                if (lview_items.Count > 0)
+                                if (_listView != null) lview_items = _listView.Items;
+                                if (lview_items != null && lview_items.Count > 0)
                                 {
                                     ListViewItem lvi = lview_items[0];
                                     lvi.Focused = true;
@@ -445,9 +446,10 @@ namespace ValsaVio.Client
                 {
                     // A 1x1 bitmap gives a Graphics to measure text with.
                     Bitmap bogusBitmap = new Bitmap(1, 1); // dont ask.
+                    Graphics measureGraphics = Graphics.FromImage(bogusBitmap);
                     float w = 0.0f;
                     float h = _dropdownImage.Height;
-                    SizeF measure = GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bogusBitmap),
+                    SizeF measure = GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(measureGraphics,
                         text, font.NativeFont);
                     w = measure.Width;
                     h = measure.Height > h ? measure.Height : h;
@@ -456,11 +458,14 @@ namespace ValsaVio.Client
                     // text. The height is never less than the arrow image.
                     foreach (string item in _items)
                     {
-                        measure = GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bogusBitmap),
+                        measure = GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(measureGraphics,
                             item, font.NativeFont);
                         w = measure.Width > w ? measure.Width : w;
                         h = measure.Height > h ? measure.Height : h;
                     }
+
+                    measureGraphics.Dispose();
+                    bogusBitmap.Dispose();
 
                     w = w + 6; // Padding on the left and right
                     
