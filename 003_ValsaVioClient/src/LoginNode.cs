@@ -174,10 +174,23 @@ namespace ValsaVio.Client
             }
 
             Text passwdText = args.sender as Text;
-            if((passwdText.text != _passwordPrompt) && (passwdText.text != new string('*', passwdText.text.Length)))
+            if(passwdText.text != _passwordPrompt)
             {
-                _password = passwdText.text;
-                passwdText.text = new string('*', _password.Length);
+                string oldPassword = (_password == _passwordPrompt) ? string.Empty : _password;
+                char[] chars = passwdText.text.ToCharArray();
+                for(int i = 0; i < chars.Length; i++)
+                {
+                    if((chars[i] == '*') && (i < oldPassword.Length))
+                    {
+                        chars[i] = oldPassword[i];
+                    }
+                }
+                _password = new string(chars);
+                string masked = new string('*', _password.Length);
+                if(passwdText.text != masked)
+                {
+                    passwdText.text = masked;
+                }
             }
         }
 
