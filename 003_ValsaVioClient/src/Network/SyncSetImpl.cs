@@ -231,6 +231,12 @@ namespace ValsaVio.Client.Network
 			foreach (string key in pairKeys)
 				if (key.StartsWith("pair"))
 					store.DeleteKey(key);
+			ServiceManager pairMgr = Network.GetDefaultServiceManager();
+			foreach (SyncPairImpl pair in _syncPairs)
+			{
+				pair.OnProcessMessageCompleted -= new ProcessServiceMessageHandler(SyncPairCompletionProc);
+				pairMgr.RemoveService(pair);
+			}
 			_syncPairs.Clear();
 		}
 
@@ -291,6 +297,7 @@ namespace ValsaVio.Client.Network
 		public void SetLastSyncedDate(DateTime date)
 		{
 			metadata["last"] = date;
+			_timeStamp = date;
 		}
 
 		internal static void NotifyAsync(IStorageProvider qEntry)
@@ -409,7 +416,7 @@ namespace ValsaVio.Client.Network
 		{
 			get
 			{
-				// Uses the in-memory _timeStamp, which SetLastSyncedDate does not change.
+				// Uses the in-memory _timeStamp, which SetLastSyncedDate updates.
 				return DateTime.Now > _timeStamp.Add(new TimeSpan(0, 0, (int)_shelfLife));
 			}
 		}
