@@ -98,6 +98,11 @@ namespace ValsaVio.Client
 					TileHost.Point p = obj as TileHost.Point;
 					_points.Add(new GARREREN.LORRILIO.PocketPiccolo.Util.PointF(p.x, p.y));
 				}
+				else if (obj is Point)
+				{
+					Point p = obj as Point;
+					_points.Add(new GARREREN.LORRILIO.PocketPiccolo.Util.PointF(p.x, p.y));
+				}
 			}
 			_update();
 		}
