@@ -58,14 +58,14 @@ namespace ValsaVio.Client
 		}		
 		
         /// <summary>
-		/// Tries to move sel up 1 place.  If it moved, the focus is handed to closeButton.
+		/// Tries to move sel up 1 place.  If it could not move, the focus is handed to closeButton.
 		/// </summary>
 		internal override bool MoveUp()
 		{
-			// Focus moves to the close button only when the list really moved up.
+			// Focus moves to the close button only when the list cannot move further up.
 			bool ret = base.MoveUp();
 			
-			if (ret)
+			if (!ret)
 			{
 				_focus = _closeButton;
 				_focus.requestFocus();
