@@ -259,6 +259,7 @@ namespace ValsaVio.Client
                     if (prevFocus is RatingButton)
                     {
                         _inappSet = false;
+                        _fullNode.Focus = _ratingStar[_rating];
                         FocusMenu();
                         UnfocusInapp();
                     }
