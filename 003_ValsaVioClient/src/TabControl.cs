@@ -533,7 +533,9 @@ namespace ValsaVio.Client
 			if (_currentLowerCanvas != null && _currentLowerCanvas.Parent != null)
 				RemoveChild(_currentLowerCanvas);
 
-            // The search canvas is added each time the tab changes but is never removed here.
+            // The previous search canvas is removed and the new tab's one is added.
+            if (_searchCanvas != null && _searchCanvas.Parent != null)
+                RemoveChild(_searchCanvas);
             _searchCanvas = _tabItems[index].getSearchCanvas();
             if (_searchCanvas != null)
                 AddChild(_searchCanvas);
