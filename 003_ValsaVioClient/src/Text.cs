@@ -1013,6 +1013,7 @@ namespace ValsaVio.Client
         private RectangleF ComputeWrappedLayout(float desWidth)
         {
             Bitmap bmp = new Bitmap(1, 1);
+            Graphics g = Graphics.FromImage(bmp);
 
             _lines = new ArrayList();
             StringBuilder sb = new StringBuilder();
@@ -1030,7 +1031,7 @@ namespace ValsaVio.Client
 
             // See if we can fit the text in the desired width without wrapping.
             // If we can, simply set a single line to the available width and return.
-            float totalWidth = GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), text, _font).Width;
+            float totalWidth = GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, text, _font).Width;
             float lh = lineHeight;
 
             // Text that fits and has no newline skips the word loop and becomes a single line.
@@ -1056,7 +1057,7 @@ namespace ValsaVio.Client
                             // See if line is longer than the available width, if so strip off a token and try again:
                             //
                             string s = sb.ToString();
-                            lineWidth = (int)GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), s, _font).Width;
+                            lineWidth = (int)GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, s, _font).Width;
                             // Overflow only breaks the line when the buffer holds more than the
                             // new piece. A piece that is wider than desWidth on its own stays on
                             // its own line.
@@ -1068,7 +1069,7 @@ namespace ValsaVio.Client
                                 // Add line segment with preceding whitespace
                                 s = sb.ToString();
 
-                                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), s, _font).Width);
+                                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, s, _font).Width);
                                 _lines.Add(new Text.Line(s, xOffset, yPos));
                                 yPos += lh;
 
@@ -1100,7 +1101,7 @@ namespace ValsaVio.Client
                             {
                                 s = sb.ToString();
 
-                                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), s, _font).Width);
+                                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, s, _font).Width);
                                 _lines.Add(new Text.Line(s, xOffset, yPos));
                                 yPos += lh;
 
@@ -1127,7 +1128,7 @@ namespace ValsaVio.Client
                         sb.Append(words[i]);
 
                         // See if line is longer than the available width, if so strip off a word and try again:
-                        lineWidth = (int)GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), sb.ToString(), _font).Width;
+                        lineWidth = (int)GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, sb.ToString(), _font).Width;
 
                         // If the current line is longer than the loc width, remove newest word and
                         // draw a line
@@ -1146,7 +1147,7 @@ namespace ValsaVio.Client
 
                                 // Add line segment with preceding whitespace
                                 s = sb.ToString();
-                                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), s, _font).Width);
+                                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, s, _font).Width);
                                 _lines.Add(new Text.Line(s, xOffset, yPos));
                                 yPos += lh;
 
@@ -1168,7 +1169,7 @@ namespace ValsaVio.Client
                             {
                                 s = sb.ToString();
 
-                                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), s, _font).Width);
+                                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, s, _font).Width);
                                 _lines.Add(new Text.Line(s, xOffset, yPos));
                                 yPos += lh;
 
@@ -1205,7 +1206,7 @@ namespace ValsaVio.Client
 
                     string s = sb.ToString();
 
-                    float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), s, _font).Width);
+                    float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, s, _font).Width);
                     _lines.Add(new Text.Line(sb.ToString(), xOffset, yPos));
                     yPos += lh;
                 }
@@ -1214,7 +1215,7 @@ namespace ValsaVio.Client
             {
                 // No wrapping needed, but we want to pretend like we're wrapping anyway to reuse code
                 lineCount++;
-                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), this._text, _font).Width);
+                float xOffset = ComputeLineAlignment(desWidth, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, this._text, _font).Width);
                 _lines.Add(new Text.Line(this._text, xOffset, yPos));
             }
 
@@ -1223,11 +1224,13 @@ namespace ValsaVio.Client
                 Text.Line lastLine = (Text.Line) _lines[_lines.Count -1];
                 if (nextWordAfterClip != "")
                     lastLine.Text += nextWordAfterClip;
-                Text.Line clippedLine = ComputeClippedLine(Graphics.FromImage(bmp), lastLine.Text, true);
-                clippedLine.X = ComputeLineAlignment(width, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(Graphics.FromImage(bmp), clippedLine.Text, _font).Width);
+                Text.Line clippedLine = ComputeClippedLine(g, lastLine.Text, true);
+                clippedLine.X = ComputeLineAlignment(width, GARREREN.LORRILIO.PocketPiccolo.Util.PUtil.MeasureString(g, clippedLine.Text, _font).Width);
                 clippedLine.Y = lastLine.Y;
                 _lines[_lines.Count -1] = clippedLine;
             }
+            g.Dispose();
+            bmp.Dispose();
             return new RectangleF(0,0,desWidth, lineCount * lh);
         }
 
@@ -1323,7 +1326,9 @@ namespace ValsaVio.Client
                     if (editable)
                         b = Text.DEFAULT_BACKGROUND_BRUSH_EDITABLE_DISABLED;
                     else
-                        b = _bgndBrushDisabled;
+                        b = Text.DEFAULT_BACKGROUND_BRUSH;
+                else
+                    b = _bgndBrushDisabled;
             
             Graphics2D g = paintContext.Graphics;
             if (b != null)
