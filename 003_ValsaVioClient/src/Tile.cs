@@ -45,6 +45,7 @@ namespace ValsaVio.Client
 		private Image _waitImage;
 		private ClientEventHandler _quarterCanvas_onClick_Handler;
 		internal PActivity _timerActivity;
+		private bool _timerActivityAdded;
 		private int _requestedTimerMSecs;
 		private string _searchEngineName;
 		private string _searchEngineURL;
@@ -99,7 +100,7 @@ namespace ValsaVio.Client
 		public SyncTree createSyncTree(string url, IStorageNode node)
 		{
 			SyncTree syncTree = NodeSyncObjects.Factory.createRootSyncTree(this, url, node,
-				NodeSyncObjects.DEFAULT_TIME_SPAN_INACTIVE, NodeSyncObjects.DEFAULT_TIME_SPAN_INACTIVE,
+				NodeSyncObjects.DEFAULT_TIME_SPAN_ACTIVE, NodeSyncObjects.DEFAULT_TIME_SPAN_INACTIVE,
 				NodeSyncObjects.MAXIMUM_SYNC_TIME, DateTime.MinValue, true);
 			AddSyncTreeEventHandlers(syncTree);
 			return syncTree;
@@ -405,9 +406,10 @@ namespace ValsaVio.Client
 
 			_timerActivity = new PActivity(duration, stepTime, startTime);
 			// A non-positive step time (view belongs to another tile, or a 0 ms request) leaves
-			// the activity created but not added to the root. OnViewChanged still updates its
-			// StepInterval.
-			if (stepTime > 0)
+			// the activity created but not added to the root until OnViewChanged gives it a
+			// positive StepInterval.
+			_timerActivityAdded = stepTime > 0;
+			if (_timerActivityAdded)
 				clientControl.Root.AddActivity(_timerActivity);
 			_timerActivity.ActivityStepped += new ActivitySteppedDelegate(OnTick);
 		}
@@ -591,7 +593,14 @@ namespace ValsaVio.Client
 			// The step time depends on the active view, so a running timer is re-rounded after
 			// every change.
 			if (_timerActivity != null)
+			{
 				_timerActivity.StepInterval = GetStepTime();
+				if (!_timerActivityAdded && _timerActivity.StepInterval > 0)
+				{
+					clientControl.Root.AddActivity(_timerActivity);
+					_timerActivityAdded = true;
+				}
+			}
 		}
 
 		/// <summary>
