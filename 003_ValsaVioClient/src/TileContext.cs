@@ -609,7 +609,7 @@ namespace ValsaVio.Client
 									_launchActionArea,
 									_launchActionType,
 									ValsaVio.Client.Network.Network.UrlEncode(_launchActionParameter),
-									ValsaVio.Client.Network.Network.UrlEncode(_launchActionParameter));
+									ValsaVio.Client.Network.Network.UrlEncode(_launchClickTrackingUrl));
 
 				// The metric is recorded before the dialog, so it counts requests, not
 				// confirmations.
