@@ -91,10 +91,10 @@ namespace ValsaVio.Client
         ValsaVio.Diagnostics.LOG.FORCE_INFO(log);
       }
 
-      // The value returned is only the millisecond component of the current time, in the range 0
-      // to 999. It equals now.Millisecond and starts again at 0 each second.
+      // The value returned is the current time as a total count of milliseconds since
+      // DateTime.MinValue.
       TimeSpan t = new TimeSpan(now.Ticks);
-      return t.Milliseconds;
+      return (long)t.TotalMilliseconds;
     }
 
 
