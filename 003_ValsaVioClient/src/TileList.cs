@@ -304,7 +304,7 @@ namespace ValsaVio.Client
             }
             else
             {
-                return inString.Substring(0, maxChars - 2) + "...";
+                return inString.Substring(0, Math.Max(0, maxChars - 2)) + "...";
             }
         }
 
