@@ -276,15 +276,14 @@ namespace ValsaVio.Client
             // not run again; this also covers EnsureTaskIsCompleted racing the worker.
             lock ( _queue )
             {
-                if ( _queue.Count > 0 )
-                    if ( _queue.Contains( task ) )
-                    {
-                        _queue.Remove(task);
-                        if ( task != null && task.Name != null )
-                            _taskNames.Remove( task.Name );
-                    }
-                    else
-                        task = null;
+                if ( _queue.Count > 0 && _queue.Contains( task ) )
+                {
+                    _queue.Remove(task);
+                    if ( task != null && task.Name != null )
+                        _taskNames.Remove( task.Name );
+                }
+                else
+                    task = null;
             }
             // DoTask defers to the DoFullTask implementation in every class its used in
             // so it will be pulled in by an invoke call to correctly indicate UI threading
