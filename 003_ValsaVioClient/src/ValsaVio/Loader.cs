@@ -25,9 +25,11 @@ namespace ValsaVio
         {
             Uri uri = new Uri(Client.Network.Network.HostUri + "TileDownload?tileid=" + tileID + "&platform=wm:80");
             WebRequest req = WebRequest.CreateDefault(uri);
-            WebResponse resp = req.GetResponse();
-            Stream rstr = resp.GetResponseStream();
-            CopyStreamToFile(rstr, tileID);
+            using (WebResponse resp = req.GetResponse())
+            using (Stream rstr = resp.GetResponseStream())
+            {
+                CopyStreamToFile(rstr, tileID);
+            }
         }
 
         private void CopyStreamToFile(Stream stream, string tileID)
@@ -46,7 +48,7 @@ namespace ValsaVio
         internal void UnpackTile(string fileName)
         {
             _inFile = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.None, BUFSIZE);
-            UnpackFolder("\\");
+            UnpackFolder("");
             _inFile.Close();
         }
 
