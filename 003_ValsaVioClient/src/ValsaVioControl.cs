@@ -2706,7 +2706,7 @@ namespace ValsaVio.Client
             if (!(ActiveView is FullView) && !(ActiveView is DetailView))
                 return;
 
-            Tile t = ActiveFullView.fullNode.Tile;
+            Tile t = (ActiveView is FullView) ? ActiveFullView.fullNode.Tile : ActiveDetailView.detailCanvas.tile;
 
             _searchCanvas = new Canvas(t);
             Hashtable vars = new Hashtable();
@@ -2737,7 +2737,7 @@ namespace ValsaVio.Client
             if (!(ActiveView is FullView) && !(ActiveView is DetailView))
                 return;
 
-            Tile t = ActiveFullView.fullNode.Tile;
+            Tile t = (ActiveView is FullView) ? ActiveFullView.fullNode.Tile : ActiveDetailView.detailCanvas.tile;
 
             ShowP2P(t, t.id);
         }
