@@ -144,10 +144,11 @@ namespace ValsaVio.Client
         /// </summary>
         public override void OnMouseUp(object sender, PInputEventArgs e)
         {
-            // While a transition is running, releases are passed to the base handler only. The
-            // axis lock is not reset here.
+            // While a transition is running, releases only clear the axis lock and are passed to
+            // the base handler.
             if ( clientControl.InTransition == true )
             {
+                _direction = NavigationDirection.None;
                 base.OnMouseUp(sender, e);
                 return;
             }
