@@ -185,8 +185,13 @@ namespace ValsaVio.Client
                 clientControl.Camera.Brush = new SolidBrush(Constants.BGND_COLOR);
 
             PActivity zca = clientControl.Camera.AnimateViewToCenterBounds(zoneNode.FullBounds, true, 350);
-            zca.ActivityFinished = new ActivityFinishedDelegate(this.ReturnActivityFinished);
-            clientControl.Activities.Add(zca);
+            if (zca != null)
+            {
+                zca.ActivityFinished = new ActivityFinishedDelegate(this.ReturnActivityFinished);
+                clientControl.Activities.Add(zca);
+            }
+            else
+                ReturnActivityFinished(null);
 
             _prevZoneNode = null;
 
@@ -200,7 +205,8 @@ namespace ValsaVio.Client
         
         internal override void ReturnActivityFinished(PActivity activity)
         {
-            clientControl.Activities.Remove(activity);
+            if (activity != null)
+                clientControl.Activities.Remove(activity);
             clientControl.UpdateWaitingOnNetwork(true);
 
             // CacheLoadCompleted: UpdateZoneVisibilityAndSoftKeys, CacheNodeRepresentations, and setting soft keys 
@@ -303,14 +309,16 @@ namespace ValsaVio.Client
                     ZoneNode zn = _zv.clientControl.GetZoneNode(q);
                     currButtonNum[q] = zn.ActiveButtonNum;
                     zn.ActiveButtonNum = -1; // don't display softkeys while caching (getimage disrupts antialias tasks)
-                    zn.GetButton(currButtonNum[q]).OnFocusLost();
+                    if (currButtonNum[q] >= 0)
+                        zn.GetButton(currButtonNum[q]).OnFocusLost();
                 }
                 base.DoTask();
                 for (int q = 1; q <= 4; q++)
                 {
                     ZoneNode zn = _zv.clientControl.GetZoneNode(q);
                     zn.ActiveButtonNum = currButtonNum[q];
-                    zn.GetButton(currButtonNum[q]).OnFocusGained();
+                    if (currButtonNum[q] >= 0)
+                        zn.GetButton(currButtonNum[q]).OnFocusGained();
                 }
             }
         }
