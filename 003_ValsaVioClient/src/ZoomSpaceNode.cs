@@ -668,7 +668,7 @@ namespace ValsaVio.Client
             }
             else if (AtTopEdgeZone)
                 clientControl.Bounce(ValsaVioControl.Direction.Up, "cache_zsl");
-            else
+            else if (activeZoneNum >= 1)
                 SetZoneNum(activeZoneNum - clientControl.ZoomSpaceZoneCols);
         }
         internal void GoDown()
