@@ -394,8 +394,12 @@ namespace ValsaVio.Client.Network{
 					throw new WebException("couldn't write side-channel headers", WebExceptionStatus.SendFailure);
 				}
 
-			} catch (SocketException) {
-			} catch (Exception) {
+			} catch (SocketException e) {
+				LOG.WARN (e, "");
+				Request = null;
+			} catch (Exception e) {
+				LOG.WARN (e, "");
+				Request = null;
 			}			 
 
 			if (Request == null)
