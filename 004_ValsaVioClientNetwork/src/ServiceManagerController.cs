@@ -37,6 +37,7 @@ namespace ValsaVio.Client.Network
                 long PauseSeconds = AmountOver / ReceiveLimit;
 
 				TimeSpan backOff = new TimeSpan(0, 0, (int) PauseSeconds);
+				Manager.Suspend((int) backOff.TotalSeconds);
             }
 
             // Counts are reset whether or not the interval had elapsed.
@@ -53,6 +54,7 @@ namespace ValsaVio.Client.Network
                 long PauseSeconds = AmountOver / SendLimit;
 
 				TimeSpan backOff = new TimeSpan(0, 0, (int) PauseSeconds);
+				Manager.Suspend((int) backOff.TotalSeconds);
             }
 
             // Counts are reset on both branches, as in the read path.
