@@ -332,6 +332,20 @@ namespace ValsaVio.Client
 						}
 					}
 
+					// with no rotated copies kept, the base file is removed instead
+					if(_maxNumFiles <= 1)
+					{
+						try
+						{
+							if(File.Exists(_LogPath(0)))
+								File.Delete(_LogPath(0));
+						}
+						catch(Exception)
+						{
+							_error = true;
+						}
+					}
+
 					// open a new empty log.txt...
 					OpenNewBatch();
 				}
