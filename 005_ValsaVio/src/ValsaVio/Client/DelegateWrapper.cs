@@ -9,8 +9,8 @@ namespace ValsaVio.Client
 	public abstract class DelegateWrapper : ICloneable
 	{
 		/// <summary>
-		/// Key and the hash code together decide equality, so two wrappers of the same handler type
-		/// match only when their hash codes are equal.
+		/// Key and the wrapped handler together decide equality, so two wrappers of the same handler type
+		/// match only when they wrap equal handlers.
 		/// </summary>
 		public string Key;
 		public int Id;
@@ -173,7 +173,7 @@ namespace ValsaVio.Client
 			DelegateWrapper other = obj as DelegateWrapper;
  			if (! Key.Equals(other.Key))
 				return false;
-			if (GetHashCode() != other.GetHashCode())
+			if (!object.Equals(_Identity(), other._Identity()))
 				return false;
 
 			return true;
@@ -182,6 +182,17 @@ namespace ValsaVio.Client
 		public override int GetHashCode()
 		{
 			return Id ^ Key.GetHashCode();
+		}
+
+		private object _Identity()
+		{
+			if (this is EventDelegateWrapper)
+				return ((EventDelegateWrapper)this).Target;
+			if (this is StorageNodeEventHandlerWrapper)
+				return ((StorageNodeEventHandlerWrapper)this).Target;
+			if (this is StorageProviderEventHandlerWrapper)
+				return ((StorageProviderEventHandlerWrapper)this).Target;
+			return Id;
 		}
 
 		protected static void _InvokeQueuedEvent(IStorageProvider qEntry)
