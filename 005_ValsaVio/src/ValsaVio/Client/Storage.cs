@@ -243,8 +243,9 @@ namespace ValsaVio.Client
                         reader = new XmlStorageNodeReader(fullPath, this, StorageNodeSerializationSettings.All);
                         reader.ReadNode(tileNode);
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        ValsaVio.Diagnostics.LOG.INFO("Error reading tilespace data: " + e);
                     }
                     finally
                     {
