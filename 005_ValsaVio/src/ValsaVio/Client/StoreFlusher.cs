@@ -32,10 +32,13 @@ namespace ValsaVio.Client
             {
                 // The Hashtable acts as a set. A node dirtied again before the flush is not queued
                 // twice.
-                if (!_nodes.Contains(node))
+                lock (_suspendLock)
                 {
-                    _nodes[node] = node;
-                    ScheduleFlush();
+                    if (!_nodes.Contains(node))
+                    {
+                        _nodes[node] = node;
+                        ScheduleFlush();
+                    }
                 }
             }
         }
