@@ -221,7 +221,12 @@ namespace ValsaVio.Client
 
             // The system thread does a final DoProcess before setting this event. The queues are
             // deleted only after that, so the last pass never runs on a deleted queue.
-            SystemDoneEvent.WaitOne();
+            // Window messages are pumped while waiting, so a worker's Invoke onto this thread can
+            // complete.
+            while (!SystemDoneEvent.WaitOne(100, false))
+            {
+                Application.DoEvents();
+            }
 
             SystemProcessQueue.Queue.Delete();
             UIProcessQueue.Queue.Delete();
