@@ -195,6 +195,7 @@ public class ZZQueue {
 
         // Callbacks run while this lock is held. Monitor locks are reentrant, so a callback on
         // this thread may enqueue or dequeue, but other threads doing so wait until the pass ends.
+        try {
         lock (Queue) {
             transferItems();
 
@@ -281,7 +282,9 @@ public class ZZQueue {
             }
         }
 
+        } finally {
         lock (this) _inDoProcess = false;
+        }
 
         // check if somebody requested process while we were busy with callback
         if (_processRequested) {
