@@ -152,7 +152,7 @@ namespace ValsaVio.Client.Network.Manifest {
 			Hashtable cmap = new Hashtable();
 			cmap[KEY_PACKAGE] = package;
 			bool parentFirst = true;
-			try { Storage.Walk_BreadthFirst(source_node, ref cmap, parentFirst, new Storage.ProcessNode_WithHashtableRef_AbortOnFalse(_copyNodeToTarget)); } catch { result = false; } finally {}
+			try { result = Storage.Walk_BreadthFirst(source_node, ref cmap, parentFirst, new Storage.ProcessNode_WithHashtableRef_AbortOnFalse(_copyNodeToTarget)); } catch { result = false; } finally {}
 			return(result);
 		}
 
@@ -227,7 +227,7 @@ namespace ValsaVio.Client.Network.Manifest {
 			if(isAtomic && sse == NodeSyncStates.SyncStateEnum.SYNC_NODE_FAILED)return(false); // jump out of walk with hashtable ref with aborting
 			// MERGE NODES
 			data[KEY_TARGET_NODE] = OpenLiveNodeFromSyncNode(package, source_node);
-			_copyNodeToTarget(source_node, ref data, false);
+			if(!_copyNodeToTarget(source_node, ref data, false)) return(false);
 			
 			return(true);
 		}
