@@ -219,7 +219,12 @@ namespace ValsaVio.Client.Network.Manifest
 	public virtual void RegisterNodeStateChange()
 	{
 		ProcessGenericStateChanges();
-		if( SyncState == NodeSyncStates.SyncStateEnum.SYNC_NODE_SUCCEEDED ||
+		// a child has finished, so we check whether any are still syncing
+		if( SyncState == NodeSyncStates.SyncStateEnum.SYNC_CHILD_NODES_NOT_COMPLETED ) {
+			if( !Storage.Walk_Children(this.TempNode,true,NodeSyncService.isNodeStillSyncing) )
+				SyncState = NodeSyncStates.SyncStateEnum.SYNC_CHILD_NODES_COMPLETED;
+		}
+		else if( SyncState == NodeSyncStates.SyncStateEnum.SYNC_NODE_SUCCEEDED ||
 				SyncState == NodeSyncStates.SyncStateEnum.SYNC_NODE_FAILED ) {
 			if( SyncParent != null ) {
 				this.SyncParent.RegisterNodeStateChange();
@@ -349,13 +354,18 @@ namespace ValsaVio.Client.Network.Manifest
 	}
 	
 		private void WebRequestHandler(object sender, WelretoXMLHttpRequestService.WelretoWebRequestServiceStatusUpdatedArgs serviceStatusUpdatedArgs) {
-		// Exceptions, including those from Parse, are only logged, so the node keeps whatever
-		// state it had.
+		// Exceptions are only logged, so the node keeps whatever state it had, except that an
+		// exception from Parse marks the node failed.
 		try {
 			switch( serviceStatusUpdatedArgs.State) {
 				case HttpRequestState.COMPLETED_SUCCESS:
 					{
-								this.Parse(serviceStatusUpdatedArgs);					
+								try {
+									this.Parse(serviceStatusUpdatedArgs);
+								} catch(Exception parseError) {
+									LOG.WARN(parseError,String.Empty);
+									this.SyncState = NodeSyncStates.SyncStateEnum.SYNC_NODE_FAILED;
+								}
 					}
 					break;
 				case HttpRequestState.COMPLETED_FAILED:
