@@ -266,7 +266,7 @@ namespace ValsaVio.Client.Network.Manifest
             if (string.Empty.Equals(shelfActiveMetadata))
             {
                 //use default
-                shelf_life = (int)NodeSyncObjects.DEFAULT_TIME_SPAN_INACTIVE.TotalSeconds;
+                shelf_life = (int)NodeSyncObjects.DEFAULT_TIME_SPAN_ACTIVE.TotalSeconds;
                 NodeSyncService.SetMetadata(this.TempNode, "shelflife_active",
                         shelf_life.ToString());
                 shelfActiveMetadata = shelf_life.ToString();
