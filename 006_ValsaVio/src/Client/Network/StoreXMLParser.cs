@@ -121,7 +121,7 @@ namespace ValsaVio.Client.Network
 					if (reader.NodeType == XmlNodeType.Element && reader.Name.ToLower() == "result" && reader.GetAttribute("name") != null)
 						name = reader.GetAttribute("name");
 
-					if (reader.NodeType == XmlNodeType.Text)
+					if (reader.NodeType == XmlNodeType.Text && name != "")
 						value = reader.Value;
 
 					// A pair is stored only once both parts are non-empty. A result with empty
@@ -170,7 +170,7 @@ namespace ValsaVio.Client.Network
 					if (reader.NodeType == XmlNodeType.Element && reader.Name.ToLower() == "result" && reader.GetAttribute("name") != null)
 						name = reader.GetAttribute("name");
 
-					if (reader.NodeType == XmlNodeType.Text)
+					if (reader.NodeType == XmlNodeType.Text && name != "")
 						value = reader.Value;
 
 					if (name != "" && value != "")
