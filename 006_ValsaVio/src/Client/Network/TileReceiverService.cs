@@ -88,7 +88,7 @@ namespace ValsaVio.Client.Network
 		{
 			try
 			{
-				System.IO.Directory.Delete(path);
+				System.IO.Directory.Delete(path, true);
 			}
 			catch (System.IO.DirectoryNotFoundException) { }
 			catch (Exception x)
@@ -154,7 +154,7 @@ namespace ValsaVio.Client.Network
 			catch (Exception x)
 			{
 				LOG.INFO("FAILED to extract Tile archive for " + _tileId + "(" + x.Message + ")");
-				CleanupTile(path);
+				CleanupTile(path + _tileId);
 				return false;
 			}
 		}
