@@ -342,18 +342,20 @@ namespace ValsaVio.Client.Network
 			if (!fInfo.Directory.Exists)
 				fInfo.Directory.Create();
 
-			FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write);
-			byte[] buffer = new byte[1024];
-
-			int bytesRead;
-
-			do
+			using (FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write))
 			{
-				bytesRead = s.Read(buffer, 0, buffer.Length);
-				if (bytesRead > 0)
-					fs.Write(buffer, 0, bytesRead);
-			} while (bytesRead > 0);
-			fs.Close();
+				byte[] buffer = new byte[1024];
+
+				int bytesRead;
+
+				do
+				{
+					bytesRead = s.Read(buffer, 0, buffer.Length);
+					if (bytesRead > 0)
+						fs.Write(buffer, 0, bytesRead);
+				} while (bytesRead > 0);
+				fs.Close();
+			}
 		}
 
 		// DANGER!		this method CANNOT run on the network thread, it would crash!!!
