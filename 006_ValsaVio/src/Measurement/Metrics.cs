@@ -618,11 +618,13 @@ namespace ValsaVio.Measurement
       Timer _timer = new Timer();
 
       /// <summary>
-      /// Every AdImpression starts open, including deserialized ones, and is sent only after Stop.
+      /// A new AdImpression starts open and is sent only after Stop. A deserialized one keeps
+      /// _open false and can therefore be sent.
       /// </summary>
       public AdImpression(bool deserializing) : base(NAME_ADIMPRESSION, deserializing)
       {
-        _open = true;
+        if (!deserializing)
+          _open = true;
       }
 
       public AdImpression(string tileId, int tileInstance, string adId, string area, string providerTrackingURL)
@@ -939,7 +941,7 @@ namespace ValsaVio.Measurement
         state += SystemState.PhoneGprsCoverage ? "G" : "g";
         state += SystemState.Phone1xRttCoverage ? "1" : "_";
 
-        state += ":" + Util.EscapeXmlString(SystemState.PhoneOperatorName.ToUpper());
+        state += ":" + Util.EscapeXmlString((SystemState.PhoneOperatorName ?? "").ToUpper());
 
         return state;
       }
