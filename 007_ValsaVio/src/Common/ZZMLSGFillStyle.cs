@@ -24,7 +24,7 @@ namespace ValsaVio.Common
       if( fillStyle != null )
       {
         Color = new ZZMLSGColor( fillStyle.Color );
-        LinearGradient = new ZZMLSGLinearGradient( fillStyle.LinearGradient );
+        LinearGradient = fillStyle.LinearGradient != null ? new ZZMLSGLinearGradient( fillStyle.LinearGradient ) : null;
       }
     }
   }
