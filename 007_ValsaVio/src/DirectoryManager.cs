@@ -26,7 +26,7 @@ namespace ValsaVio
 					try
 					{
 						// Add Folders off...
-						String tmpPath=currentDir.Replace(pathFrom,pathTo);
+						String tmpPath=pathTo + currentDir.Substring(pathFrom.Length);
 						CreateDirIfNotExist(Path.GetDirectoryName(tmpPath));
 						File.Copy(currentDir, tmpPath, _overwriteMode);
 					}
