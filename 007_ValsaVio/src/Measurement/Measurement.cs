@@ -133,7 +133,7 @@ namespace ValsaVio.Measurement
 		/// <value>long</value>
 		public long ElapsedUS
 		{
-			get{ return this.ElapsedRaw/(_frequency/1000000); }
+			get{ long raw = this.ElapsedRaw; return raw/_frequency*1000000 + (raw%_frequency)*1000000/_frequency; }
 		}
 		
 		public void Pause()
