@@ -90,7 +90,7 @@ namespace ValsaVio
 			}
 			set
 			{
-				_timeStamp = DateTime.Now.AddSeconds(value);
+				_timeStamp = DateTime.Now.AddSeconds(-value);
 			}	
 		}
 		
