@@ -242,8 +242,11 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 		[ScriptExport]
 		public Object pop()
 		{
+			if (_sparr.Count == 0)
+				return VirtualMachine.UndefinedValue;
+
 			Object o = _sparr[_sparr.Length - 1];
-			_sparr.RemoveAt(_sparr.Length - 1);
+			_sparr.Length = _sparr.Length - 1;
 			return o;
 		}
 
@@ -278,7 +281,7 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 				return null;
 			
 			Object o = _sparr[0];
-			_sparr.RemoveAt(0);
+			splice(0, 1);
 			
 			return o;
 		}
@@ -292,7 +295,7 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 			if (val.Length == 1)
 			{				
 				start = ScriptConvert.toInt(val[0]);
-				end = _sparr.Count - 1;				
+				end = _sparr.Count;				
 
 				if (start < 0)
 					start = _sparr.Count + start;
@@ -332,14 +335,11 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 			{
 				start = ScriptConvert.toInt(val[0]);
 
-				// The loop always reads and removes at start, because each removal shifts the rest
-				// of the array down by one.
+				// Removing from a SparseArray leaves a gap, so the tail is read and then cut off
+				// through Length.
 				for(int i = start; i < _sparr.Count; i++)
-				{
-					Object o = _sparr[start];
-					_sparr.RemoveAt(start);
-					sa.push(o);
-				}
+					sa.push(_sparr[i]);
+				_sparr.Length = start;
 
 				return sa;
 			}
@@ -349,9 +349,9 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 				start = ScriptConvert.toInt(val[0]);
 				end = ScriptConvert.toInt(val[1]);
 
-				// A count larger than the array is clamped to Count-1.
-				if (end > _sparr.Count)
-					end = _sparr.Count - 1;
+				// A count larger than the elements after start is clamped to them.
+				if (end > _sparr.Count - start)
+					end = _sparr.Count - start;
 			}
 
 			if (val.Length > 2)
@@ -360,23 +360,20 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 					AddElement(new_elements, val[i]);			
 			}
 
-			int j = 0;
-
-			// The loop bound end is inclusive.
-			for (int i = start; i <= end; i++)
+			// The deleted elements are returned and the rest after them is kept; the array is cut
+			// at start and the new elements and that rest are added back in order.
+			ArrayList rest = new ArrayList();
+			for (int i = start; i < _sparr.Count; i++)
 			{
-				Object o = _sparr[start + j];
-				_sparr.RemoveAt(start + j);
-
-				// If nothing to insert, dont do
-				if (new_elements.Count != 0)
-				{
-					_sparr.Insert(start + j, new_elements[j]);
-					new_elements.RemoveAt(0);
-					j++;
-				}
-				sa.push(o);
-			}			
+				if (i < start + end)
+					sa.push(_sparr[i]);
+				else
+					rest.Add(_sparr[i]);
+			}
+			_sparr.Length = start;
+			new_elements.AddRange(rest);
+			foreach (Object o in new_elements)
+				_sparr.Add(o);
 
 			return sa;
 			
@@ -408,8 +405,11 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 
 			int n = _sparr.Count;
 
-			for (int i = 0; i < val.Length; i++)
-				_sparr.Insert(i, val[i]);
+			// Added in front through splice, which moves the elements after them up.
+			Object[] args = new Object[val.Length + 2];
+			args[0] = args[1] = 0;
+			val.CopyTo(args, 2);
+			splice(args);
 
 			return n + val.Length;
 		}
