@@ -51,8 +51,8 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 				// of its runtime type. A null target throws here.
 				Type type = target is Type ? (target as Type) : target.GetType();
 
-				bindName = type+"."+name;
-				// The cache is static and keyed by type and member name only, so a binding must
+				bindName = type+"."+name+(ignoreScriptExport ? ",all" : "");
+				// The cache is static and keyed by type, member name and the export check, so a binding must
 				// never hold the target; the target is supplied per call through
 				// CreateScriptObject.
 				binding = (Binding)typeBindingCache[bindName];
@@ -99,6 +99,8 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 								if(mi is MethodInfo)
 								{
 									MethodInfo methodInfo = (mi as MethodInfo);
+									if(!ignoreScriptExport)
+										memberInfo = Array.FindAll(memberInfo, m => HasScriptExport(type, m));
 									// A single params parameter takes precedence over overload
 									// handling, so that method is bound as var-arg even when other
 									// overloads exist.
@@ -674,8 +676,18 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 						try
 						{
 							// The whole script argument array becomes the single params argument,
-							// with no weak conversion of its elements.
-							result = mi.Invoke(target, new object[] { args });
+							// weakly converted to the element type unless that type is object.
+							Type elementType = mi.GetParameters()[0].ParameterType.GetElementType();
+							object varArgs = args;
+							if (elementType != typeof(object))
+							{
+								bool leavingScriptingRuntime = !(mi.DeclaringType == typeof(ScriptObject) || mi.DeclaringType.IsSubclassOf(typeof(ScriptObject)));
+								Array typedArgs = Array.CreateInstance(elementType, args.Length);
+								for (int i = 0; i < args.Length; i++)
+									typedArgs.SetValue(Binder.WeaklyConvert(elementType, args[i], false, leavingScriptingRuntime), i);
+								varArgs = typedArgs;
+							}
+							result = mi.Invoke(target, new object[] { varArgs });
 							result = Binder.ConvertReturnValue(mi.ReturnType, result);
 						}
 						catch(TargetInvocationException e)
@@ -809,7 +821,7 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 						}
 						else //!add_ => remove
 						{
-							UnbindEvents(program, key);
+							UnbindEvent(program, ei, target, key);
 						}
 
 					}
@@ -842,6 +854,24 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 			public override string ToString()
 			{
 				return "Event '" + ei.DeclaringType.Name + "." + ei.Name + "'";
+			}
+
+			private static void UnbindEvent(Program program, EventInfo ei, object target, string key)
+			{
+				if (program.boundEvents == null)
+					return;
+				for(int i = program.boundEvents.Count -1; i > -1; i--)
+				{
+					BoundEvent e = (BoundEvent)program.boundEvents[i];
+					if (e.key == key && e.ei.Name == ei.Name && e.target == target)
+					{
+						e.ei.GetRemoveMethod().Invoke(e.target, new object[] { e.del });
+						program.boundEvents.RemoveAt(i);
+						break;
+					}
+				}
+				if (program.boundEvents.Count == 0)
+					program.boundEvents = null;
 			}
 
 			/// <summary>
