@@ -81,14 +81,14 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 			if (doubleTokens.Length > 1)
 			{
 				if (nfi.NumberDecimalDigits < doubleTokens[0].Length)
-					return toExponential(prec);
+					return value.ToString((prec > 1 ? "0." + new string('0', prec - 1) : "0") + "e+0", nfi);
 				else
 					return toFixed(nfi.NumberDecimalDigits - doubleTokens[0].Length);
 			}
 			else
 			{
 				if (nfi.NumberDecimalDigits < doubleTokens[0].Length)
-					return toExponential(prec);            
+					return value.ToString((prec > 1 ? "0." + new string('0', prec - 1) : "0") + "e+0", nfi);
 				else
 					return toFixed(nfi.NumberDecimalDigits - doubleTokens[0].Length);
 			}
