@@ -190,9 +190,9 @@ namespace ValsaVio.Common.ScriptingRuntime
 		//does not clear SparseArray
 		public void Clone(out SparseArray copy)
 		{
-			copy = new SparseArray();
+			copy = new SparseArray(_length);
 			for (int i = 0; i < elements.Count; i++)
-				copy.Add(elements[i]);
+				copy.elements.Add(new Element(((Element)elements[i]).index, ((Element)elements[i]).target));
 		}
 
 		//edits the dense array if the index is already there
