@@ -365,7 +365,7 @@ namespace ValsaVio.Common.ScriptingRuntime
                         case (int)Opcode.IAdd: --top; this.s.i[top] += this.s.i[top + 1]; break;
                         case (int)Opcode.ISub: --top; this.s.i[top] -= this.s.i[top + 1]; break;
                         case (int)Opcode.IMul: --top; this.s.i[top] *= this.s.i[top + 1]; break;
-                        case (int)Opcode.IDiv: --top; try { this.s.d[top] = this.s.i[top] / this.s.i[top + 1]; } catch (ArithmeticException) { this.s.d[top] = Infinity; } break;
+                        case (int)Opcode.IDiv: --top; try { this.s.d[top] = (double)this.s.i[top] / this.s.i[top + 1]; } catch (ArithmeticException) { this.s.d[top] = Infinity; } break;
                         case (int)Opcode.IMod: --top; try { this.s.d[top] = this.s.i[top] % this.s.i[top + 1]; } catch (ArithmeticException) { this.s.d[top] = NaN; } break;
                         case (int)Opcode.DAdd: --top; this.s.d[top] = this.s.d[top] + this.s.d[top + 1]; break;
                         case (int)Opcode.DSub: --top; this.s.d[top] = this.s.d[top] - this.s.d[top + 1]; break;
