@@ -36,14 +36,33 @@ namespace Welreto.Tests
 		[Fact]
 		public void ArithmeticAndLocals()
 		{
-			// var a = 6, b = 7; return "n=" + (a * b + 0.5) + "," + (a - b | 0)
+			// var a = 6, b = 7; return "n=" + (a * b + 0.5) + "," + (a - b | 0) + "," + (a / 4), the last on ints
 			Assembler a = new Assembler("arith.js").Locals(2).Line(1);
 			a.Num(6).LocalSet(0).Num(7).LocalSet(1);
 			a.Str("n=").LocalGet(0).LocalGet(1).Op(Assembler.Multiply).Num(0.5).Op(Assembler.Add).Op(Assembler.Add);
 			a.Str(",").Op(Assembler.Add);
 			a.LocalGet(0).Op(Assembler.ObjectToInt).LocalGet(1).Op(Assembler.ObjectToInt).Op(Assembler.IntSubtract).Op(Assembler.IntToObject).Op(Assembler.Add);
+			a.Str(",").Op(Assembler.Add);
+			a.LocalGet(0).Op(Assembler.ObjectToInt).Num(4).Op(Assembler.ObjectToInt).Op(Assembler.IntDivide).Op(Assembler.DoubleToObject).Op(Assembler.Add);
 			a.Op(Assembler.Return);
-			Assert.Equal("n=42.5,-1", Run(a, new Host()));
+			Assert.Equal("n=42.5,-1,1.5", Run(a, new Host()));
+		}
+
+		[Fact]
+		public void ArrayMethodsKeepEveryElement()
+		{
+			ScriptArray a = new ScriptArray();
+			a.push("a", "b", "c", "d");
+			Assert.Equal("b,c,d", a.slice(1).join());
+			Assert.Equal("b", a.splice(1, 1, "x", "y").join());
+			Assert.Equal("a,x,y,c,d", a.join());
+			Assert.Equal("c,d", a.splice(3).join());
+			a.unshift("u");
+			Assert.Equal("u,a,x,y", a.join());
+			Assert.Equal("y", ScriptConvert.toString(a.pop()));
+			Assert.Equal("u", ScriptConvert.toString(a.shift()));
+			Assert.Equal("a,x", a.join());
+			Assert.Same(VirtualMachine.UndefinedValue, new ScriptArray().pop());
 		}
 
 		[Fact]

@@ -232,6 +232,8 @@ namespace Welreto.Tests
 			Settle();
 			Assert.NotNull(Ui(() => ((Group)Field(tab, "_no_tiles_text")).parent));
 			Assert.Equal("clear-button", Ui(() => Menu.Focus.id));
+			Key(Keys.Down);
+			Assert.Equal("clear-button", Ui(() => Menu.Focus.id));
 			Key(Keys.Enter);
 			Assert.Null(Ui(() => ((Group)Field(tab, "_clear_results")).parent));
 			Assert.Equal("scrolling-canvas", Ui(() => Menu.Focus.id));
