@@ -1,7 +1,7 @@
 // Stand-in for the tile script toolchain: the project has no script compiler and no sample bytecode.
 // This small assembler writes the bytecode format that the client's scripting runtime
-// (008_ValsaVioCommonScriptingRuntime, VirtualMachine.cs) reads, from a list of opcode/operand calls.
-// It does not compile a language. Opcode values are those of 008 Opcode.cs; the comments give what the
+// (src/ValsaVio/Common/ScriptingRuntime/VirtualMachine.cs) reads, from a list of opcode/operand calls.
+// It does not compile a language. Opcode values are those of its Opcode.cs; the comments give what the
 // VM does with each.
 //
 // Format: one byte per opcode. Operands are 1 byte (0..127) or 4 bytes big-endian with the high bit of
@@ -69,7 +69,7 @@ namespace Welreto.Server
 		public const byte VersionNumber = 0xE0, StringTable = 0xE1, SourceFile = 0xE2, Codepage = 0xE3, LineNumber = 0xE4, AllocLocals = 0xE6;
 
 		/// <summary>
-		/// Built-in constructor numbers for BuiltIn (008 Constructors).
+		/// Built-in constructor numbers for BuiltIn (the runtime's Constructors).
 		/// </summary>
 		public const int ArrayConstructor = 0, ErrorConstructor = 11, TypeErrorConstructor = 16;
 

@@ -1,5 +1,5 @@
 // Part of the server stand-in (stubs/server): writes a tile's scene in the binary ZZML format that
-// 007's BinaryZZMLDeserializer reads, from the readable <scene> element of a sample tile definition.
+// the client's BinaryZZMLDeserializer reads, from the readable <scene> element of a sample tile definition.
 // Field order follows the deserializer exactly: big-endian shorts and ints, strings as a presence byte,
 // a short count and UTF-16 units, colours as a presence byte and RGB, nested objects by absolute offset.
 using System;

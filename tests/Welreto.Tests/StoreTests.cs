@@ -11,7 +11,7 @@ using Path = System.IO.Path;
 namespace Welreto.Tests
 {
 	/// <summary>
-	/// The store (005) as the program drives it: Storage over a folder holding a copy of the shipped
+	/// The store as the program drives it: Storage over a folder holding a copy of the shipped
 	/// Welreto/InitialStore, its reader and writer, and store change events through the UI queue.
 	/// Paths are built with backslashes, so run under MONO_IOMAP=all.
 	/// </summary>

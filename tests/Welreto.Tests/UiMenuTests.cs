@@ -14,7 +14,7 @@ using TabControl = ValsaVio.Client.TabControl;
 namespace Welreto.Tests
 {
 	/// <summary>
-	/// The zero menu (003): the gallery rules its Add Tile tab rests on, then its jobs (Help, Add
+	/// The zero menu: the gallery rules its Add Tile tab rests on, then its jobs (Help, Add
 	/// Tile, Inbox, Deleted, Exit) through ValsaVioControl on the form UiCoreTests starts, keys in
 	/// through ProcessKey. In the "Store" collection with UiCoreTests: one form, one client.
 	/// </summary>

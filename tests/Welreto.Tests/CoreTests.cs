@@ -12,10 +12,10 @@ using Xunit;
 namespace Welreto.Tests
 {
 	/// <summary>
-	/// Rules of 007 that the jobs rest on: command line, ZZML scenes, the UI work queue's heap, and
+	/// Core rules that the jobs rest on: command line, ZZML scenes, the UI work queue's heap, and
 	/// events and timing through the native stand-in (libcoredll.so through the dllmap).
 	/// </summary>
-	public class Core007Tests
+	public class CoreTests
 	{
 		[Fact]
 		public void CommandLine_ParsesSwitchesAndTheirWords()
@@ -83,7 +83,7 @@ namespace Welreto.Tests
 		[Fact]
 		public void EventWrapper_NamedAutoResetEventThroughCoredll()
 		{
-			string name = "Core007Tests " + Guid.NewGuid();
+			string name = "CoreTests " + Guid.NewGuid();
 			EventWrapper a = new EventWrapper(false, false, name);
 			EventWrapper b = new EventWrapper(false, false, name);
 			Assert.False(b.Wait(0));
