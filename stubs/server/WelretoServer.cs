@@ -1,6 +1,6 @@
 // Stand-in for the Welreto server that the client talks to (the real one can't be had). A small working
 // replacement: it listens on http://127.0.0.1:<port>/ (default 18080, where the shipped store points the
-// client) and answers the requests of the protocol table in ../../../shared/gaps/network-server.md from
+// client) and answers the client's requests from
 // the request and the state it keeps: accounts (sign-in is a plain stand-in), one inbox queue per user,
 // the sample tiles it builds at start (SampleTiles.cs), ads (a plain stand-in), metrics it receives
 // (printed on stdout and kept) and an optional upgrade package placed in its upgrade folder.
@@ -172,7 +172,7 @@ namespace Welreto.Server
 			return SecurityElement.Escape(s ?? "");
 		}
 
-		// ---- sign-in (#1)
+		// ---- sign-in
 
 		Reply Login(string login, string password, string distributor, HttpListenerRequest request)
 		{
@@ -202,7 +202,7 @@ namespace Welreto.Server
 			return new Reply("text/xml", x.ToString());
 		}
 
-		// ---- inbox (#2, #5, #6): name line, then file records "name CRLF length CRLF bytes"
+		// ---- inbox: name line, then file records "name CRLF length CRLF bytes"
 
 		Queue<Message> Inbox(string zzid)
 		{
@@ -321,7 +321,7 @@ namespace Welreto.Server
 			s.Write(b, 0, b.Length);
 		}
 
-		// ---- tiles (#3, #4)
+		// ---- tiles
 
 		Reply TileDownload(string tileId)
 		{
@@ -331,7 +331,7 @@ namespace Welreto.Server
 			return new Reply("application/x-compressed", t.Package);
 		}
 
-		// ---- personalization, script XHR, sync (#7 - #10)
+		// ---- personalization, script XHR, sync
 
 		/// <summary>Results computed from the X-ZZParameter headers: each parameter comes back
 		/// normalised (trimmed, first letters upper case) and a forecast is derived for a City.</summary>
@@ -419,7 +419,7 @@ namespace Welreto.Server
 			return new Reply("text/xml", x.ToString());
 		}
 
-		// ---- ads (#11): a plain stand-in
+		// ---- ads: a plain stand-in
 
 		Reply AdManifest(HttpListenerRequest request)
 		{
@@ -464,7 +464,7 @@ namespace Welreto.Server
 			return new Reply("image/png", SampleTiles.Png(215, 34, t != null ? t.Color : "#994400", text, "#FFFFFF"));
 		}
 
-		// ---- metrics (#12), upgrade (#13)
+		// ---- metrics, upgrade
 
 		Reply Metrics(HttpListenerRequest request)
 		{
