@@ -48,7 +48,7 @@ public class ZZQueue {
     /// transferItems, which every lookup, dequeue and pass runs first.
     /// </summary>
     public virtual IZZQItem EnqueueItem(string name) {
-    	BasicZENVABEXItem item = new BasicZENVABEXItem(name);
+    	BasicZZQItem item = new BasicZZQItem(name);
 
         _inbound_queue.EnqueueItem(item);
         _RequestProcess();
@@ -439,10 +439,10 @@ public class ZZQueue {
 
 
     // ---------------------------------------------------------------------------------------------------
-    public class BasicZENVABEXItem: GenericQueue.GenericQueueItem, IZZQItem {
+    public class BasicZZQItem: GenericQueue.GenericQueueItem, IZZQItem {
     	internal string	_name;
 
-        public BasicZENVABEXItem(string name) {
+        public BasicZZQItem(string name) {
         	_name = name;
         }
 
@@ -455,7 +455,7 @@ public class ZZQueue {
         }
     }
 
-    public class QueuedEventItem: BasicZENVABEXItem {
+    public class QueuedEventItem: BasicZZQItem {
     	internal QueuedEvent	_qe			= null;
 
         public QueuedEventItem(string name, QueuedEvent qe) : base(name) {
@@ -467,7 +467,7 @@ public class ZZQueue {
         }
     }
 
-    public class CallbackItem: BasicZENVABEXItem {
+    public class CallbackItem: BasicZZQItem {
         internal StorageNodeEventHandler	_callback		= null;
 
     	public CallbackItem(string name, StorageNodeEventHandler callback) : base(name) {
@@ -479,7 +479,7 @@ public class ZZQueue {
         }
     }
 
-    public class QueuedEventAndCallbackItem: BasicZENVABEXItem {
+    public class QueuedEventAndCallbackItem: BasicZZQItem {
         internal StorageNodeEventHandler	_callback		= null;
         internal QueuedEvent				_qe				= null;
     	
@@ -518,7 +518,7 @@ public class ZZQueue {
         }
     }
 
-    public class PeriodicTriggerWithIntialDelayItem: BasicZENVABEXItem {
+    public class PeriodicTriggerWithIntialDelayItem: BasicZZQItem {
         internal readonly long		_delaySecs;
         internal readonly long		_periodSecs;
        	internal readonly TriggerEventHandler	_callback;
@@ -535,7 +535,7 @@ public class ZZQueue {
         }
     }
 
-    public class BasicPeriodicItem: BasicZENVABEXItem {
+    public class BasicPeriodicItem: BasicZZQItem {
         internal readonly long	_periodSecs;
 
         public BasicPeriodicItem(string name, long periodSecs) : base(name) {
