@@ -821,7 +821,7 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 						}
 						else //!add_ => remove
 						{
-							UnbindEvent(program, ei, target, key);
+							UnbindEvents(program, key, ei, target);
 						}
 
 					}
@@ -856,36 +856,19 @@ namespace ValsaVio.Common.ScriptingRuntime.ObjectModel
 				return "Event '" + ei.DeclaringType.Name + "." + ei.Name + "'";
 			}
 
-			private static void UnbindEvent(Program program, EventInfo ei, object target, string key)
-			{
-				if (program.boundEvents == null)
-					return;
-				for(int i = program.boundEvents.Count -1; i > -1; i--)
-				{
-					BoundEvent e = (BoundEvent)program.boundEvents[i];
-					if (e.key == key && e.ei.Name == ei.Name && e.target == target)
-					{
-						e.ei.GetRemoveMethod().Invoke(e.target, new object[] { e.del });
-						program.boundEvents.RemoveAt(i);
-						break;
-					}
-				}
-				if (program.boundEvents.Count == 0)
-					program.boundEvents = null;
-			}
-
 			/// <summary>
-			/// A null key removes every bound event; a non-null key removes only the newest
-			/// matching entry, walking from the end so RemoveAt does not shift unvisited items.
+			/// A null key removes every bound event; a non-null key removes only the newest entry
+			/// of that key on this event and target, walking from the end so RemoveAt does not
+			/// shift unvisited items.
 			/// </summary>
-			internal static void UnbindEvents(Program program, string key)
+			internal static void UnbindEvents(Program program, string key, EventInfo ei, object target)
 			{
 				if (program.boundEvents != null)
 				{
 					for(int i = program.boundEvents.Count -1; i > -1; i--)
 					{
 						BoundEvent e = (BoundEvent)program.boundEvents[i];
-						if (e.key == key || key == null)
+						if ((e.key == key && e.ei.Name == ei.Name && e.target == target) || key == null)
 						{
 							e.ei.GetRemoveMethod().Invoke(e.target, new object[] { e.del });
 							program.boundEvents.RemoveAt(i);
