@@ -112,14 +112,14 @@ namespace Welreto.Tests
 		[Fact]
 		public void ThrownErrorCaughtByTryCatch()
 		{
-			// function f() { throw new TypeError("bad"); }  try { f(); return "no"; } catch (e) { return "caught"; }
+			// function f() { throw new TypeError("bad"); }  try { f(); return "no"; } catch (e) { return e + ""; }
 			Assembler a = new Assembler();
 			Assembler.Label f = a.NewLabel(), caught = a.NewLabel(), end = a.NewLabel();
 			a.Try(caught, end).Func(f).CallFn(0).Op(Assembler.Pop).Op(Assembler.EndTry);
 			a.Mark(end).Str("no").Op(Assembler.Return);
-			a.Mark(caught).Str("caught").Op(Assembler.Return);
+			a.Mark(caught).Str("").Op(Assembler.Add).Op(Assembler.Return);
 			a.Mark(f).Str("bad").Op(Assembler.BuiltIn, Assembler.TypeErrorConstructor).New(1).Op(Assembler.Throw);
-			Assert.Equal("caught", Run(a, new Host()));
+			Assert.Equal("TypeError: bad", Run(a, new Host()));
 		}
 
 		[Fact]

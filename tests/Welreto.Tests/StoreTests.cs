@@ -199,6 +199,11 @@ namespace Welreto.Tests
 				Assert.Empty(senders);
 				ThreadManager.UIProcessQueue.DoProcess();
 				Assert.Equal(new object[] { a, b }, senders.ToArray());
+
+				int triggered = 0;
+				ThreadManager.UIProcessQueue.EnqueueDelayedTriggerItem("trigger", delegate { triggered++; }, 60, 0);
+				ThreadManager.UIProcessQueue.DoProcess();
+				Assert.Equal(1, triggered);
 			}
 			finally
 			{

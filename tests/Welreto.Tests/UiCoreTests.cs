@@ -336,6 +336,28 @@ namespace Welreto.Tests
 			});
 			Settle();
 			Assert.Equal("DetailView", ViewName);
+			// A long detail: a pan held at the top gives an edit back its box, a pan that clears the
+			// focus keeps the strip the next key starts from, and a new element replaces a child.
+			FullNode full = Ui(() => Control.ActiveDetailView.fullView.fullNode);
+			Canvas shown = Ui(() => Control.ActiveDetailView.detailCanvas);
+			Text edit = null, top = null, bottom = null, fresh = null;
+			Ui(() => {
+				shown.height = 4 * shown.availableHeight;
+				edit = new Text("edit"); edit.setBounds(8, 40, 100, 20); edit.editable = true; shown.appendChild(edit);
+				top = new Text("top"); top.setBounds(8, 10, 100, 20); top.focusable = true; shown.appendChild(top);
+				bottom = new Text("bottom"); bottom.setBounds(8, shown.height - 30, 100, 20); bottom.focusable = true; shown.appendChild(bottom);
+				full.PanCanvas(shown, 50f, false);
+				edit.Editing = true;
+				full.PanCanvas(shown, 50f, false);
+			});
+			Assert.True(Ui(() => edit.Editing));
+			Ui(() => { edit.Editing = false; shown.removeChild(edit); full.Focus = top; });
+			Key(Keys.Down);
+			Assert.Null(Ui(() => full.Focus));
+			Assert.True(((System.Drawing.RectangleF)Field(full, "pannedFocusBounds")).Width > 0);
+			Ui(() => { fresh = new Text("fresh"); shown.replaceChild(fresh, top); });
+			Assert.Same(shown, Ui(() => fresh.Parent));
+			Assert.Null(Ui(() => top.Parent));
 			Key(Keys.D6);
 			Assert.Same(next, Ui(() => Control.ActiveDetailView.detailCanvas));
 			Assert.True(Ui(() => Control.ActiveDetailView.fullView.fullNode.Button4.enabled));

@@ -1193,10 +1193,11 @@ namespace ValsaVio.Client {
       PNode remove = oldChild as PNode;
       if (add!=null && remove!=null) 
       {
-        // Replacement happens only when both nodes are already children of this. Otherwise nothing
-        // changes, but onChange is still raised.
-        if (add.Parent == this && remove.Parent == this) 
+        // Replacement happens only when the old node is a child of this; the new one may come
+        // from anywhere, as in appendChild. Otherwise nothing changes, but onChange is still raised.
+        if (remove.Parent == this) 
         {
+          RemoveDrawableFromTables(newChild.canvas, newChild);
           RemoveDrawableFromTables(oldChild.canvas, oldChild);
           remove.ReplaceWith(add);
           AddDrawableToTables(newChild.canvas, newChild);

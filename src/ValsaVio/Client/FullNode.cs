@@ -1358,7 +1358,13 @@ namespace ValsaVio.Client
                                     }
 
                                     if (newFocus == null || forceAnim)
+                                    {
+                                        // Clearing the focus forgets the remembered strip, so it
+                                        // is kept across the clear.
+                                        RectangleF remembered = pannedFocusBounds;
                                         Focus = null;
+                                        pannedFocusBounds = remembered;
+                                    }
                                 }
 
                                 if (dir == FocusDir.Down)
@@ -1439,9 +1445,8 @@ namespace ValsaVio.Client
         /// </summary>
         internal void PanCanvas(Canvas canvas, float dy, bool animation)
         {
-            // Text.StartPan must be matched by Text.EndPan in PanAnimationFinished. Every path
-            // that changes the offset reaches it, but when the offset is unchanged, EndPan is not
-            // called here.
+            // Text.StartPan must be matched by Text.EndPan in PanAnimationFinished, which every
+            // path reaches, also when the offset is unchanged.
             Text.StartPan();
 
             PNode objToPan = canvas.Parent;
@@ -1474,6 +1479,8 @@ namespace ValsaVio.Client
                     clientControl.InTransition = true;
                 }
             }
+            else
+                PanAnimationFinished(null);
         }
 
         private void PanAnimationFinished(PActivity activity)

@@ -181,10 +181,12 @@ namespace ValsaVio.Client
                 }
             }
 
-            // Only the text is passed to the AttributedString; the collected ranges are not
-            // attached to it here.
+            // The text and the collected ranges make the AttributedString.
             if (!error)
+            {
                 attrStr = new AttributedString(sb.ToString());
+                attrStr.Attributes.AddRange(attributeRanges);
+            }
 
             return attrStr;
         }

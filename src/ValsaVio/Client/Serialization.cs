@@ -554,7 +554,7 @@ namespace ValsaVio.Client
 
                 result = FileSystemRoot + @"\" + escaped;
             } else {
-                result += @"\" + escaped;
+                result += escaped;
             }
 
             // resolve URI references, e..if there are any '..' substrings in the URI, 

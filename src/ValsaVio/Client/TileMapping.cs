@@ -158,27 +158,30 @@ namespace ValsaVio.Client {
 		/// Mutator method to set new value for the target tile - INSTANCE.
 		/// </summary>
 		void _set_instance ( int tile_instance) {
-			if (this.get_root_sp () != null)
+			if (this.get_root_sp () != null) {
 				this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_INSTANCE).Value = tile_instance.ToString ();
-			CONSTRAINT.REQUIRE (this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_INSTANCE).Value.Equals (tile_instance.ToString ()), "Data not persisted in instance");
+				CONSTRAINT.REQUIRE (this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_INSTANCE).Value.Equals (tile_instance.ToString ()), "Data not persisted in instance");
+			}
 		}
 
 		/// <summary>
 		/// Mutator method to set new value for the target tile - ID.
 		/// </summary>
 		internal void _set_id ( string tile_id) {
-			if (this.get_root_sp () != null)
+			if (this.get_root_sp () != null) {
 				this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_ID).Value = tile_id;
-			CONSTRAINT.REQUIRE (this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_ID).Value.Equals (tile_id), "Data not persisted in id");
+				CONSTRAINT.REQUIRE (this.get_root_sp ().OpenNodeMetadataKey (STORE_TILE_ID).Value.Equals (tile_id), "Data not persisted in id");
+			}
 		}
 
 		/// <summary>
 		/// Mutator method to set new value for the target tile - TYPE.
 		/// </summary>
 		public void _set_type ( TileType tile_type) {
-			if (this._mapping_runtime_sp != null)
+			if (this._mapping_runtime_sp != null) {
 				this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_TYPE).Value = TYPES [tile_type] as string;
-			CONSTRAINT.REQUIRE(this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_TYPE).Value == TYPES [tile_type],"Data not persisted in tiletype");
+				CONSTRAINT.REQUIRE(this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_TYPE).Value.Equals (TYPES [tile_type]),"Data not persisted in tiletype");
+			}
 		}
 
 		/// <summary>
@@ -197,9 +200,9 @@ namespace ValsaVio.Client {
 				// Both values are stored as decimal text. Nothing limits their range.
 				this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_QUARTER).Value = quarter.ToString ();
 				this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_ZONE).Value = zone.ToString ();
+				CONSTRAINT.REQUIRE (this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_QUARTER).Value.Equals (quarter.ToString ()), "Data not persisted in quarter");
+				CONSTRAINT.REQUIRE (this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_ZONE).Value.Equals (zone.ToString ()), "Data not persisted in zone");
 			}
-			CONSTRAINT.REQUIRE (this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_QUARTER).Value.Equals (quarter.ToString ()), "Data not persisted in quarter");
-		CONSTRAINT.REQUIRE (this._mapping_runtime_sp.OpenNodeMetadataKey (STORE_TILE_ZONE).Value.Equals (zone.ToString ()), "Data not persisted in zone");
 		}
 
 		/// <summary>
@@ -298,7 +301,6 @@ namespace ValsaVio.Client {
 		/// </remarks>
 		public bool isStateTile (string tileid) {
 			// These are the reserved ids kept out of user tile ids.
-			String prefix = "_";
 			String[] system_tiles = { 
 				TILE_ID_EMPTY_TILE, 
 				TILE_ID_LOADING_TILE, 
@@ -308,10 +310,9 @@ namespace ValsaVio.Client {
 
 			String tile_id = _get_id ();
 			foreach (string system_tile_id in system_tiles) {
-				// The stored id matches by prefix, so an id such as "_LoadingTile2" also counts as
-				// a state tile. The argument is tested against the reserved id with one more "_"
-				// in front.
-				if (tile_id.StartsWith (system_tile_id) || tileid.StartsWith (prefix + system_tile_id)) {
+				// The stored id and the argument match by prefix, so an id such as "_LoadingTile2"
+				// also counts as a state tile.
+				if (tile_id.StartsWith (system_tile_id) || tileid.StartsWith (system_tile_id)) {
 					return true;
 				}
 			}

@@ -263,7 +263,11 @@ public class ZZQueue {
  					}
  
                     // An entry's own callback overrides the queue-wide one and must be a
-                    // StorageNodeEventHandler.
+                    // StorageNodeEventHandler, or a TriggerEventHandler, which takes no arguments.
+                    if (qitem[_QITEM_CALLBACK_] is TriggerEventHandler) {
+                        ((TriggerEventHandler)qitem[_QITEM_CALLBACK_])();
+                        continue;
+                    }
                     if (qitem[_QITEM_CALLBACK_] != null) {
                         callback = qitem[_QITEM_CALLBACK_] as StorageNodeEventHandler;
                         ValsaVio.Diagnostics.CONSTRAINT.REQUIRE(callback != null,	"Invalid Queue Entry, Callback not a valid QueueProcessCallback.");

@@ -90,8 +90,9 @@ namespace ValsaVio.Client.Network
 			{	
 				_shelfLife = value;
 				metadata["shelflife"] = _shelfLife;
-				// Only pairs that exist now see the new value; their interval was fixed when they
-				// were built.
+				// The pairs that exist now take the new value as their interval.
+				foreach (SyncPairImpl pair in _syncPairs)
+					pair.ServiceInterval = new TimeSpan(0,0,(int)_shelfLife);
 				Resync();
 			}
 		}

@@ -604,6 +604,9 @@ namespace ValsaVio.Common.ScriptingRuntime
                             case ExceptionInfo.Type.TryCatchFinally: pos = einfo.catchPosition; break;
                             case ExceptionInfo.Type.TryFinally:      pos = einfo.finallyPosition; break;
                         }
+                        // A catch clause finds the thrown value, or the error's text, on the stack.
+                        if (einfo.type != ExceptionInfo.Type.TryFinally)
+                            this.s.o[++top] = (e is ScriptingRuntimeException && ((ScriptingRuntimeException)e).obj != null) ? ((ScriptingRuntimeException)e).obj : e.Message;
                         this.currentTop = top;
                         ec = einfo.ec;
                         ec.bytecodePosition = pos;
