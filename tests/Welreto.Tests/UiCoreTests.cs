@@ -346,6 +346,7 @@ namespace Welreto.Tests
 				edit = new Text("edit"); edit.setBounds(8, 40, 100, 20); edit.editable = true; shown.appendChild(edit);
 				top = new Text("top"); top.setBounds(8, 10, 100, 20); top.focusable = true; shown.appendChild(top);
 				bottom = new Text("bottom"); bottom.setBounds(8, shown.height - 30, 100, 20); bottom.focusable = true; shown.appendChild(bottom);
+				// The first pan takes the detail to its top; the second is held there.
 				full.PanCanvas(shown, 50f, false);
 				edit.Editing = true;
 				full.PanCanvas(shown, 50f, false);
